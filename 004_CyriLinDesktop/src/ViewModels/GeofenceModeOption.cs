@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using CyriLin.Core.Entities;
+using CyriLin.Core.Localization;
+
+namespace CyriLin.Desktop.ViewModels;
+
+/// <summary>Opción del combo de modo de aceptación por geocerca.</summary>
+public sealed record GeofenceModeOption(GeofenceMode Mode, string Name)
+{
+    /// <summary>
+    /// Combo entries in display order; each Name doubles as the translation key.
+    /// </summary>
+    public static readonly IReadOnlyList<GeofenceModeOption> All = new[]
+    {
+        new GeofenceModeOption(GeofenceMode.TIMBRAR_SIN_EXIMIR, "No revisar la ubicación"),
+        new GeofenceModeOption(GeofenceMode.TIMBRAR_Y_MARCAR_INCIDENCIA,
+            "Aceptar y marcar \"fuera de zona\""),
+        new GeofenceModeOption(GeofenceMode.BLOQUEAR_TIMBRA, "Rechazar la marca"),
+    };
+
+    /// <summary>
+    /// Translates on every call, so the label follows the current language instead of being fixed
+    /// at creation.
+    /// </summary>
+    public override string ToString() => L.T(Name);
+}

@@ -1,0 +1,3 @@
+namespace CyriLin.Data.Attendance;
+
+public sealed record AttendanceFilter(string? Employee = null, int? DepartmentId = null);

@@ -1,0 +1,11 @@
+namespace CyriLin.Data.Reports;
+
+/// <summary>
+/// Left is zero, so an unset alignment defaults to Left.
+/// </summary>
+public enum ColumnAlign
+{
+    Left,
+    Center,
+    Right,
+}

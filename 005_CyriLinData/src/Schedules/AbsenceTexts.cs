@@ -1,0 +1,17 @@
+using CyriLin.Core.Entities;
+using CyriLin.Core.Localization;
+
+namespace CyriLin.Data.Schedules;
+
+public static class AbsenceTexts
+{
+    /// <summary>
+    /// Every value not listed, including any added later, is named as unpaid permit.
+    /// </summary>
+    public static string Name(AbsenceType t) => t switch {
+        AbsenceType.Vacation => L.T("Vacaciones"),
+        AbsenceType.Sick => L.T("Incapacidad"),
+        AbsenceType.PermitPaid => L.T("Permiso con goce"),
+        _ => L.T("Permiso sin goce"),
+    };
+}

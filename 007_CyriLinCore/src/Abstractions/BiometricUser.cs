@@ -1,0 +1,11 @@
+namespace CyriLin.Core.Abstractions;
+
+/// <summary>A user as stored in the device's user table.</summary>
+public sealed record BiometricUser(
+    string UserId,
+    string Name,
+    int InternalId = 0,
+    UserPrivilege Privilege = UserPrivilege.User,
+    string? CardNumber = null,
+    string? Password = null,
+    string? Group = null);
