@@ -24,6 +24,14 @@ public partial class AutomationViewModel:ObservableObject
 
 	public event Func<Task>? Downloaded;
 
+	public AutomationViewModel(IDbContextFactory<CyriLinDbContext> db,DriverRegistry drivers,StatusViewModel status,string dbProvider,string dbConnection)
+	{
+		_db=db;_drivers=drivers;_status=status;_dbProvider=dbProvider;_dbConnection=dbConnection;
+		_log=new SchedulerLog();
+		LoadSettings();
+		LoadStatus();
+	}
+
 	public ObservableCollection<DeviceRunRow> Results { get; } = new();
 
 	/// <summary>El modo es la única fuente de verdad: los radios se derivan, no se duplican.</summary>

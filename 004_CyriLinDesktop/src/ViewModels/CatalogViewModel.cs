@@ -22,6 +22,9 @@ public sealed record CatalogRow(int Id, string Name, bool IsActive, int Employee
     public string Lang { get; init; } = L.Language;
 }
 
+/// <summary>Cuál de los dos catálogos maneja un <see cref="CatalogViewModel"/>.</summary>
+public enum CatalogKind { Department, Position }
+
 /// <summary>CRUD para un catálogo de Departamentos o de Cargos (un ABM compacto: ComboBox para elegir,
 /// nombre + estado + Guardar/Nuevo/Eliminar). Los empleados se asignan desde Empleados.</summary>
 public partial class CatalogViewModel : ObservableObject

@@ -38,3 +38,6 @@ public sealed partial class ClockSyncNode : ObservableObject
     /// </summary>
     partial void OnStateChanged(ClockSyncState value) => Since = DateTime.UtcNow;
 }
+
+/// <summary>Estado de un reloj en la corrida; el primero ("En espera") es el de partida.</summary>
+public enum ClockSyncState { Waiting, Connecting, Downloading, Done, Error }

@@ -411,7 +411,7 @@ public partial class DatabaseModeViewModel : ObservableObject
     private Task CopyDataToSqlAsync() => RunAsync(async () =>
     {
         if (!NeedConnection(out var cs)) return;
-        IDbContextFactory<CyriLinDbContext> local = new SimpleFactory(_localSqlite, false);
+        IDbContextFactory<CyriLinDbContext> local = new SimpleDbContextFactory(false, _localSqlite);
 
         if (Simulate)
         {
@@ -435,7 +435,7 @@ public partial class DatabaseModeViewModel : ObservableObject
         var progress = new Progress<string>(Info);
         var fraction = new Progress<double>(f => Progress = f);
         var results = await Task.Run(() => DataMigrator.MigrateAsync(
-            local, new SimpleFactory(cs, true), progress, resumeExisting: true, fraction: fraction));
+            local, new SimpleDbContextFactory(true, cs), progress, resumeExisting: true, fraction: fraction));
         Progress = 1;
         var issues = results.Where(r => !r.Ok).ToList();
         // Success needs every table Ok. The total sums the target counts. An issue reads as "Table

@@ -6,6 +6,7 @@ using CyriLin.Core.Localization;
 using CyriLin.Data;
 using CyriLin.Data.Diagnostics;
 using CyriLin.Data.Security;
+using CyriLin.Desktop.Services;
 
 namespace CyriLin.Desktop.ViewModels;
 
@@ -19,7 +20,7 @@ public partial class DatabaseSettingsViewModel : ObservableObject
 {
     /// <summary>Fábrica de las dos bases (local y destino) a partir de datos sueltos.</summary>
     private static IDbContextFactory<CyriLinDbContext> Factory(string cs, bool sqlServer)
-        => new SimpleFactory(cs, sqlServer);
+        => new SimpleDbContextFactory(sqlServer, cs);
 
     private readonly string _localSqlite;
 

@@ -77,3 +77,6 @@ public sealed class ImportPreviewViewModel : ObservableObject
 
     void OnDeviceChanged() => OnPropertyChanged(nameof(SaveText));
 }
+
+/// <summary>Lo que eligió el usuario en la vista previa; cerrar sin elegir equivale a Cancel.</summary>
+public enum ImportChoice { Cancel, Reload, Save }

@@ -107,6 +107,9 @@ public partial class LicenseViewModel : ObservableObject
         }
     }
 
+    /// <summary>La barra de avance del plazo se muestra solo con una prueba de plazo conocido.</summary>
+    public bool ShowTrialProgress => State.IsTrial && State.TotalDays is > 0;
+
     /// <summary>Alerta cuando el programa está habilitado y quedan 5 días o menos.</summary>
     public bool ShowWarning => IsAllowed && !_bypass && DaysLeft is { } d && d <= 5;
 

@@ -10,7 +10,7 @@ namespace CyriLin.Desktop.ViewModels;
 /// Horarios y jornadas: pestañas de turnos, rotaciones, asignación, feriados, ausencias, reglas
 /// y autorizaciones, con los catálogos de departamentos y cargos.
 /// </summary>
-public class SchedulesViewModel : ObservableObject
+public partial class SchedulesViewModel : ObservableObject
 {
     public const int AuthorizationsTab = 6;
 

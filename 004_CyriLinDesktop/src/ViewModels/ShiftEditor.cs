@@ -90,6 +90,9 @@ public partial class ShiftEditor : ObservableObject
     public bool HasStartError => ParseTime(Start) is null;
     public bool HasEndError => ParseTime(End) is null;
     public bool HasTimeError => HasStartError || HasEndError;
+    public bool TimesAreValid => !HasTimeError;
+    /// <summary>The break minutes count only for a shift that has a break.</summary>
+    public bool BreakEnabled => Break is { Mode: not BreakMode.None };
 
     public ShiftTemplate ToEntity() => new()
     {

@@ -228,6 +228,13 @@ public sealed record RecentPunchRow(string Time, string UserId, string Name, str
 /// <summary>Renglón del cuadro de prueba de relojes.</summary>
 public sealed partial class DeviceStatusRow : ObservableObject
 {
+    public DeviceStatusRow(CyriLin.Data.Reports.DeviceToday d)
+    {
+        DeviceId = d.DeviceId; Name = d.Name; Host = d.Host; Port = d.Port;
+        Punches = d.Punches; People = d.People;
+        LastSync = d.LastSyncUtc is { } u ? u.ToLocalTime().ToString("yyyy-MM-dd HH:mm") : L.T("Nunca");
+    }
+
     public int DeviceId { get; }
     public string Name { get; }
     public string Host { get; }

@@ -8,17 +8,8 @@ using CyriLin.Desktop.ViewModels;
 
 namespace CyriLin.Desktop.Views;
 
-public class LoginWindow : Window
+public partial class LoginWindow : Window
 {
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.6.0")]
-    internal Avalonia.Controls.Border? FormCard;
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.6.0")]
-    internal Avalonia.Controls.TextBox? UserBox;
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.6.0")]
-    internal Avalonia.Controls.TextBox? PasswordBox;
-
     public LoginWindow()
     {
         InitializeComponent();
@@ -38,18 +29,4 @@ public class LoginWindow : Window
     }
 
     private void OnExit(object? sender, RoutedEventArgs e) => Close();
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.6.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        FormCard = this.FindControl<Avalonia.Controls.Border>("FormCard");
-        UserBox = this.FindControl<Avalonia.Controls.TextBox>("UserBox");
-        PasswordBox = this.FindControl<Avalonia.Controls.TextBox>("PasswordBox");
-    }
 }

@@ -113,7 +113,7 @@ public static class NavIcons
     internal static GeometryDrawing Shadow(double w = 10) =>
         Fill("#30000000", E(16, 30, w, 1.3));
 
-    internal static GeometryDrawing Shine(double cx, double cy, double rx, double ry) =>
+    internal static GeometryDrawing Shine(double cx = 11.5, double cy = 9, double rx = 5, double ry = 2.4) =>
         Fill("#40FFFFFF", E(cx, cy, rx, ry));
 
     internal static Geometry Gear(double cx, double cy, double outer, double inner, int teeth)
