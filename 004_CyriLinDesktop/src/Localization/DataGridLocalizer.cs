@@ -6,8 +6,8 @@ namespace CyriLin.Desktop.Localization;
 
 /// <summary>
 /// Traduce los encabezados de las tablas de una vista: las claves se dan en el orden de las
-/// columnas, y cada tabla de la vista con ese número de columnas recibe sus textos al cargarse y
-/// de nuevo en cada cambio de idioma.
+/// columnas, y cada tabla de la vista cuyos encabezados son esas claves recibe sus textos al
+/// aparecer y de nuevo en cada cambio de idioma.
 /// </summary>
 public sealed class DataGridLocalizer
 {
@@ -22,14 +22,19 @@ public sealed class DataGridLocalizer
 
     public void Attach(Control view)
     {
+        // Las tablas se reconocen una vez, por sus encabezados en español; luego se siguen traduciendo.
+        var grids = new List<DataGrid>();
         void Apply()
         {
             foreach (var grid in view.GetVisualDescendants().OfType<DataGrid>())
             {
-                if (grid.Columns.Count != _keys.Count) continue;
+                if (!grids.Contains(grid) && grid.Columns.Count == _keys.Count
+                    && _keys.Select((k, i) => Equals(grid.Columns[i].Header, k)).All(same => same))
+                    grids.Add(grid);
+            }
+            foreach (var grid in grids)
                 for (var i = 0; i < _keys.Count; i++)
                     grid.Columns[i].Header = L.T(_keys[i]);
-            }
         }
 
         void Later() => Avalonia.Threading.Dispatcher.UIThread.Post(Apply, Avalonia.Threading.DispatcherPriority.Background);

@@ -14,21 +14,6 @@ using CyriLin.Data.Security;
 
 namespace CyriLin.Desktop.ViewModels;
 
-/// <summary>Ausencia en el listado.</summary>
-public sealed record AbsenceRow(
-    int Id, string EmployeeId, string Employee, AbsenceType Type,
-    DateOnly From, DateOnly To, string? Notes)
-{
-    /// <summary>Tipo legible.</summary>
-    public string TypeText => AbsenceTexts.Name(Type);
-
-    /// <summary>Primer día legible.</summary>
-    public string FromText => From.ToString("yyyy-MM-dd");
-
-    /// <summary>Último día legible.</summary>
-    public string ToText => To.ToString("yyyy-MM-dd");
-}
-
 /// <summary>Ausencias y permisos.</summary>
 public partial class AbsencesViewModel(
     IDbContextFactory<CyriLinDbContext> db,

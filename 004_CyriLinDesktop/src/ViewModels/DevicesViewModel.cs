@@ -235,30 +235,3 @@ public partial class DevicesViewModel : ObservableObject
         await o.FinishAsync(L.T("Listo."));
     });
 }
-
-/// <summary>Copia del reloj que se edita en el formulario.</summary>
-public partial class DeviceEditor : ObservableObject
-{
-    [ObservableProperty] private int _id;
-    [ObservableProperty] private string _name = "";
-    [ObservableProperty] private string _host = "";
-    /// <summary>
-    /// A null port or key means the default is used when the clock is saved or contacted.
-    /// </summary>
-    [ObservableProperty] private decimal? _port;
-    [ObservableProperty] private decimal? _commKey;
-    [ObservableProperty] private string? _location;
-    [ObservableProperty] private bool _isActive = true;
-    [ObservableProperty] private IBiometricDriver? _driver;
-}
-
-public record DeviceRow(int Id, string Name, string? Vendor, string Host, int Port, string? Location,
-    string? Model, string? Serial, bool IsActive, DateTime? LastSyncUtc)
-{
-    public string Estado => IsActive ? L.T("Activo") : L.T("Inactivo");
-    /// <summary>
-    /// LastSyncUtc is shown in local time using the general format. A clock that has never synced
-    /// shows a dash.
-    /// </summary>
-    public string UltimaSync => LastSyncUtc?.ToLocalTime().ToString("G") ?? "—";
-}
