@@ -115,7 +115,7 @@ public sealed class AttendanceSyncService
         }
 
         progress?.Report(L.F("{0}: leyendo usuarios...", device.Name));
-        var users = dev.Capabilities.HasFlag(BiometricCapabilities.UserDownload)
+        var users = dev.Capabilities.HasFlag(BiometricCapabilities.ReadUsers)
             ? await dev.GetUsersAsync(ct)
             : Array.Empty<BiometricUser>();
 
@@ -232,7 +232,7 @@ public sealed class AttendanceSyncService
 
         // Delete from the clock only after the punches are saved and before disconnecting.
         if (clearAfterDownload && punches.Count > 0 &&
-            dev.Capabilities.HasFlag(BiometricCapabilities.AttendanceClear))
+            dev.Capabilities.HasFlag(BiometricCapabilities.ClearAttendance))
         {
             progress?.Report(L.F("{0}: borrando marcas del reloj...", device.Name));
             // This runs only after the save succeeded and only when something was downloaded. It

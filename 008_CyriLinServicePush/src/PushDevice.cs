@@ -18,10 +18,10 @@ public sealed class PushDevice : IBiometricDevice
 {
     /// <summary>Capacidades que ofrece un reloj push.</summary>
     internal const BiometricCapabilities Caps =
-        BiometricCapabilities.UserManagement | BiometricCapabilities.Cards
-      | BiometricCapabilities.Attendance | BiometricCapabilities.AttendanceDelete
-      | BiometricCapabilities.Time | BiometricCapabilities.Info
-      | BiometricCapabilities.Fingerprints | BiometricCapabilities.FingerprintReading;
+        BiometricCapabilities.ReadUsers | BiometricCapabilities.WriteUsers | BiometricCapabilities.DeleteUsers | BiometricCapabilities.Card
+      | BiometricCapabilities.ReadAttendance | BiometricCapabilities.ClearAttendance
+      | BiometricCapabilities.SetTime | BiometricCapabilities.DeviceInfo
+      | BiometricCapabilities.Fingerprint | BiometricCapabilities.RemoteEnroll;
 
     private readonly IDbContextFactory<CyriLinDbContext> cf;
 

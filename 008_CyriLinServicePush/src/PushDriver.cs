@@ -29,7 +29,7 @@ public sealed class PushDriver : IBiometricDriver
     public BiometricCapabilities Capabilities =>
         BiometricCapabilities.Fingerprint | BiometricCapabilities.Face | BiometricCapabilities.Palm |
         BiometricCapabilities.Card | BiometricCapabilities.Photos |
-        BiometricCapabilities.ClockUsers | BiometricCapabilities.MastercardsOnDevice;
+        BiometricCapabilities.ReadUsers | BiometricCapabilities.MastercardsOnDevice;
 
     /// <summary>
     /// Each call gives a new device sharing the same context factory.

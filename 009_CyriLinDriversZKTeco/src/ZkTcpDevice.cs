@@ -29,7 +29,7 @@ public sealed class ZkTcpDevice : IBiometricDevice, IAsyncDisposable, IZkCommand
     public BiometricCapabilities Capabilities =>
         BiometricCapabilities.DeviceInfo |
         BiometricCapabilities.ReadUsers |
-        BiometricCapabilities.EnrollAttendance |
+        BiometricCapabilities.ReadAttendance |
         BiometricCapabilities.ClearAttendance |
         BiometricCapabilities.SetTime;
 

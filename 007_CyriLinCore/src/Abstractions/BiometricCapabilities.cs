@@ -24,4 +24,9 @@ public enum BiometricCapabilities
     DeleteUsers = 1 << 12,
     RemoteEnroll = 1 << 13,
     SetTime = 1 << 14,
+    /// <summary>Reads serial number, model, firmware and counters.</summary>
+    DeviceInfo = 1 << 15,
+    Photos = 1 << 16,
+    /// <summary>Master cards are kept on the device itself.</summary>
+    MastercardsOnDevice = 1 << 17,
 }

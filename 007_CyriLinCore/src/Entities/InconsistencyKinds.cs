@@ -21,3 +21,10 @@ public enum InconsistencyKinds
     PauseOutsideShift = 1 << 6,
     All = Late | EarlyLeave | Incomplete | Pause | Absence | Overtime | PauseOutsideShift,
 }
+
+public static class InconsistencyKindsExtensions
+{
+    /// <summary>Whether the set holds the type; the bit is found by name (see <see cref="InconsistencyKinds"/>).</summary>
+    public static bool Has(this InconsistencyKinds kinds, InconsistencyType type) =>
+        kinds.HasFlag(Enum.Parse<InconsistencyKinds>(type.ToString()));
+}

@@ -23,3 +23,10 @@ public enum WorkDays
     MondayToSaturday = MondayToFriday | Saturday,
     All = MondayToFriday | Saturday | Sunday,
 }
+
+public static class WorkDaysExtensions
+{
+    /// <summary>Whether the mask holds the day; the bit is found by name (see <see cref="WorkDays"/>).</summary>
+    public static bool Includes(this WorkDays days, DayOfWeek day) =>
+        days.HasFlag(Enum.Parse<WorkDays>(day.ToString()));
+}
