@@ -105,10 +105,51 @@ internal static class ZkProtocol
         int z = s.IndexOf((byte)0);
         if (z >= 0)
             s = s[..z];
-        return Encoding.UTF8.GetString(s).Trim();
+        return Encoding.Latin1.GetString(s).Trim();
     }
 
     public sealed record RawUser(int Uid, string UserId, string Name, int Privilege, string Password, uint Card, string Group);
+
+    /// <summary>
+    /// Payload of the auth command (1102): the comm key with its 32 bits reversed, plus the
+    /// session id, XORed with "ZKSO", its two halves swapped, then XORed with the low byte of
+    /// <paramref name="ticks"/>, which also replaces byte 2.
+    /// </summary>
+    public static byte[] MakeCommKey(int key, ushort session, int ticks = 50)
+    {
+        uint k = 0;
+        for (int i = 0; i < 32; i++)
+            k = (k << 1) | (((uint)key >> i) & 1);
+        k += session;
+
+        Span<byte> b = stackalloc byte[4];
+        BinaryPrimitives.WriteUInt32LittleEndian(b, k);
+        byte[] x = [(byte)(b[2] ^ 'S'), (byte)(b[3] ^ 'O'), (byte)(b[0] ^ 'Z'), (byte)(b[1] ^ 'K')];
+        var t = (byte)(ticks & 0xFF);
+        return [(byte)(x[0] ^ t), (byte)(x[1] ^ t), t, (byte)(x[3] ^ t)];
+    }
+
+    /// <summary>
+    /// Parsea la tabla de usuarios con el tamaño de registro indicado (28 o 72 bytes); un resto
+    /// menor que un registro se ignora.
+    /// 72: uid u16 | privilege b | password s8 | name s24 | card u32 @35 | group s7 @40 | user id s24 @48.
+    /// 28: uid u16 | privilege b | password s5 | name s8 | card u32 @16 | group b @21 | user id u32 @24.
+    /// </summary>
+    public static List<RawUser> ParseUsers(ReadOnlySpan<byte> data, int size)
+    {
+        var users = new List<RawUser>();
+        for (int o = 0; o + size <= data.Length; o += size)
+        {
+            var p = data.Slice(o, size);
+            int uid = BinaryPrimitives.ReadUInt16LittleEndian(p);
+            users.Add(size == 28
+                ? new RawUser(uid, BinaryPrimitives.ReadUInt32LittleEndian(p[24..]).ToString(), ReadString(p.Slice(8, 8)),
+                    p[2], ReadString(p.Slice(3, 5)), BinaryPrimitives.ReadUInt32LittleEndian(p[16..]), p[21].ToString())
+                : new RawUser(uid, ReadString(p.Slice(48, 24)), ReadString(p.Slice(11, 24)),
+                    p[2], ReadString(p.Slice(3, 8)), BinaryPrimitives.ReadUInt32LittleEndian(p[35..]), ReadString(p.Slice(40, 7))));
+        }
+        return users;
+    }
 
     public sealed record RawAttendance(int Uid, string UserId, DateTime Timestamp, int Verify, int State, int WorkCode);
 

@@ -135,8 +135,9 @@ public sealed class ZkTcpDevice : IBiometricDevice, IAsyncDisposable, IZkCommand
         if (t.Code == 2000 && t.Data.Length >= 4)
             deviceTime = ZkProtocol.DecodeTime(BinaryPrimitives.ReadUInt32LittleEndian(t.Data));
 
-        return new DeviceInfo(name, platform, serial, firmware, deviceTime,
-            Users: sizes.Users, Fingers: sizes.Fingers, Faces: sizes.Faces, AttendanceRecords: sizes.Records)
+        // The device name option holds the clock's model.
+        return new DeviceInfo(serial, name, firmware, platform, deviceTime,
+            UserCount: sizes.Users, FingerprintCount: sizes.Fingers, FaceCount: sizes.Faces, AttendanceCount: sizes.Records)
         {
             AttendanceCapacity = sizes.RecordCapacity > 0 ? sizes.RecordCapacity : null,
         };
@@ -298,11 +299,11 @@ public sealed class ZkTcpDevice : IBiometricDevice, IAsyncDisposable, IZkCommand
     private static BiometricUser ToUser(ZkProtocol.RawUser u) => new(
         UserId: u.UserId,
         Name: u.Name,
-        DeviceUid: u.Uid,
+        InternalId: u.Uid,
         Privilege: Enum.IsDefined(typeof(UserPrivilege), u.Privilege) ? (UserPrivilege)u.Privilege : UserPrivilege.User,
-        Card: u.Card == 0 ? null : u.Card.ToString(),
+        CardNumber: u.Card == 0 ? null : u.Card.ToString(),
         Password: string.IsNullOrEmpty(u.Password) ? null : u.Password,
-        GroupId: u.Group)
+        Group: u.Group)
     {
         // Privilege code 4 marks the user as disabled.
         Enabled = u.Privilege != 4,
@@ -395,7 +396,7 @@ public sealed class ZkTcpDevice : IBiometricDevice, IAsyncDisposable, IZkCommand
                 result = reply.Data;
             }
             // [ReplyCode][Size:4][Unused...][OperationId:2]
-            else if (reply.Code is not (2001 or 2005) && reply.Data.Length >= 5)
+            else if (reply.Code is not (2001 or 2005 or 4991) && reply.Data.Length >= 5)
             {
                 var announced = BinaryPrimitives.ReadUInt32LittleEndian(reply.Data.AsSpan(1));
                 // Sizes above int.MaxValue are rejected before the cast to int.

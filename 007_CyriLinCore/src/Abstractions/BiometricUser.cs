@@ -8,4 +8,8 @@ public sealed record BiometricUser(
     UserPrivilege Privilege = UserPrivilege.User,
     string? CardNumber = null,
     string? Password = null,
-    string? Group = null);
+    string? Group = null)
+{
+    /// <summary>False for a user the device holds as disabled.</summary>
+    public bool Enabled { get; init; } = true;
+}
