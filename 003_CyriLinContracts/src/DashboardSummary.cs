@@ -16,7 +16,7 @@ public sealed record DeviceStatusDto(
     string Location,
     string Host,
     int Port,
-    Biometrico.Core.Entities.DeviceProtocol Protocol,
+    CyriLin.Core.Entities.DeviceProtocol Protocol,
     bool IsActive,
     string SerialNumber,
     string Model,
@@ -26,7 +26,7 @@ public sealed record DeviceStatusDto(
     int PunchesToday);
 
 /// <summary>One punch in a recency feed (the dashboard's recent-punches panel): time, who, which device, how verified.</summary>
-public sealed record RecentPunchDto(System.DateTime Timestamp, string UserId, string? Name, string Device, Biometrico.Core.Abstractions.VerifyMode Verify);
+public sealed record RecentPunchDto(System.DateTime Timestamp, string UserId, string? Name, string Device, CyriLin.Core.Abstractions.VerifyMode Verify);
 
 /// <summary>
 /// Per-device today counts for the breakdown panel: punches reported by each reader and unique people they read,

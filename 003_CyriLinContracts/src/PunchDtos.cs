@@ -26,7 +26,7 @@ public sealed record PunchDto(
 public sealed record PunchCreate(
     string UserId,
     DateTime? Timestamp = null,
-    PunchState State = PunchState.AcceptIn,
+    PunchState State = PunchState.CheckIn,
     double? Latitude = null,
     double? Longitude = null,
     double? AccuracyMeters = null,

@@ -15,8 +15,8 @@ public static class PunchLabels
     {
         var n = states.Count;
         var result = new PunchState[n];
-        // Only Schedule break mode labels lunch and return.
-        var thirdBreak = breakMode == BreakMode.Schedule;
+        // Only the punched break mode labels lunch and return.
+        var thirdBreak = breakMode == BreakMode.Punched;
         for (var i = 0; i < n; i++)
         {
             if (states[i] != PunchState.Unknown)
@@ -28,13 +28,13 @@ public static class PunchLabels
             // First and last take precedence, so with three punches index 2 is Out and EndBreak
             // needs at least four. Middle punches past index 2 stay Unknown.
             result[i] = i == 0
-                ? PunchState.In
+                ? PunchState.CheckIn
                 : i == n - 1
-                    ? PunchState.Out
+                    ? PunchState.CheckOut
                     : thirdBreak && i == 1
-                        ? PunchState.Lunch
+                        ? PunchState.BreakOut
                         : thirdBreak && i == 2 && n >= 4
-                            ? PunchState.EndBreak
+                            ? PunchState.BreakIn
                             : PunchState.Unknown;
         }
 

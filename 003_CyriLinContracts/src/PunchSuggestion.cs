@@ -18,7 +18,7 @@ public static partial class PunchSuggestion
         var options = OptionsFor(shift);
         if (today.Count == 0)
         {
-            return PunchState.In;
+            return PunchState.CheckIn;
         }
 
         var last = today[^1];
@@ -26,7 +26,7 @@ public static partial class PunchSuggestion
         {
             // With two options, parity decides: an odd count means the last punch opened a pair,
             // so 3 punches suggest Out and 4 suggest In.
-            return today.Count % 2 != 0 ? PunchState.Out : PunchState.In;
+            return today.Count % 2 != 0 ? PunchState.CheckOut : PunchState.CheckIn;
         }
 
         // An In at or after the scheduled lunch end skips lunch and suggests Out; with no LunchEnd
@@ -35,11 +35,11 @@ public static partial class PunchSuggestion
 
         return last switch
         {
-            PunchState.In => PastLunch(shift, now) ? PunchState.Out : PunchState.Lunch,
-            PunchState.Lunch => PunchState.EndBreak,
-            PunchState.EndBreak => PunchState.Out,
-            PunchState.Out => PunchState.In,
-            _ => today.Count % 2 == 0 ? PunchState.In : PunchState.Out,
+            PunchState.CheckIn => PastLunch(shift, now) ? PunchState.CheckOut : PunchState.BreakOut,
+            PunchState.BreakOut => PunchState.BreakIn,
+            PunchState.BreakIn => PunchState.CheckOut,
+            PunchState.CheckOut => PunchState.CheckIn,
+            _ => today.Count % 2 == 0 ? PunchState.CheckIn : PunchState.CheckOut,
         };
     }
 
