@@ -16,5 +16,5 @@ public class EnrollmentOperation
     /// <summary>
     /// Filled from CurrentActor when the object is constructed, not when it is saved.
     /// </summary>
-    public string Actor { get; set; } = CurrentActor.UserName;
+    public string? Actor { get; set; } = CurrentActor.UserName;
 }
