@@ -28,14 +28,14 @@ public sealed record AbsenceRow(int Id, string EmployeeId, string Employee,
     public int Days => To.DayNumber - From.DayNumber + 1;
 
     /// <summary>Indica si la ausencia es remunerada.</summary>
-    public string Paid => Type == AbsenceType.Unpaid ? L.T("No") : L.T("Sí");
+    public string Paid => Type == AbsenceType.UnpaidLeave ? L.T("No") : L.T("Sí");
 }
 
 /// <summary>Opción de tipo de ausencia con su texto localizado.</summary>
 public sealed record AbsenceTypeOption(AbsenceType Type)
 {
     public static readonly IReadOnlyList<AbsenceTypeOption> All =
-        [new(AbsenceType.Sick), new(AbsenceType.Vacation), new(AbsenceType.Personal), new(AbsenceType.Unpaid)];
+        [new(AbsenceType.SickLeave), new(AbsenceType.Vacation), new(AbsenceType.PaidLeave), new(AbsenceType.UnpaidLeave)];
 
     /// <summary>
     /// The name is resolved on each call, so the shared list follows language changes.

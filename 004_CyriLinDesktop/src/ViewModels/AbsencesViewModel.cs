@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 
 using CyriLin.Core.Entities;
-using CyriLin.Core.Enums;
 using CyriLin.Core.Localization;
 using CyriLin.Data;
 using CyriLin.Data.Schedules;

@@ -16,15 +16,15 @@ public sealed record AlertRow(AlertKind Kind, string Message)
     /// </summary>
     public string Lang { get; init; } = L.Language;
 
-    public Geometry Icon => Icons.Get(Kind switch
+    public IImage? Icon => NavIcons.Get(Kind switch
     {
-        AlertKind.Device => "wifi",
-        AlertKind.Update => "download",
+        AlertKind.Offline => "wifi",
+        AlertKind.DownloadFailed => "download",
         _ => "alert"
     });
 
     /// <summary>
     /// Only Gap is amber; every other kind shows red.
     /// </summary>
-    public IBrush Color => Kind == AlertKind.Gap ? Amber : Red;
+    public IBrush Color => Kind == AlertKind.MemoryHigh ? Amber : Red;
 }

@@ -111,21 +111,19 @@ public partial class AssignmentsViewModel : ObservableObject
 
         var rows = await ctx.ScheduleAssignments.AsNoTracking()
             .OrderByDescending(a => a.From).ThenByDescending(a => a.Id).ToListAsync();
-        _all = rows.Select(a => new AssignmentRow
-        {
-            Id = a.Id,
-            TargetIcon = a.EmployeeId != null ? LucideIcons.User : LucideIcons.Building,
-            Target = a.EmployeeId != null
+        _all = rows.Select(a => new AssignmentRow(
+            a.Id,
+            a.EmployeeId != null,
+            a.EmployeeId != null
                 ? (names.TryGetValue(a.EmployeeId, out var n) ? $"{a.EmployeeId} {n}" : a.EmployeeId)
                 : (a.DepartmentId is { } d && depNames.TryGetValue(d, out var dn) ? dn : L.T("(departamento)")),
-            Schedule = a.RotationId is { } r && rotNames.TryGetValue(r, out var rn)
+            a.RotationId != null,
+            a.RotationId is { } r && rotNames.TryGetValue(r, out var rn)
                 ? $"{L.T("Rotación")}: {rn}"
                 : a.ShiftTemplateId is { } s && shiftNames.TryGetValue(s, out var sn) ? sn : L.T("(horario)"),
-            Period = a.To.HasValue ? $"{ShiftTexts.Date(a.From)} – {ShiftTexts.Date(a.To.Value)}" : $"{ShiftTexts.Date(a.From)} – …",
-            RawFrom = a.From,
-            RawTo = a.To,
-            Notes = a.Notes ?? ""
-        }).ToList();
+            a.From,
+            a.To,
+            a.Notes ?? "")).ToList();
         ApplyFilter();
     }
 

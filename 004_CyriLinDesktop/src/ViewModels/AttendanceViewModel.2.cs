@@ -78,7 +78,7 @@ public partial class AttendanceViewModel : ObservableObject
         var text = EmployeeFilter.Trim();
         var f = From; var t = To;
         await using var ctx = await _db.CreateDbContextAsync();
-        var query = ctx.AttendancePunches.AsNoTracking();
+        var query = ctx.AttendanceLogs.AsNoTracking();
         if (id is not null)
         {
             query = query.Where(p => p.DeviceId == id);
@@ -93,46 +93,47 @@ public partial class AttendanceViewModel : ObservableObject
             // punches through 5 Mar 23:59:59.
             query = query.Where(p => p.Timestamp <= t.Value.Date.AddDays(1).AddSeconds(-1));
         }
+        // The person's name by the punch's badge, and the evidence of a punch from the mobile app.
+        var joined = from p in query
+                     join e in ctx.Employees on p.UserId equals e.UserId into people
+                     from e in people.DefaultIfEmpty()
+                     join x in ctx.PunchEvidence on p.Id equals x.AttendanceLogId into evidence
+                     from x in evidence.DefaultIfEmpty()
+                     select new { p, Name = e == null ? null : e.Name, x };
         if (text.Length > 0)
         {
             // This matches either the exact punch user id or any employee whose name contains the
             // text.
-            query = query.Where(p => p.UserId == text || p.Employee!.Name.Contains(text));
+            joined = joined.Where(j => j.p.UserId == text || (j.Name != null && j.Name.Contains(text)));
         }
 
-        var base_ = query;
         // The count is taken before Take, so the summary can report how many punches the MaxRows
         // cap hid.
-        var total = await base_.CountAsync();
-        var raw = await query.OrderByDescending(p => p.Timestamp)
-            .Select(p => new { p.Id, p.Timestamp, UserId = p.Employee!.AttendanceCode, Nombre = p.Employee.Name, Reloj = p.Device!.Name, p.Verify, p.DeviceUserType, p.State, p.WorkCode, p.Temperature, p.HasMask, p.IsDuress, p.IsBlocked, p.IsBirthday,
-                Latitude = p.Latitude, Longitude = p.Longitude, GpsAccuracyMeters = p.GpsAccuracyMeters })
+        var total = await joined.CountAsync();
+        var raw = await joined.OrderByDescending(j => j.p.Timestamp)
+            .Select(j => new { j.p.Id, j.p.Timestamp, j.p.UserId, j.Name, Device = j.p.Device!.Name, j.p.VerifyMode, j.p.VerifyCode, j.p.State,
+                IsMobile = j.x != null, Latitude = j.x == null ? null : j.x.Latitude, Longitude = j.x == null ? null : j.x.Longitude,
+                Accuracy = j.x == null ? null : j.x.AccuracyMeters, SiteId = j.x == null ? null : j.x.SiteId })
             .Take(MaxRows).ToListAsync();
-        var punches = raw.Select(r => new { r.Id, r.Timestamp, r.UserId, Name = r.Nombre, Device = r.Reloj, r.Verify, r.DeviceUserType, r.State, r.WorkCode, r.Temperature, r.HasMask, r.IsDuress, r.IsBlocked, r.IsBirthday,
-            r.Latitude, r.Longitude, r.GpsAccuracyMeters }).ToList();
+        var sites = await ctx.Sites.AsNoTracking().ToDictionaryAsync(s => s.Id);
 
-        // Horario del día de la marca, para el caption de cumpleaños.
-        var schedules = await ctx.Sites
-            .Where(s => s.IsActive && s.StartTime != null && s.Weekdays != null)
-            .ToListAsync();
-        Dictionary<DayOfWeek, (TimeOnly? Start, TimeOnly? End)>? ScheduleFor(string? employeeCode, DateOnly day)
-        {
-            // If no active site has this code, null is returned and the caption is built without a
-            // schedule.
-            var site = schedules.FirstOrDefault(s => s.Code == employeeCode);
-            return site?.ScheduleFor(day);
-        }
         Rows.Clear();
-        var shown = punches
+        var shown = raw
             .Select(x =>
             {
-                // UTC timestamps are shown in local time so that the row's date and the schedule
-                // day agree. Other kinds are used unchanged.
+                // UTC timestamps are shown in local time. Other kinds are used unchanged.
                 var local = x.Timestamp.Kind == DateTimeKind.Utc ? DateTime.SpecifyKind(x.Timestamp.ToLocalTime(), DateTimeKind.Local) : x.Timestamp;
-                var captionInput = x.IsBirthday
-                    ? WorkDayTiming.BuildCaption(false, local, null, null, x.Latitude, x.Longitude, cumpleanos: true, schedule: ScheduleFor(x.UserId, DateOnly.FromDateTime(local)))
-                    : null;
-                return new AttendanceRow(x.Id, local, x.UserId ?? "", x.Name ?? $"#{x.Id}", x.Device, x.Verify, x.State, x.WorkCode, x.Temperature, x.HasMask, x.Latitude, x.Longitude, x.GpsAccuracyMeters, x.IsDuress, x.IsBlocked, x.IsBirthday, captionInput);
+                // A mobile punch is measured against its site: outside the radius is out of zone, and
+                // a GPS accuracy that reaches across the edge makes the call doubtful.
+                var site = x.SiteId is { } sid ? sites.GetValueOrDefault(sid) : null;
+                double? distance = site != null && x.Latitude is { } lat && x.Longitude is { } lon
+                    ? CyriLin.Data.Mobile.Geofences.DistanceMeters(site.Latitude, site.Longitude, lat, lon) : null;
+                var outOfZone = distance > site?.RadiusMeters;
+                var doubtful = distance is { } dm && x.Accuracy is { } acc && Math.Abs(dm - site!.RadiusMeters) < acc;
+                return new AttendanceRow(local, x.UserId, x.Name ?? $"#{x.UserId}", x.Device,
+                    CyriLin.Core.Abstractions.VerifyCodes.Describe(x.VerifyMode, x.VerifyCode), Labels.State(x.State),
+                    x.Id, x.IsMobile, site?.Name, distance, outOfZone, Doubtful: doubtful,
+                    Latitude: x.Latitude, Longitude: x.Longitude, Accuracy: x.Accuracy);
             }).ToList();
         foreach (var r in shown)
         {

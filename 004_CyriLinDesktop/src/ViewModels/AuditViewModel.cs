@@ -18,8 +18,8 @@ internal static class Labels
         Core.Abstractions.PunchState.CheckOut => L.T("Salida"),
         Core.Abstractions.PunchState.BreakOut => L.T("Salida descanso"),
         Core.Abstractions.PunchState.BreakIn => L.T("Regreso descanso"),
-        Core.Abstractions.PunchState.OverTimeIn => L.T("Entrada extra"),
-        Core.Abstractions.PunchState.OverTimeOut => L.T("Salida extra"),
+        Core.Abstractions.PunchState.OvertimeIn => L.T("Entrada extra"),
+        Core.Abstractions.PunchState.OvertimeOut => L.T("Salida extra"),
         _ => L.T("Marca"),
     };
 }
@@ -150,7 +150,7 @@ public partial class AuditViewModel : ObservableObject
                 new ReportColumn(L.T("Detalle"), 320),
             },
             Rows.Select(r => new ReportRow(new[] { r.When, r.Who, r.Action, r.Employee ?? "", r.Device ?? "", r.Result, r.Message ?? "" },
-                r.Success ? RowStyle.Normal : RowStyle.Rejected)).ToList(),
+                r.Success ? RowStyle.Normal : RowStyle.Error)).ToList(),
             Summary);
         await Task.Run(() => ReportExport.WriteXlsx(stream, table, "Dravonix Biométrico"));
         _status.Info(L.F("Bitácora exportada ({0:N0} filas).", Rows.Count));

@@ -67,7 +67,7 @@ public partial class AuthorizationReasonsViewModel : ObservableObject
         if (k.HasFlag(InconsistencyKinds.EarlyLeave)) { parts.Add("SA"); }
         if (k.HasFlag(InconsistencyKinds.Incomplete)) { parts.Add("IN"); }
         if (k.HasFlag(InconsistencyKinds.Pause)) { parts.Add("PA"); }
-        if (k.HasFlag(InconsistencyKinds.PauseOutside)) { parts.Add("PAFJ"); }
+        if (k.HasFlag(InconsistencyKinds.PauseOutsideShift)) { parts.Add("PAFJ"); }
         if (k.HasFlag(InconsistencyKinds.Absence)) { parts.Add("AU"); }
         if (k.HasFlag(InconsistencyKinds.Overtime)) { parts.Add("EX"); }
         return string.Join(", ", parts);
@@ -91,7 +91,7 @@ public partial class AuthorizationReasonsViewModel : ObservableObject
         EarlyLeave = r.AppliesTo.HasFlag(InconsistencyKinds.EarlyLeave);
         Incomplete = r.AppliesTo.HasFlag(InconsistencyKinds.Incomplete);
         Pause = r.AppliesTo.HasFlag(InconsistencyKinds.Pause);
-        PauseOutside = r.AppliesTo.HasFlag(InconsistencyKinds.PauseOutside);
+        PauseOutside = r.AppliesTo.HasFlag(InconsistencyKinds.PauseOutsideShift);
         Absence = r.AppliesTo.HasFlag(InconsistencyKinds.Absence);
         Overtime = r.AppliesTo.HasFlag(InconsistencyKinds.Overtime);
     }
@@ -179,7 +179,7 @@ public partial class AuthorizationReasonsViewModel : ObservableObject
     private InconsistencyKinds Applies =>
         (Late ? InconsistencyKinds.Late : 0) | (EarlyLeave ? InconsistencyKinds.EarlyLeave : 0) |
         (Incomplete ? InconsistencyKinds.Incomplete : 0) | (Pause ? InconsistencyKinds.Pause : 0) |
-        (PauseOutside ? InconsistencyKinds.PauseOutside : 0) | (Absence ? InconsistencyKinds.Absence : 0) |
+        (PauseOutside ? InconsistencyKinds.PauseOutsideShift : 0) | (Absence ? InconsistencyKinds.Absence : 0) |
         (Overtime ? InconsistencyKinds.Overtime : 0);
 
     [RelayCommand]

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
-using CyriLin.Core.Drivers;
 using CyriLin.Core.Entities;
 using CyriLin.Core.Localization;
 using CyriLin.Data;

@@ -214,7 +214,7 @@ public partial class DatabaseModeViewModel : ObservableObject
             return;
         }
         if (!await AskAsync(L.T("Solo esta PC"), L.T("La app usará la base SQLite de esta PC al reiniciarse. Los datos que estén solo en SQL Server no se copian de vuelta. ¿Continuar?"), L.T("Usar esta PC"))) return;
-        (current ?? new DatabaseSettings()).With("Sqlite").Save(_settingsFile);
+        ((current ?? new DatabaseSettings()) with { Provider = "Sqlite" }).Save(_settingsFile);
         Ok(L.T("Listo: la app usará SQLite en esta PC. Reinicie la app."));
     });
 
@@ -435,7 +435,7 @@ public partial class DatabaseModeViewModel : ObservableObject
         var progress = new Progress<string>(Info);
         var fraction = new Progress<double>(f => Progress = f);
         var results = await Task.Run(() => DataMigrator.MigrateAsync(
-            local, new SimpleDbContextFactory(true, cs), progress, resumeExisting: true, fraction: fraction));
+            local, new SimpleDbContextFactory(true, cs), progress, resume: true, fraction: fraction));
         Progress = 1;
         var issues = results.Where(r => !r.Ok).ToList();
         // Success needs every table Ok. The total sums the target counts. An issue reads as "Table
@@ -511,7 +511,7 @@ public partial class DatabaseModeViewModel : ObservableObject
                     : L.T("(esta instalación no incluye la API)");
             Commands = L.T("1) Preparar la API:") + $"\n{source}\n\n" +
                        L.T("2) web.config con la configuración (la contraseña y la clave van solo al servidor):") + $"\n{DeploymentScripts.Redact(DeploymentScripts.WebConfig(MaskPassword(cs), "****"), Password)}\n\n" +
-                       L.T("3) Publicar con Web Deploy:") + $"\n\"{msDeploy ?? "msdeploy.exe"}\" {DeploymentScripts.WebDeployArguments(opts, stage, DeployPassword, redactPassword: true)}\n\n" +
+                       L.T("3) Publicar con Web Deploy:") + $"\n\"{msDeploy ?? "msdeploy.exe"}\" {DeploymentScripts.WebDeployArguments(opts, stage, DeployPassword, mask: true)}\n\n" +
                        L.F("4) Probar {0}api/v1/salud", Normalize(PublicApiUrl));
             Info(msDeploy is null ? L.T("Simulación. Nota: Web Deploy (msdeploy) no está instalado en esta PC.") : L.T("Simulación: no se publicó nada."));
             return;
@@ -531,8 +531,8 @@ public partial class DatabaseModeViewModel : ObservableObject
             Info(L.T("Publicando con Web Deploy…"));
             // Commands shows the redacted arguments, while the real call below gets the password.
             // Its output is redacted before any of it is logged.
-            Commands = $"\"{msDeploy}\" {DeploymentScripts.WebDeployArguments(opts, stage, DeployPassword, redactPassword: true)}";
-            var (code, output) = await _runner.RunAsync(msDeploy, DeploymentScripts.WebDeployArguments(opts, stage, DeployPassword));
+            Commands = $"\"{msDeploy}\" {DeploymentScripts.WebDeployArguments(opts, stage, DeployPassword, mask: true)}";
+            var (code, output) = await _runner.RunAsync(msDeploy, DeploymentScripts.WebDeployArguments(opts, stage, DeployPassword, mask: false));
             output = DeploymentScripts.Redact(output, DeployPassword, Password);
             if (code != 0)
             { Fail(L.F("Web Deploy falló ({0}): {1}", code, string.Join(" ", output.Split('\n').Where(l => l.Contains("Error", StringComparison.OrdinalIgnoreCase)).Take(3)).Trim())); return; }

@@ -6,7 +6,6 @@ using CyriLin.Core.Localization;
 using CyriLin.Data;
 using CyriLin.Data.Diagnostics;
 using CyriLin.Data.Security;
-using CyriLin.Desktop.Services;
 
 namespace CyriLin.Desktop.ViewModels;
 

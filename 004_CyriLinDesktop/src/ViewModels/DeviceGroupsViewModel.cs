@@ -185,7 +185,7 @@ public partial class DeviceGroupsViewModel : ObservableObject
         {
             await using var ctx = await _db.CreateDbContextAsync();
             // References to the group are cleared before the group itself is removed.
-            await DeviceAssignments.RemoveReferencesAsync(ctx, groupId: row.Id);
+            await DeviceAssignments.RemoveReferencesAsync(ctx, deviceId: null, groupId: row.Id);
             var g = await ctx.DeviceGroups.FindAsync(row.Id);
             if (g is not null)
                 ctx.DeviceGroups.Remove(g);

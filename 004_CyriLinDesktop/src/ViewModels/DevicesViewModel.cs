@@ -150,7 +150,7 @@ public partial class DevicesViewModel : ObservableObject
         else
         {
             // Quitar las referencias que lo bloquean antes de borrar.
-            await DeviceAssignments.RemoveReferencesAsync(ctx, d.Id);
+            await DeviceAssignments.RemoveReferencesAsync(ctx, d.Id, groupId: null);
             ctx.Devices.Remove(d);
             await ctx.SaveChangesAsync();
             _status.Info(L.F("Reloj \"{0}\" eliminado.", d.Name));
@@ -200,7 +200,7 @@ public partial class DevicesViewModel : ObservableObject
         // The name is captured once and used as the label in every progress report for this
         // session.
         var nombre = Editor.Name;
-        await _status.RunSyncAsync(L.T("Descargar usuarios y marcas"), new { Device = nombre }, async (sesion, ct) =>
+        await _status.RunSyncAsync(L.T("Descargar usuarios y marcas"), new[] { nombre }, async (sesion, ct) =>
         {
             sesion.Connecting(nombre, 1, 1);
             // Editor.Id is read only when the session runs the callback.

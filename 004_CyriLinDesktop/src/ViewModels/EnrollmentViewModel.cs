@@ -9,9 +9,7 @@ using CyriLin.Core.Entities;
 using CyriLin.Data;
 using CyriLin.Data.Security;
 using CyriLin.Enrollment.Abstractions;
-using CyriLin.Enrollment.FingerprintImage;
 using CyriLin.Enrollment.Import;
-using CyriLin.Service.Services;
 using CyriLin.Enrollment.Services;
 using CyriLin.Enrollment.Usb;
 using CyriLin.Core.Localization;
@@ -73,7 +71,7 @@ public partial class EnrollmentViewModel : ObservableObject
     public static readonly IReadOnlyList<Option<UserPrivilege>> PrivilegeOptions = new[]
     {
         new Option<UserPrivilege>(UserPrivilege.User, "Usuario"), new Option<UserPrivilege>(UserPrivilege.Enroller, "Registrador"),
-        new Option<UserPrivilege>(UserPrivilege.Supervisor, "Supervisor"), new Option<UserPrivilege>(UserPrivilege.Admin, "Administrador"),
+        new Option<UserPrivilege>(UserPrivilege.Manager, "Supervisor"), new Option<UserPrivilege>(UserPrivilege.Admin, "Administrador"),
     };
     public static readonly IReadOnlyList<Option<BiometricType>> TypeOptions = new Option<BiometricType>[]
     {
@@ -190,7 +188,7 @@ public partial class EnrollmentViewModel : ObservableObject
         {
             // Employees with no fingerprints get a count of 0 and no format.
             var hInfo = huellas.TryGetValue(e.UserId, out var i) ? i : (0, (string?)null);
-            Employees.Add(new EnrollEmployeeRow(e.UserId, e.Name, e.CardNumber, e.Password, hInfo.Item1, hInfo.Item2, caras.Contains(e.UserId), palmas.Contains(e.UserId), e.Privilege, e.VerifyMode));
+            Employees.Add(new EnrollEmployeeRow(e.UserId, e.Name, e.CardNumber, e.IsActive, hInfo.Item1, caras.Contains(e.UserId), e.Privilege, e.Password, "", palmas.Contains(e.UserId) ? 1 : 0, e.VerifyMode));
         }
     });
 
@@ -300,7 +298,7 @@ public partial class EnrollmentViewModel : ObservableObject
                     await using var ctx = await _db.CreateDbContextAsync();
                     var rep = await new SyncService(ctx, _connector, _adapters)
                         { DeviceProgress = o.ForDevices(L.T("Enviando a {0} ({1} de {2})…")) }
-                        .PushToDevicesAsync(deviceIds, progress: progress, userIds: ids);
+                        .PushToDevicesAsync(deviceIds, progress: progress, onlyUserIds: ids);
                     sb.AppendLine(L.F("Enviar a {0}:", string.Join(", ", preview.SelectedDeviceNames)) + Environment.NewLine + rep);
                     if (rep.AllSucceeded)
                         _status.Info(L.F("{0} empleado(s) guardados y enviados a {1} reloj(es). Ahora registre huella o tarjeta en el reloj y pulse \"Traer huellas de los relojes\".", ids.Count, rep.Devices.Count));
@@ -481,7 +479,7 @@ public partial class EnrollmentViewModel : ObservableObject
         var userId = Selected.UserId;
         await using var ctx = await _db.CreateDbContextAsync();
         var svc = new EnrollmentService(ctx, _connector, _adapters);
-        await svc.SaveTemplateAsync(new BiometricTemplate(userId, BiometricType.Face, 0, "zkteco/biophoto", jpeg, false));
+        await svc.SaveTemplateAsync(new BiometricTemplate(userId, BiometricType.Face, 0, "zkteco/biophoto", jpeg, false), null);
         var pushIds = await ctx.Devices.Where(d => d.IsActive && d.Protocol == DeviceProtocol.Push).Select(d => d.Id).ToListAsync();
         if (pushIds.Count == 0)
             _status.Info(L.T("Foto guardada en la app. No hay relojes PUSH activos: se enviará cuando apruebe uno compatible."));
@@ -544,7 +542,7 @@ public partial class EnrollmentViewModel : ObservableObject
                 L.F("¿Borrar a {0} ({1}) de {2} reloj(es)?\n\nEn la app queda inactivo (con sus huellas) y se puede reactivar.", name, userId, DeviceOptions.Count), L.T("Desenrolar")))
             return;
         await WithSpinnerAsync(L.F("Borrando a {0} de los relojes…", name), () => RunReportAsync(L.T("Desenrolar"),
-            svc => svc.UnenrollAsync(userId, keepApp: true)));
+            svc => svc.UnenrollAsync(userId)));
     }
 
     [RelayCommand]

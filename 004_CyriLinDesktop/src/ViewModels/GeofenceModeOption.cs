@@ -12,10 +12,10 @@ public sealed record GeofenceModeOption(GeofenceMode Mode, string Name)
     /// </summary>
     public static readonly IReadOnlyList<GeofenceModeOption> All = new[]
     {
-        new GeofenceModeOption(GeofenceMode.TIMBRAR_SIN_EXIMIR, "No revisar la ubicación"),
-        new GeofenceModeOption(GeofenceMode.TIMBRAR_Y_MARCAR_INCIDENCIA,
+        new GeofenceModeOption(GeofenceMode.Off, "No revisar la ubicación"),
+        new GeofenceModeOption(GeofenceMode.Flag,
             "Aceptar y marcar \"fuera de zona\""),
-        new GeofenceModeOption(GeofenceMode.BLOQUEAR_TIMBRA, "Rechazar la marca"),
+        new GeofenceModeOption(GeofenceMode.Reject, "Rechazar la marca"),
     };
 
     /// <summary>

@@ -9,7 +9,6 @@ using CyriLin.Data.Attendance;
 using CyriLin.Data.Reports;
 using CyriLin.Desktop.Views;
 using CyriLin.Desktop.Services;
-using CyriLin.Desktop.Pdf;
 using Dravonix.Licencias.Cliente;
 using static CyriLin.Core.Localization.L;
 using C = CyriLin.Data.Reports.InconsistencyReports;

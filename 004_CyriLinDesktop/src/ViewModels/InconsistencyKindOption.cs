@@ -19,8 +19,8 @@ public sealed record InconsistencyKindOption(InconsistencyReportKind Kind, strin
     /// </summary>
     public static readonly IReadOnlyList<InconsistencyKindOption> All =
     [
-        new(InconsistencyReportKind.TarjetaAsistenciasProcesada, "Tarjeta de asistencias analizada"),
-        new(InconsistencyReportKind.TotalInconsistencias, "Total de inconsistencias"),
-        new(InconsistencyReportKind.DetalleInconsistencias, "Detalle de inconsistencias"),
+        new(InconsistencyReportKind.TimeCard, "Tarjeta de asistencias analizada"),
+        new(InconsistencyReportKind.Totals, "Total de inconsistencias"),
+        new(InconsistencyReportKind.Detail, "Detalle de inconsistencias"),
     ];
 }

@@ -88,7 +88,7 @@ public partial class InconsistencyReportsViewModel : ObservableObject
         AuthorizeRequested?.Invoke(from, to, Department?.Id, Employee);
     }
 
-    public bool IsCustom => Period.Period == ReportPeriod.CustomRange;
+    public bool IsCustom => Period.Period == ReportPeriod.Custom;
     public bool HasData => Result?.Employees is { Count: > 0 };
 
     public (DateOnly From, DateOnly To) Range
@@ -122,11 +122,11 @@ public partial class InconsistencyReportsViewModel : ObservableObject
     /// This is zero when every checkbox is off.
     /// </summary>
     public InconsistencyKinds SelectedKinds =>
-        (Late ? InconsistencyKinds.LateArrival : 0)
+        (Late ? InconsistencyKinds.Late : 0)
         | (EarlyLeave ? InconsistencyKinds.EarlyLeave : 0)
         | (Absences ? InconsistencyKinds.Absence : 0)
-        | (Incomplete ? InconsistencyKinds.IncompleteMarks : 0)
-        | (Pauses ? InconsistencyKinds.Pauses : 0)
+        | (Incomplete ? InconsistencyKinds.Incomplete : 0)
+        | (Pauses ? InconsistencyKinds.Pause : 0)
         | (Overtime ? InconsistencyKinds.Overtime : 0);
 
     public async Task LoadDepartmentsAsync()
@@ -201,8 +201,8 @@ public partial class InconsistencyReportsViewModel : ObservableObject
         var (from, to) = Range;
         var kindPart = Kind.Kind switch
         {
-            InconsistencyReportKind.WorkitemTally => "tarjeta-asistencias",
-            InconsistencyReportKind.Summary => "total-inconsistencias",
+            InconsistencyReportKind.TimeCard => "tarjeta-asistencias",
+            InconsistencyReportKind.Totals => "total-inconsistencias",
             _ => "detalle-inconsistencias",
         };
         // Produces names like "total-inconsistencias_<from>_<to>.pdf", with both dates as
@@ -243,7 +243,7 @@ public partial class InconsistencyReportsViewModel : ObservableObject
         // Summary rows are totals with no employee and day behind them, so that view never
         // resolves a day.
         if (result is null || rowIndex < 0 || rowIndex >= Rows.Count
-            || Kind.Kind == InconsistencyReportKind.Summary)
+            || Kind.Kind == InconsistencyReportKind.Totals)
         {
             return null;
         }
@@ -253,7 +253,7 @@ public partial class InconsistencyReportsViewModel : ObservableObject
         // matching its first cell against PaddedCode. Without a header above, the row maps to
         // nothing.
         for (var i = rowIndex; i >= 0 && employee is null; i--)
-            if (Rows[i].Style == RowStyle.Header)
+            if (Rows[i].Style == RowStyle.Subtotal)
                 employee = result.Employees.FirstOrDefault(e => e.PaddedCode == Rows[i].Cells[0]);
         if (employee is null) return null;
 
@@ -266,14 +266,14 @@ public partial class InconsistencyReportsViewModel : ObservableObject
         {
             var cells = Rows[i].Cells;
             // Guards against tally rows with fewer than two cells, which then yield no date.
-            var text = Kind.Kind == InconsistencyReportKind.WorkitemTally ? (cells.Count > 1 ? cells[1] : "") : cells[0];
+            var text = Kind.Kind == InconsistencyReportKind.TimeCard ? (cells.Count > 1 ? cells[1] : "") : cells[0];
             // Keeps only the last space-separated token, so a cell with a weekday name before the
             // date still parses. Both two- and four-digit years are accepted.
             if (text.Contains(' ')) text = text[(text.LastIndexOf(' ') + 1)..];
             if (DateOnly.TryParseExact(text, ["dd/MM/yy", "dd/MM/yyyy"], CultureInfo.InvariantCulture,
                     DateTimeStyles.None, out var d))
                 day = d;
-            if (Rows[i].Style == RowStyle.Header) break;
+            if (Rows[i].Style == RowStyle.Subtotal) break;
         }
         if (day is not { } date) return null;
 

@@ -88,7 +88,7 @@ public partial class LicenseViewModel : ObservableObject
     /// Se ofrece comprar salvo con una licencia comprada vigente (activa o sin
     /// revalidar); si la clave es de prueba, siempre.
     /// </summary>
-    public bool ShowBuy => State.Status is not (LicenseStatus.Active or LicenseStatus.Stale) || State.IsTrial;
+    public bool ShowBuy => State.Status is not (LicenseStatus.Valid or LicenseStatus.TrialWarning) || State.IsTrial;
 
     public int? DaysLeft => State.DaysLeft(_license.Now);
 
@@ -125,9 +125,9 @@ public partial class LicenseViewModel : ObservableObject
     /// </summary>
     public string Tone => State.Status switch
     {
-        LicenseStatus.Active => "green",
-        LicenseStatus.Trial => ShowWarning ? "amber" : "green",
-        LicenseStatus.Stale => "amber",
+        LicenseStatus.Valid => "green",
+        LicenseStatus.TrialActive => ShowWarning ? "amber" : "green",
+        LicenseStatus.TrialWarning => "amber",
         _ => "red",
     };
 
@@ -156,25 +156,25 @@ public partial class LicenseViewModel : ObservableObject
 
     public string StatusText => State.Status switch
     {
-        LicenseStatus.Trial => L.F("Prueba: quedan {0} día(s)", DaysLeft ?? 0),
-        LicenseStatus.Active => L.T("Licencia activa"),
-        LicenseStatus.Stale => L.T("Licencia activa (sin revalidar)"),
+        LicenseStatus.TrialActive => L.F("Prueba: quedan {0} día(s)", DaysLeft ?? 0),
+        LicenseStatus.Valid => L.T("Licencia activa"),
+        LicenseStatus.TrialWarning => L.T("Licencia activa (sin revalidar)"),
         LicenseStatus.None => L.T("Sin licencia"),
         LicenseStatus.Expired => State.IsTrial ? L.T("La prueba de 30 días terminó") : L.T("Licencia vencida"),
-        LicenseStatus.Locked => L.T("Licencia sin revalidar"),
+        LicenseStatus.Blocked => L.T("Licencia sin revalidar"),
         LicenseStatus.Revoked => L.T("Licencia revocada"),
         _ => L.T("Licencia no válida en este equipo"),
     };
 
     public string StatusDetail => State.Status switch
     {
-        LicenseStatus.Trial =>
+        LicenseStatus.TrialActive =>
             L.F("Programa completo hasta el {0:d}. Después necesita la licencia: pago único de {1} por PC, con actualizaciones 1.x.",
                 State.ExpiresUtc?.LocalDateTime, "USD 49.99"),
-        LicenseStatus.Active => L.F("Pago único, versión {0}.x, en este equipo.", 1),
-        LicenseStatus.Stale => L.T("No se pudo hablar con el servidor de licencias. Conéctese a internet y pulse Revalidar antes de 14 días."),
+        LicenseStatus.Valid => L.F("Pago único, versión {0}.x, en este equipo.", 1),
+        LicenseStatus.TrialWarning => L.T("No se pudo hablar con el servidor de licencias. Conéctese a internet y pulse Revalidar antes de 14 días."),
         LicenseStatus.None => L.T("Inicie la prueba de 30 días (programa completo) o active su clave."),
-        LicenseStatus.Locked => L.T("Hace más de 21 días que no se revalida. Conéctese a internet y pulse Revalidar."),
+        LicenseStatus.Blocked => L.T("Hace más de 21 días que no se revalida. Conéctese a internet y pulse Revalidar."),
         LicenseStatus.Revoked => L.T("La licencia fue revocada. Contacte a soporte."),
         LicenseStatus.Expired => L.F("Compre la licencia (pago único de {0}) y actívela aquí. Sus datos están guardados y todo vuelve al activar.", "USD 49.99"),
         _ => L.T("El comprobante no corresponde a este equipo o a este producto. Active su clave de nuevo."),
@@ -186,7 +186,7 @@ public partial class LicenseViewModel : ObservableObject
         get
         {
             if (State.ExpiresUtc is { } exp) return exp.LocalDateTime.ToString("d");
-            return State.Status == LicenseStatus.Active ? L.T("Sin vencimiento (pago único)") : "-";
+            return State.Status == LicenseStatus.Valid ? L.T("Sin vencimiento (pago único)") : "-";
         }
     }
     /// <summary>

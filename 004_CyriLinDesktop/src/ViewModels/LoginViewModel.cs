@@ -134,7 +134,7 @@ public partial class LoginViewModel : ObservableObject
                 Message = L.T("Ya existe un usuario: inicie sesión.");
                 return;
             }
-            var error = await AppAccounts.CreateAsync(ctx, UserName, FullName, Password, AppRole.SuperAdmin);
+            var error = await AppAccounts.CreateAsync(ctx, UserName, FullName, Password, AppRole.Admin);
             if (error != null)
             {
                 Message = error;

@@ -78,7 +78,7 @@ public partial class MainWindowViewModel : ObservableObject
         {
             UserName = "admin",
             FullName = "Administrador",
-            Role = AppRole.Administrador,
+            Role = AppRole.Admin,
         };
 
         // Pages is filtered by role once and stays fixed for the session, so GoToPage and the
@@ -203,7 +203,7 @@ public partial class MainWindowViewModel : ObservableObject
     // The signed-in account. Everything is filtered by this object's permissions (see CyriLin.Data.Security.Permissions).
     public AppUser CurrentUser { get; }
     public string UserText => CurrentUser.FullName + " · " + Permissions.RoleName(CurrentUser.Role);
-    public bool IsAdmin => CurrentUser.Role == AppRole.Administrador;
+    public bool IsAdmin => CurrentUser.Role == AppRole.Admin;
     public bool CanEdit => CyriLin.Data.Security.Permissions.CanEdit(CurrentUser.Role);
 
     public event Func<Task>? LogoutRequested;

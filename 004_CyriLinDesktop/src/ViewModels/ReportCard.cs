@@ -55,7 +55,7 @@ public sealed record ReportCard(
     {
         "planilla" => AttendanceReportKind.Payroll,
         "diaria" => AttendanceReportKind.Daily,
-        "tardanzas" => AttendanceReportKind.Tardies,
+        "tardanzas" => AttendanceReportKind.Lateness,
         "extras" => AttendanceReportKind.Overtime,
         "ausencias" => AttendanceReportKind.Absences,
         _ => null
@@ -67,7 +67,7 @@ public sealed record ReportCard(
     /// </summary>
     public InconsistencyReportKind? InconsistencyKind => Key switch
     {
-        "tarjeta" => InconsistencyReportKind.AttendanceCard,
+        "tarjeta" => InconsistencyReportKind.TimeCard,
         "totales" => InconsistencyReportKind.Totals,
         "detalle" => InconsistencyReportKind.Detail,
         _ => null

@@ -6,7 +6,6 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Layout;
 using Avalonia.Media;
 using CyriLin.Core.Localization;
-using CyriLin.Data.Employees;
 using CyriLin.Data.Reports;
 using CyriLin.Data.Security;
 using QuestPDF.Fluent;
@@ -25,10 +24,10 @@ public sealed record ReportKindOption(AttendanceReportKind Kind)
     public static readonly IReadOnlyList<ReportKindOption> All =
     [
         new(AttendanceReportKind.Daily),
-        new(AttendanceReportKind.Compact),
-        new(AttendanceReportKind.Weekly),
-        new(AttendanceReportKind.PayrollCut),
-        new(AttendanceReportKind.MonthlySummary)
+        new(AttendanceReportKind.Lateness),
+        new(AttendanceReportKind.Overtime),
+        new(AttendanceReportKind.Payroll),
+        new(AttendanceReportKind.Absences)
     ];
     /// <summary>
     /// The picker displays ToString, so the localized title is the visible text.
@@ -46,7 +45,7 @@ public sealed record PeriodOption(ReportPeriod Period, string Name)
     public static readonly IReadOnlyList<PeriodOption> All =
     [
         new(ReportPeriod.Week, "Semana (lunes a domingo)"),
-        new(ReportPeriod.Biweekly, "Quincena"),
+        new(ReportPeriod.Fortnight, "Quincena"),
         new(ReportPeriod.Month, "Mes"),
         new(ReportPeriod.Custom, "Rango personalizado")
     ];

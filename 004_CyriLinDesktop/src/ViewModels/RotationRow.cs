@@ -24,8 +24,8 @@ public sealed record UnitOption(RotationUnit Unit, string Name)
 {
     public static readonly IReadOnlyList<UnitOption> All =
     [
-        new(RotationUnit.Week, "Semanas"),
-        new(RotationUnit.Day, "Días"),
+        new(RotationUnit.Weeks, "Semanas"),
+        new(RotationUnit.Days, "Días"),
     ];
 
     public override string ToString() => L.T(Name);

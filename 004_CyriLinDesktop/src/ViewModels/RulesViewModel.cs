@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using CyriLin.Core.Entities;
 using CyriLin.Core.Localization;
-using CyriLin.Core.Security;
 using CyriLin.Data;
 using CyriLin.Data.Attendance;
 using CyriLin.Data.Security;

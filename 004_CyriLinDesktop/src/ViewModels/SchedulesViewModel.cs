@@ -94,16 +94,16 @@ public static class ShiftTexts
 {
     private static readonly (WorkDays Day, string Name)[] DayNames =
     [
-        (WorkDays.Mon, "Lu"), (WorkDays.Tue, "Ma"), (WorkDays.Wed, "Mi"), (WorkDays.Thu, "Ju"),
-        (WorkDays.Fri, "Vi"), (WorkDays.Sat, "Sá"), (WorkDays.Sun, "Do"),
+        (WorkDays.Monday, "Lu"), (WorkDays.Tuesday, "Ma"), (WorkDays.Wednesday, "Mi"), (WorkDays.Thursday, "Ju"),
+        (WorkDays.Friday, "Vi"), (WorkDays.Saturday, "Sá"), (WorkDays.Sunday, "Do"),
     ];
 
     /// <summary>Días del turno: los rangos conocidos con su nombre, si no, los días sueltos.</summary>
     public static string Days(WorkDays d)
     {
         // Ranges match only exactly, so any other set of days falls through to single day names.
-        if (d == WorkDays.WeekDays) return L.T("Lunes a viernes");
-        if (d == WorkDays.Workdays) return L.T("Lunes a sábado");
+        if (d == WorkDays.MondayToFriday) return L.T("Lunes a viernes");
+        if (d == WorkDays.MondayToSaturday) return L.T("Lunes a sábado");
         if (d == WorkDays.All) return L.T("Todos los días");
         // Output follows the DayNames order, Monday to Sunday; an empty set gives an empty string.
         return string.Join(" ", DayNames.Where(x => (d & x.Day) != 0).Select(x => L.T(x.Name)));
@@ -118,7 +118,7 @@ public static class ShiftTexts
     public static string Break(ShiftTemplate s) => s.BreakMode switch
     {
         BreakMode.Fixed => L.F("{0} min fijo", s.BreakMinutes),
-        BreakMode.Marked => L.F("{0} min marcado", s.BreakMinutes),
+        BreakMode.Punched => L.F("{0} min marcado", s.BreakMinutes),
         _ => L.T("Sin almuerzo"),
     };
 
@@ -147,7 +147,7 @@ public sealed record BreakOption(BreakMode Mode, string Name)
     public static readonly IReadOnlyList<BreakOption> All =
     [
         new(BreakMode.Fixed, "Fijo (se descuenta siempre)"),
-        new(BreakMode.Marked, "Marcado (salida y regreso)"),
+        new(BreakMode.Punched, "Marcado (salida y regreso)"),
         new(BreakMode.None, "Sin almuerzo"),
     ];
 }

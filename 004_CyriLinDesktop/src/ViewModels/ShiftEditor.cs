@@ -104,7 +104,7 @@ public partial class ShiftEditor : ObservableObject
         CrossesMidnight = CrossesMidnight,
         LateToleranceMinutes      = (int)(LateTolerance ?? 0),
         EarlyLeaveToleranceMinutes = (int)(EarlyTolerance ?? 0),
-        BreakMode = Break?.Mode ?? BreakMode.TimestampPair,
+        BreakMode = Break?.Mode ?? BreakMode.Punched,
         BreakMinutes = (int)(BreakMinutes ?? 0),
         OvertimeAfterMinutes = (int)(OvertimeAfter ?? 0),
         Days = (Monday ? WorkDays.Monday : 0) | (Tuesday ? WorkDays.Tuesday : 0)

@@ -99,7 +99,7 @@ public partial class ShiftsViewModel : ObservableObject
                 Name = L.T("Diurno L-V"),
                 Start = new TimeOnly(8, 0),
                 End = new TimeOnly(17, 0),
-                BreakMode = BreakMode.Paid,
+                BreakMode = BreakMode.Fixed,
                 BreakMinutes = 60,
                 Days = WorkDays.Monday | WorkDays.Tuesday | WorkDays.Wednesday | WorkDays.Thursday | WorkDays.Friday,
                 Color = "#3B82F6",

@@ -12,7 +12,7 @@ public sealed record TemplateRow(BiometricType Kind, int Index, string Source, D
     // Indicadores por tipo para que la UI se enlace a ellos.
     public bool IsFace => Kind == BiometricType.Face;
     public bool IsPalm => Kind == BiometricType.Palm;
-    public bool IsFinger => Kind == BiometricType.Finger;
+    public bool IsFinger => Kind == BiometricType.Fingerprint;
 
     /// <summary>
     /// Any kind besides face or palm is labelled a fingerprint.

@@ -25,7 +25,7 @@ public partial class TodayViewModel : ObservableObject
     {
         this.db = db;
         this.status = status;
-        Localization.L.Changed += () =>
+        Core.Localization.L.Changed += () =>
         {
             OnPropertyChanged(nameof(PresentDetail));
             OnPropertyChanged(nameof(DevicesDetail));
@@ -73,17 +73,17 @@ public partial class TodayViewModel : ObservableObject
     private int _devicesOffline;
 
     public bool HasAlerts => AlertCount > 0;
-    public string AlertsTitle => AlertCount == 1 ? Localization.L.T("1 alerta") : Localization.L.F("{0} alertas", AlertCount);
+    public string AlertsTitle => AlertCount == 1 ? Core.Localization.L.T("1 alerta") : Core.Localization.L.F("{0} alertas", AlertCount);
 
     /// <summary>"online / total" device label.</summary>
     public string DevicesOnlineText => $"{DevicesOnline} / {Devices.Count}";
 
     public bool HasDevicesOffline => DevicesOffline > 0;
     public string DevicesTone => HasDevicesOffline ? "red" : "teal";
-    public string PresentDetail => Localization.L.F("de {0} empleados activos", ActiveEmployees);
+    public string PresentDetail => Core.Localization.L.F("de {0} empleados activos", ActiveEmployees);
     public string DevicesDetail => DevicesOffline > 0
-        ? Localization.L.F("{0} sin respuesta", DevicesOffline)
-        : Localization.L.T("todos responden");
+        ? Core.Localization.L.F("{0} sin respuesta", DevicesOffline)
+        : Core.Localization.L.T("todos responden");
 
     partial void OnActiveEmployeesChanged(int value) => OnPropertyChanged(nameof(PresentDetail));
     partial void OnDevicesOfflineChanged(int value) => OnPropertyChanged(nameof(DevicesDetail));
@@ -152,7 +152,7 @@ public partial class TodayViewModel : ObservableObject
             foreach (var d in result.Devices) Devices.Add(new DeviceStatusRow(d));
 
             // Stamped after the summary query, before charts and device checks run.
-            UpdatedText = Localization.L.F("Actualizado a las {0:HH:mm:ss}", DateTime.Now);
+            UpdatedText = Core.Localization.L.F("Actualizado a las {0:HH:mm:ss}", DateTime.Now);
 
             var charts = await TodayCharts.RunAsync(ctx, DateTime.Now);
             Arrivals = charts.Arrivals;
@@ -198,7 +198,7 @@ public partial class TodayViewModel : ObservableObject
         {
             // Collections cleared and refilled before a failure keep their new contents, while
             // later steps keep values from the previous refresh.
-            status.Error(Localization.L.F("No se pudo actualizar el tablero: {0}", ex.GetBaseException().Message));
+            status.Error(Core.Localization.L.F("No se pudo actualizar el tablero: {0}", ex.GetBaseException().Message));
         }
         finally { IsLoading = false; }
     }

@@ -27,10 +27,10 @@ public sealed record RoleOption(AppRole Role)
 {
     public static readonly IReadOnlyList<RoleOption> All =
     [
-        new(AppRole.Administrador),
-        new(AppRole.Recursos),
-        new(AppRole.RecursosAvanzado),
-        new(AppRole.Operador)
+        new(AppRole.Admin),
+        new(AppRole.HumanResources),
+        new(AppRole.Viewer),
+        new(AppRole.Employee)
     ];
 
     /// <summary>

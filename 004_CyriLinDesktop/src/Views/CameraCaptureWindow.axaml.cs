@@ -32,17 +32,17 @@ public sealed class CameraCaptureWindow : Window
 
     public CameraCaptureWindow()
     {
-        Title = Localization.L.T("Tomar foto con la cámara"); Icon = new WindowIcon(Avalonia.Platform.AssetLoader.Open(new System.Uri("avares://CyriLin/Assets/cyrilin.ico")));
+        Title = Core.Localization.L.T("Tomar foto con la cámara"); Icon = new WindowIcon(Avalonia.Platform.AssetLoader.Open(new System.Uri("avares://CyriLin/Assets/cyrilin.ico")));
         Width = 520; Height = 700; CanResize = false; ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
         _preview = new Image { Stretch = Stretch.UniformToFill };
         _status = new TextBlock { Classes = { "caption" }, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
         _cameras = new ComboBox { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
-        _capture = new IconButton { Icon = "face", IconBrush = Brush.Parse("#2563EB"), Text = Localization.L.T("Capturar"), Classes = { "accent" }, IsEnabled = false };
-        _retake = new IconButton { Icon = "refresh", IconBrush = Brush.Parse("#F59E0B"), Text = Localization.L.T("Repetir"), IsEnabled = false };
-        _use = new IconButton { Icon = "check", IconBrush = Brush.Parse("#22C55E"), Text = Localization.L.T("Usar foto"), IsEnabled = false };
-        var cancel = new IconButton { Icon = "x", IconBrush = Brush.Parse("#64748B"), Text = Localization.L.T("Cancelar") };
+        _capture = new IconButton { Icon = "face", IconBrush = Brush.Parse("#2563EB"), Text = Core.Localization.L.T("Capturar"), Classes = { "accent" }, IsEnabled = false };
+        _retake = new IconButton { Icon = "refresh", IconBrush = Brush.Parse("#F59E0B"), Text = Core.Localization.L.T("Repetir"), IsEnabled = false };
+        _use = new IconButton { Icon = "check", IconBrush = Brush.Parse("#22C55E"), Text = Core.Localization.L.T("Usar foto"), IsEnabled = false };
+        var cancel = new IconButton { Icon = "x", IconBrush = Brush.Parse("#64748B"), Text = Core.Localization.L.T("Cancelar") };
 
         _capture.Click += (_, _) => Capture();
         _retake.Click += (_, _) => Retake();
@@ -68,7 +68,7 @@ public sealed class CameraCaptureWindow : Window
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Bottom,
             Margin = new Avalonia.Thickness(0, 0, 0, 12),
-            Child = new TextBlock { Text = Localization.L.T("Ponga la cara dentro del óvalo, de frente y con buena luz"), Foreground = Brushes.White, FontSize = 12 }
+            Child = new TextBlock { Text = Core.Localization.L.T("Ponga la cara dentro del óvalo, de frente y con buena luz"), Foreground = Brushes.White, FontSize = 12 }
         };
         var frame = new Border
         {
@@ -115,7 +115,7 @@ public sealed class CameraCaptureWindow : Window
             _descriptors = devices.EnumerateDescriptors().Where(d => d.Characteristics.Any(c => c.PixelFormat != PixelFormats.Unknown)).ToList();
             if (_descriptors.Count == 0)
             {
-                _status.Text = Localization.L.T("No se encontró ninguna cámara en esta PC."); return;
+                _status.Text = Core.Localization.L.T("No se encontró ninguna cámara en esta PC."); return;
             }
             _cameras.ItemsSource = _descriptors.Select(d => d.Name).ToList();
             // The selector is hidden when there is only one camera. Setting SelectedIndex raises
@@ -126,7 +126,7 @@ public sealed class CameraCaptureWindow : Window
         catch (System.Exception e)
         {
             Services.ErrorLog.Write("Camera", e);
-            _status.Text = Localization.L.F("No se pudo abrir la cámara: {0}", e.GetBaseException().Message);
+            _status.Text = Core.Localization.L.F("No se pudo abrir la cámara: {0}", e.GetBaseException().Message);
         }
     }
 
@@ -153,7 +153,7 @@ public sealed class CameraCaptureWindow : Window
         {
             var d = _descriptors[index];
             var ch = Pick(d);
-            _status.Text = Localization.L.F("Cámara: {0} ({1}×{2}).", d.Name, ch.Width, ch.Height);
+            _status.Text = Core.Localization.L.F("Cámara: {0} ({1}×{2}).", d.Name, ch.Width, ch.Height);
             var dev = await d.OpenAsync(ch, TranscodeFormats.Auto, true, 3, scope =>
             {
                 var bytes = scope.Buffer.ExtractImage();
@@ -190,7 +190,7 @@ public sealed class CameraCaptureWindow : Window
         catch (System.Exception e)
         {
             Services.ErrorLog.Write("Camera", e);
-            _status.Text = Localization.L.F("No se pudo abrir la cámara: {0}", e.GetBaseException().Message);
+            _status.Text = Core.Localization.L.F("No se pudo abrir la cámara: {0}", e.GetBaseException().Message);
         }
     }
 
@@ -201,14 +201,14 @@ public sealed class CameraCaptureWindow : Window
         _frozen = true;
         try { _preview.Source = new Bitmap(new System.IO.MemoryStream(_lastFrame)); } catch { /* el frame vigente ya está mostrándose */ }
         _capture.IsEnabled = false; _retake.IsEnabled = _use.IsEnabled = true;
-        _status.Text = Localization.L.T("Foto tomada. Si se ve bien, pulse \"Usar foto\"; si no, \"Repetir\".");
+        _status.Text = Core.Localization.L.T("Foto tomada. Si se ve bien, pulse \"Usar foto\"; si no, \"Repetir\".");
     }
 
     private void Retake()
     {
         _frozen = false;
         _capture.IsEnabled = true; _retake.IsEnabled = _use.IsEnabled = false;
-        _status.Text = Localization.L.T("Vista en vivo: ponga la cara dentro del óvalo y pulse Capturar.");
+        _status.Text = Core.Localization.L.T("Vista en vivo: ponga la cara dentro del óvalo y pulse Capturar.");
     }
 
     private async Task StopAsync()

@@ -101,7 +101,7 @@ public partial class InconsistencyReportsView : UserControl
         if (e.Row.DataContext is not ReportRowView row) return;
         e.Row.Background = row.Style switch
         {
-            RowStyle.Pending => PendingBrush,
+            RowStyle.Warning => PendingBrush,
             RowStyle.Subtotal => SubtotalBrush,
             RowStyle.Total => TotalBrush,
             _ => null,
@@ -117,7 +117,7 @@ public partial class InconsistencyReportsView : UserControl
         {
             // Las filas coloreadas llevan texto explícito (rojo en pendientes,
             // negro en el resto) para poder leerse sobre su fondo fijo.
-            e.Row.Foreground = row.Style == RowStyle.Pending ? PendingText : Brushes.Black;
+            e.Row.Foreground = row.Style == RowStyle.Warning ? PendingText : Brushes.Black;
         }
 
         e.Row.FontWeight = row.Style is RowStyle.Subtotal or RowStyle.Total ? FontWeight.Bold : FontWeight.Normal;

@@ -6,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using Microsoft.EntityFrameworkCore;
-using CyriLin.Core.Config;
 using CyriLin.Desktop.ViewModels;
 using CyriLin.Enrollment.Services;
 using System.ComponentModel;

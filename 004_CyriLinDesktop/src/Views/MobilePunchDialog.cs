@@ -26,6 +26,85 @@ public sealed class MobilePunchDialog : Window
     {
     }
 
+    public MobilePunchDialog(MobilePunchInfo info) : this()
+    {
+        Title = L.F("Marca móvil — {0}", info.Employee);
+        Icon = new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri("avares://CyriLin/Assets/cyrilin.ico")));
+        Width = 620; SizeToContent = SizeToContent.Height; CanResize = false;
+        ShowInTaskbar = false; WindowStartupLocation = WindowStartupLocation.CenterOwner;
+
+        var e = info.Evidence;
+        var site = info.Site;
+        double? distance = site != null && e.Latitude is double lat && e.Longitude is double lon
+            ? CyriLin.Data.Mobile.Geofences.DistanceMeters(site.Latitude, site.Longitude, lat, lon) : null;
+
+        var rows = new List<(string Label, string Value)>
+        {
+            (L.T("Fecha/hora"), info.Timestamp.ToString("yyyy-MM-dd HH:mm:ss")),
+            (L.T("Estado"), info.State),
+            (L.T("Sitio"), site?.Name ?? L.T("(ninguno asignado)")),
+        };
+        if (distance is double d && site != null)
+            rows.Add((L.T("Distancia al centro"), L.F("{0:N0} m (radio {1:N0} m)", d, site.RadiusMeters)));
+        if (e.AccuracyMeters is double acc)
+        {
+            rows.Add((L.T("Precisión del GPS"), L.F("{0:N0} m", acc)));
+            // La precisión alcanza el borde del círculo: no se sabe de qué lado quedó.
+            if (distance is double dd && site != null)
+                rows.Add((L.T("Dudosa (la precisión cruza el borde)"), Si(Math.Abs(dd - site.RadiusMeters) < acc)));
+        }
+
+        var details = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,12,*"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top };
+        foreach (var (label, value) in rows)
+        {
+            details.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+            var r = details.RowDefinitions.Count - 1;
+            var l = new TextBlock { Text = label, Classes = { "caption" }, Margin = new Avalonia.Thickness(0, 2) };
+            var v = WithColumn(new TextBlock { Text = value, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Margin = new Avalonia.Thickness(0, 2) }, 2);
+            Grid.SetRow(l, r); Grid.SetRow(v, r);
+            details.Children.Add(l); details.Children.Add(v);
+        }
+
+        var photo = new Border
+        {
+            Width = 150, Height = 190, CornerRadius = new Avalonia.CornerRadius(8),
+            Background = Avalonia.Media.Brushes.LightGray,
+            Child = new TextBlock
+            {
+                Text = L.T("Sin foto"),
+                HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+            },
+        };
+
+        var map = new IconButton { Icon = "map", Text = L.T("Abrir en el mapa"), IsEnabled = e.Latitude != null && e.Longitude != null };
+        map.Click += (_, _) => OpenMap(e);
+        var close = new IconButton { Icon = "close", Text = L.T("Cerrar"), Classes = { "accent" }, IsCancel = true, IsDefault = true };
+        close.Click += Close_Click;
+
+        Content = new StackPanel
+        {
+            Margin = new Avalonia.Thickness(20, 16),
+            Spacing = 12,
+            Children =
+            {
+                new Grid
+                {
+                    ColumnDefinitions = new ColumnDefinitions("Auto,16,*"),
+                    Children = { photo, WithColumn(details, 2) },
+                },
+                new GeofenceSketch(e, site) { Height = 220 },
+                new StackPanel
+                {
+                    Orientation = Avalonia.Layout.Orientation.Horizontal,
+                    HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
+                    Spacing = 8,
+                    Children = { map, close },
+                },
+            },
+        };
+    }
+
     static Control WithColumn(Control c, int col) { Grid.SetColumn(c, col); return c; }
 
     internal static string Si(bool b) => b ? L.T("Sí") : L.T("No");
