@@ -74,7 +74,7 @@ public sealed class ZkClockServer : IDisposable
 
     /// <summary>
     /// Sends an event (command 500, <paramref name="code"/> in the session field) to every connected
-    /// client, as the clock does when a card is read or an enrollment sample is taken.
+    /// client, as the clock does when a card is read.
     /// </summary>
     public void RaiseEvent(ushort code, byte[] data)
     {
@@ -182,6 +182,7 @@ public sealed class ZkClockServer : IDisposable
                     }
 
                 await conn.SendAsync(code, session, replyId, answer);
+                if (cmd == 61 && code == 2000) await EnrollAsync(conn, data);
                 if (cmd == 1001) return;
             }
         }
@@ -255,12 +256,33 @@ public sealed class ZkClockServer : IDisposable
                 return owner is null ? (2001, []) : RemoveFinger(owner.Uid, data[24]);
             case 110: // save the users and templates sent with 1500/1501
                 return incoming is null ? (2001, []) : SaveTemplates(incoming.ToArray());
-            case 61: // start enrolling: acknowledged; the samples' events are raised with RaiseEvent
+            case 61: // start enrolling [24-byte user id][finger 0-9, or 111 for a face][1] a user the clock holds
+                return data.Length == 26 && _users.Any(u => u.UserId == ReadStr(data.AsSpan(0, 24))) ? (2000, []) : (2001, []);
             case 60 or 62 or 500 or 1001 or 1002 or 1003 or 1013: // verify, cancel, event mask, exit, enable, disable, refresh
                 return (2000, []);
             default:
                 return (2001, []);
         }
+    }
+
+    /// <summary>
+    /// The enrollment started by 61, with the finger placed three times: two events per sample
+    /// (finger read, sample taken), then a finger's template is stored and a last event ends it.
+    /// Every event carries result 0 (accepted).
+    /// </summary>
+    private async Task EnrollAsync(Connection conn, byte[] args)
+    {
+        const ushort enrollEvent = 8;
+        for (var i = 0; i < 6; i++) await conn.SendAsync(500, enrollEvent, 0, [0, 0]);
+        var (userId, finger) = (ReadStr(args.AsSpan(0, 24)), args[24]);
+        if (finger <= 9)
+            lock (_gate)
+            {
+                var uid = _users.First(u => u.UserId == userId).Uid;
+                _fingers.RemoveAll(f => f.Uid == uid && f.Finger == finger);
+                _fingers.Add(new ClockFinger(uid, finger, Text.GetBytes($"template of {userId}, finger {finger}")));
+            }
+        await conn.SendAsync(500, enrollEvent, 0, [0, 0]);
     }
 
     private (int, byte[]) RemoveFinger(int uid, int finger) =>

@@ -45,7 +45,7 @@ public static class DeviceAssignments
     /// <summary>
     /// Drops the assignment rows pointing at a device or group that is being deleted.
     /// </summary>
-    public static async Task RemoveReferencesAsync(DbContext db, int? deviceId, int? groupId, CancellationToken ct = default)
+    public static async Task RemoveReferencesAsync(DbContext db, int? deviceId = null, int? groupId = null, CancellationToken ct = default)
     {
         var set = db.Set<EmployeeDevice>();
         if (deviceId is { } d)

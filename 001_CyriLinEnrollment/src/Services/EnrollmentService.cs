@@ -319,8 +319,8 @@ public sealed class EnrollmentService
         new(e.UserId, e.Name, (int)e.Privilege,
             Password: string.IsNullOrEmpty(e.Password) ? null : e.Password,
             CardNumber: uint.TryParse(e.CardNumber, out var c) ? c : 0L,
-            VisitorName: null,
-            CardNumberText: string.IsNullOrWhiteSpace(e.CardNumber) ? null : e.CardNumber.Trim(),
+            GroupId: null,
+            CardText: string.IsNullOrWhiteSpace(e.CardNumber) ? null : e.CardNumber.Trim(),
             VerifyMode: e.VerifyMode);
 
     internal async Task<Employee> FindEmployeeAsync(string userId, CancellationToken ct) =>

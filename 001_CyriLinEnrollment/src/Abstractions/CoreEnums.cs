@@ -1,0 +1,2 @@
+// Models.cs imports CyriLin.Core.Enums; the enums live elsewhere, so the namespace only has to exist.
+namespace CyriLin.Core.Enums { }
