@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
 using CyriLin.Core.Localization;
-using CyriLin.Drivers.ZKTeco;
 using CyriLin.Enrollment.Abstractions;
 
 namespace CyriLin.Enrollment.Adapters.ZKTeco;
@@ -45,6 +44,16 @@ internal static partial class ZkCodec
 
         var b = Ascii.GetBytes(s);
         b.AsSpan(0, Math.Min(b.Length, dest.Length)).CopyTo(dest);
+    }
+
+    /// <summary>
+    /// Reads up to the first zero byte, or the whole field when there is none, then trims
+    /// whitespace.
+    /// </summary>
+    static string ReadStr(ReadOnlySpan<byte> src)
+    {
+        var end = src.IndexOf((byte)0);
+        return Ascii.GetString(end < 0 ? src : src[..end]).Trim();
     }
 
     /// <summary>Card on the wire is 32 bits: anything that does not fit becomes 0.</summary>
@@ -100,12 +109,34 @@ internal static partial class ZkCodec
 
     /// <summary>
     /// Records are fixed-size and a trailing partial record is ignored. For example, 100 bytes at
-    /// size 28 yields 3 users. The layouts are read by the driver's <see cref="ZkProtocol.ParseUsers"/>.
+    /// size 28 yields 3 users.
     /// </summary>
-    public static List<ZkUserRecord> DecodeUsers(byte[] data, int packetSize) =>
-        ZkProtocol.ParseUsers(data, packetSize)
-            .Select(u => new ZkUserRecord(u.Uid, u.UserId, u.Name, u.Privilege, u.Password, u.Card, u.Group))
-            .ToList();
+    public static List<ZkUserRecord> DecodeUsers(byte[] data, int packetSize)
+    {
+        var list = new List<ZkUserRecord>();
+        var span = data.AsSpan();
+        for (int o = 0; o + packetSize <= span.Length; o += packetSize)
+        {
+            var p = span.Slice(o, packetSize);
+            ushort uid = BinaryPrimitives.ReadUInt16LittleEndian(p);
+            if (packetSize == 28)
+            {
+                // card u32 @16, group b @21, user_id u32 @24.
+                uint userId = BinaryPrimitives.ReadUInt32LittleEndian(p[24..]);
+                // On 28-byte firmware the group comes back as its decimal number, so byte 5 gives
+                // "5".
+                string groupId = p[21].ToString();
+                list.Add(new ZkUserRecord(uid, userId.ToString(), ReadStr(p.Slice(8, 8)),
+                    p[2], ReadStr(p.Slice(3, 5)), BinaryPrimitives.ReadUInt32LittleEndian(p[16..]), groupId));
+                continue;
+            }
+
+            list.Add(new ZkUserRecord(uid, ReadStr(p.Slice(48, 24)), ReadStr(p.Slice(11, 24)),
+                p[2], ReadStr(p.Slice(3, 8)), BinaryPrimitives.ReadUInt32LittleEndian(p[35..]),
+                ReadGroup72(p)));
+        }
+        return list;
+    }
 
     public static List<ZkFingerRecord> DecodeFingers(byte[] data)
     {
