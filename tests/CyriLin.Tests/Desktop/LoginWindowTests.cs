@@ -19,7 +19,9 @@ using CyriLin.Service.Push;
 namespace CyriLin.Tests.Desktop;
 
 /// <summary>The desktop's start: the login window over a new SQLite file, the first administrator,
-/// the main window with its menu, and a refused password. Runs on Avalonia's headless platform.</summary>
+/// the main window with its menu, and a refused password. Runs on Avalonia's headless platform; desktop
+/// test classes share the "Desktop" collection so that they never run at the same time.</summary>
+[Collection("Desktop")]
 public sealed class LoginWindowTests : IDisposable
 {
     /// <summary>The desktop's App on the headless platform, one session for the whole test assembly.</summary>
