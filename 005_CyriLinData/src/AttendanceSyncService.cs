@@ -38,8 +38,8 @@ public sealed class AttendanceSyncService
         CommKey: d.CommKey,
         UserName: d.UserName,
         Password: d.Password,
-        SerialNumberHint: d.SerialNumber,
-        ControllerNumber: d.Id);
+        SerialNumber: d.SerialNumber,
+        DeviceId: d.Id);
 
     /// <summary>Quick connectivity test; does not save anything.</summary>
     public Task<DeviceInfo> TestAsync(Device device, CancellationToken ct = default) =>
@@ -246,10 +246,10 @@ public sealed class AttendanceSyncService
         return new SyncResult(
             DeviceId: deviceId,
             DeviceName: device.Name,
-            UsersInDevice: users.Count,
+            UsersRead: users.Count,
             // reader users that had no employee row yet.
             NewEmployees: newUsers,
-            PunchesDownloaded: punches.Count,
+            PunchesRead: punches.Count,
             NewPunches: added,
             Info: info);
     }

@@ -245,7 +245,7 @@ public static class SelfEndpoints
                 Origin = string.IsNullOrWhiteSpace(req.Origin) ? PunchOrigin.Self : req.Origin.Trim(),
                 NextChangeAt = req.NextChangeAt,  // fin de la constancia de vida
             };
-            db.Punches.Add(log);
+            db.AttendanceLogs.Add(log);
 
             // Only a constraint violation with a ClientId is treated as a retry; any other save
             // failure propagates unchanged.
@@ -258,7 +258,7 @@ public static class SelfEndpoints
                 var cid = log.ClientId;
                 // FirstAsync assumes the violated constraint was the ClientId index; if another
                 // constraint failed, no row matches and it throws.
-                var existingId = await db.Punches.AsNoTracking()
+                var existingId = await db.AttendanceLogs.AsNoTracking()
                     .Where(p => p.DeviceId == device.Id && p.ClientId == cid)
                     .Select(p => p.Id)
                     .FirstAsync(ct);

@@ -148,23 +148,23 @@ public sealed class AttendanceCalculator(
                 Status = holiday != null ? DayStatus.Holiday
                     : shift != null
                         ? absence != null
-                            ? DayStatus.Justified
+                            ? DayStatus.Excused
                             // Un día que aún no termina no es falta.
                             : day.End > now ? DayStatus.Pending : DayStatus.Absent
-                    : day.IsRestDay ? DayStatus.RestDay
-                    : DayStatus.Free,
+                    : day.IsRestDay ? DayStatus.Rest
+                    : DayStatus.NoSchedule,
             };
 
         // Gozado (feriado) o libre → todo lo trabajado va aparte.
         if (holiday != null || shift == null)
         {
             var special = holiday != null ? DayStatus.HolidayWorked
-                : day.IsRestDay ? DayStatus.RestWorked : DayStatus.ExtraWorked;
+                : day.IsRestDay ? DayStatus.RestWorked : DayStatus.WorkedNoSchedule;
             if (p.Count == 1)
                 return row with { Status = special, MissingPunch = true };
 
             var total = Minutes(p[^1] - p[0]);
-            int breakBack = shift is { BreakMode: BreakMode.Discount }
+            int breakBack = shift is { BreakMode: BreakMode.Fixed }
                 && total >= Minutes(shift.Span) / 2 ? shift.BreakMinutes : 0;
             var workedSpecial = Math.Max(0, total - breakBack);
             var nightSpecial = Scale(NightOverlap(p[0], p[^1]), workedSpecial, total);
@@ -225,12 +225,12 @@ public sealed class AttendanceCalculator(
         int breakDiscount;
         switch (shift.BreakMode)
         {
-            case BreakMode.Discount:
+            case BreakMode.Fixed:
                 // Turno con comida: se descuenta completa si checó la mayor parte
                 // del turno (umbral medio, igual que WorkedHoursReport).
                 breakDiscount = spanTotal >= Minutes(shift.Span) / 2 ? shift.BreakMinutes : 0;
                 break;
-            case BreakMode.Paired:
+            case BreakMode.Punched:
                 if (p.Count >= 4 && p.Count % 2 == 0)
                 {
                     // Entrada-1/salida-comida, entrada-2/salida-final: la comida

@@ -140,7 +140,7 @@ public static class AttendanceEngine
     }
 
     /// <summary>
-    /// Estado E/S efectivo de cada marca con estado automático (<see cref="PunchState.Auto"/>),
+    /// Estado E/S efectivo de cada marca con estado automático (<see cref="PunchState.Unknown"/>),
     /// inferido sobre las marcas del día de jornada al que pertenece y según el modo de
     /// descanso del turno de ese día. Clave = Id de la marca.
     /// Las marcas con estado manual no se tocan.
@@ -153,10 +153,10 @@ public static class AttendanceEngine
         // Every input Id starts with its own state, so manual punches come back unchanged and only
         // Auto ones are overwritten below. Duplicate Ids in the input make ToDictionary throw.
         var result = list.ToDictionary(p => p.Id, p => p.State);
-        if (list.All(p => p.State != PunchState.Auto))
+        if (list.All(p => p.State != PunchState.Unknown))
             return result;
 
-        var users = list.Where(p => p.State == PunchState.Auto).Select(p => p.UserId).Distinct().ToList();
+        var users = list.Where(p => p.State == PunchState.Unknown).Select(p => p.UserId).Distinct().ToList();
         // The list is non-empty here, since an empty list returned above. The window runs from
         // midnight of the day before the earliest punch to midnight two days after the latest, so
         // adjacent overnight punches are loaded.

@@ -42,8 +42,8 @@ public sealed record Inconsistency
         ? (OnHoliday ? L.T("FE") : L.T("DE"))
         : Type switch
         {
-            InconsistencyType.LateEntry => "ET",
-            InconsistencyType.EarlyExit => "SA",
+            InconsistencyType.Late => "ET",
+            InconsistencyType.EarlyLeave => "SA",
             InconsistencyType.Incomplete => "IN",
             InconsistencyType.Pause => "PA",
             InconsistencyType.PauseOutsideShift => "PAFJ",
@@ -53,8 +53,8 @@ public sealed record Inconsistency
 
     public static string TypeName(InconsistencyType t, bool authorizedOvertime = false) => t switch
     {
-        InconsistencyType.LateEntry => L.T("ENT-Tarde"),
-        InconsistencyType.EarlyExit => L.T("SAL-Antes"),
+        InconsistencyType.Late => L.T("ENT-Tarde"),
+        InconsistencyType.EarlyLeave => L.T("SAL-Antes"),
         InconsistencyType.Incomplete => L.T("Incompleta"),
         InconsistencyType.Pause => L.T("Pausa"),
         InconsistencyType.PauseOutsideShift => L.T("Pausa fuera de jornada"),
@@ -82,13 +82,13 @@ public sealed record DayAnalysis(DailyAttendance Day, IReadOnlyList<Inconsistenc
     /// </summary>
     public int DayWorked => Math.Max(0, Day.WorkedMinutes - NightWorked);
 
-    public bool InHighlight => Items.Any(i => i.Movement == 'E' && (i.Type == InconsistencyType.LateEntry || i.Type == InconsistencyType.Overtime));
+    public bool InHighlight => Items.Any(i => i.Movement == 'E' && (i.Type == InconsistencyType.Late || i.Type == InconsistencyType.Overtime));
 
     /// <summary>
     /// &amp;&amp; binds tighter than ||, so an overtime exit is highlighted only with positive
     /// minutes; an early exit always is.
     /// </summary>
-    public bool OutHighlight => Items.Any(i => i.Movement == 'S' && (i.Type == InconsistencyType.EarlyExit || i.Type == InconsistencyType.Overtime && i.Minutes > 0));
+    public bool OutHighlight => Items.Any(i => i.Movement == 'S' && (i.Type == InconsistencyType.EarlyLeave || i.Type == InconsistencyType.Overtime && i.Minutes > 0));
 
     public bool Extended { get; init; }
 }

@@ -51,7 +51,7 @@ public sealed class InconsistencyAnalyzer
                     var abs = Make(InconsistencyType.Absence, 'E', null, eS, eE, d.ExpectedMinutes);
                     // Solo la inasistencia sin goce descuenta del pago: es la
                     // única clase de ausencia que no se cubre con el salario.
-                    var paid = d.Absence != AbsenceType.NoPayByPolicy;
+                    var paid = d.Absence != AbsenceType.UnpaidLeave;
                     // A paid excused absence is fully authorized up front, so ApplyAuthorizations
                     // skips it. An unpaid one keeps zero authorized minutes and is flagged Unpaid.
                     items.Add(abs with
@@ -61,7 +61,7 @@ public sealed class InconsistencyAnalyzer
                         Authorized = paid,
                         ReasonCode = AbsenceCode(d.Absence),
                         ReasonName = d.Absence is { } a ? AbsenceTexts.Name(a) : null,
-                        Unpaid = d.Absence == AbsenceType.NoPayByPolicy
+                        Unpaid = d.Absence == AbsenceType.UnpaidLeave
                     });
                 }
                 break;
@@ -78,7 +78,7 @@ public sealed class InconsistencyAnalyzer
                     items.Add(new Inconsistency
                     {
                         EmployeeId = d.EmployeeId, Date = d.Date,
-                        Type = InconsistencyType.MissingPunch, Movement = 'E', At = p[^1]
+                        Type = InconsistencyType.Incomplete, Movement = 'E', At = p[^1]
                     });
                 // Las horas extra nocturnas se reconocen con su recargo
                 // nocturno, no como extra diurna ordinaria.
@@ -154,7 +154,7 @@ public sealed class InconsistencyAnalyzer
         if (d.In is null || d.Out is null || (p.Count >= 3 && p.Count % 2 == 1))
             items.Add(new Inconsistency
             {
-                EmployeeId = d.EmployeeId, Date = d.Date, Type = InconsistencyType.MissingPunch,
+                EmployeeId = d.EmployeeId, Date = d.Date, Type = InconsistencyType.Incomplete,
                 Movement = d.In is null ? 'E' : 'S', At = d.In ?? d.Out
             });
 
@@ -224,7 +224,7 @@ public sealed class InconsistencyAnalyzer
                     lo = hi.AddMinutes(-minutes);
                 }
                 if (minutes > 0)
-                    items.Add(make(inside ? InconsistencyType.Break : InconsistencyType.ExcessBreak,
+                    items.Add(make(inside ? InconsistencyType.Pause : InconsistencyType.PauseOutsideShift,
                         'P', p[i], lo, hi, minutes));
             }
         }
@@ -236,8 +236,8 @@ public sealed class InconsistencyAnalyzer
     {
         AbsenceType.Vacation => "VAC",
         AbsenceType.SickLeave => "INCAP",
-        AbsenceType.PsWithPay => "P/CG",
-        AbsenceType.NoPayByPolicy => "P/SG",
+        AbsenceType.PaidLeave => "P/CG",
+        AbsenceType.UnpaidLeave => "P/SG",
         _ => null,
     };
 
@@ -267,8 +267,8 @@ public sealed class InconsistencyAnalyzer
                 var use = allowance is null ? piece.Minutes : Math.Min(allowance.Value, piece.Minutes);
                 // A missing punch has no minutes but is still linked, and it is authorized unless
                 // the authorization is unpaid.
-                if (piece.Minutes == 0 && piece.Type != InconsistencyType.MissingPunch) continue;   // ya cubierta
-                if (allowance is not null && use == 0 && piece.Type != InconsistencyType.MissingPunch) continue;
+                if (piece.Minutes == 0 && piece.Type != InconsistencyType.Incomplete) continue;   // ya cubierta
+                if (allowance is not null && use == 0 && piece.Type != InconsistencyType.Incomplete) continue;
                 if (allowance is not null) allowance -= use;
                 // Authorized night is prorated. For example, a 60-minute piece with 20 night
                 // minutes and 30 used gives 10 night and 20 day.
@@ -282,7 +282,7 @@ public sealed class InconsistencyAnalyzer
                     AuthorizedNight = night,
                     AuthorizedDay = use - night,
                     Authorized = !matching[0].Unpaid
-                        && (piece.Type == InconsistencyType.MissingPunch || use >= piece.Minutes),
+                        && (piece.Type == InconsistencyType.Incomplete || use >= piece.Minutes),
                     ReasonCode = reason?.Code,
                     ReasonName = reason?.Name,
                     Unpaid = matching[0].Unpaid,

@@ -37,7 +37,7 @@ public sealed record InconsistencyTotals
     public int UnauthorizedDay { get; init; }
     public int UnauthorizedNight { get; init; }
 
-    public static InconsistencyTotals Of(IEnumerable<DayAnalysis> days, InconsistencyKinds kinds = InconsistencyKinds.Default)
+    public static InconsistencyTotals Of(IEnumerable<DayAnalysis> days, InconsistencyKinds kinds = InconsistencyKinds.All)
     {
         // This is materialized once because it is read both for items and for the worked sums.
         var list = days.ToList();
@@ -48,12 +48,12 @@ public sealed record InconsistencyTotals
         // IncompleteAttendance counts when it is not justified. Every other type counts only when
         // it has unauthorized minutes, so fully authorized items add no count, though Min still
         // sums all items of the type.
-        int Count(InconsistencyType t) => items.Count(i => i.Type == t && (t == InconsistencyType.IncompleteAttendance ? !i.Justified : i.UnauthorizedMinutes > 0));
+        int Count(InconsistencyType t) => items.Count(i => i.Type == t && (t == InconsistencyType.Incomplete ? !i.Justified : i.UnauthorizedMinutes > 0));
         int Min(InconsistencyType t) => items.Where(i => i.Type == t).Sum(i => i.UnauthorizedMinutes);
 
         // One overtime item can count in both OvertimeCount and ExtraCount. For example, 30
         // authorized plus 15 unauthorized minutes adds 1 to each.
-        var overtimeItems = items.Where(i => i.Type == InconsistencyType.OvertimeUnauthorized && !i.IsRestOrHoliday).ToList();
+        var overtimeItems = items.Where(i => i.Type == InconsistencyType.Overtime && !i.IsRestOrHoliday).ToList();
         // Rest and holiday lists take items of any type. Each rest-or-holiday item lands in
         // exactly one of them by OnHoliday, and it counts even with zero minutes.
         var restItems = items.Where(i => i.IsRestOrHoliday && !i.OnHoliday).ToList();
@@ -61,15 +61,15 @@ public sealed record InconsistencyTotals
 
         return new()
         {
-            LateCount = Count(InconsistencyType.LateArrival),
-            LateMinutes = Min(InconsistencyType.LateArrival),
-            EarlyCount = Count(InconsistencyType.EarlyDeparture),
-            EarlyMinutes = Min(InconsistencyType.EarlyDeparture),
-            IncompleteCount = Count(InconsistencyType.IncompleteAttendance),
-            PauseCount = Count(InconsistencyType.ExcessiveBreak),
-            PauseMinutes = Min(InconsistencyType.ExcessiveBreak),
-            AbsenceCount = Count(InconsistencyType.AbsenceNoCheckOut),
-            AbsenceMinutes = Min(InconsistencyType.AbsenceNoCheckOut),
+            LateCount = Count(InconsistencyType.Late),
+            LateMinutes = Min(InconsistencyType.Late),
+            EarlyCount = Count(InconsistencyType.EarlyLeave),
+            EarlyMinutes = Min(InconsistencyType.EarlyLeave),
+            IncompleteCount = Count(InconsistencyType.Incomplete),
+            PauseCount = Count(InconsistencyType.Pause),
+            PauseMinutes = Min(InconsistencyType.Pause),
+            AbsenceCount = Count(InconsistencyType.Absence),
+            AbsenceMinutes = Min(InconsistencyType.Absence),
 
             // El desglose de horas va en las columnas día/noche (UnauthorizedDay/Night):
             // el total no se reparte mediante porcentajes.
@@ -88,8 +88,8 @@ public sealed record InconsistencyTotals
             HolidayDay = holidayItems.Sum(i => i.DayMinutes),
             HolidayNight = holidayItems.Sum(i => i.NightMinutes),
 
-            PauseOutsideCount = Count(InconsistencyType.PauseOutsideAttendance),
-            PauseOutsideMinutes = Min(InconsistencyType.PauseOutsideAttendance),
+            PauseOutsideCount = Count(InconsistencyType.PauseOutsideShift),
+            PauseOutsideMinutes = Min(InconsistencyType.PauseOutsideShift),
 
             // Horas trabajadas del período, repartidas día/noche.
             WorkedDay = list.Sum(d => d.DayWorked),

@@ -69,7 +69,7 @@ public sealed class ScheduledDownloader
                 // The anonymous type is projected first and turned into tuples in memory, because
                 // EF Core cannot translate tuple construction to SQL.
                 devices = (await db.Devices.AsNoTracking()
-                    .Where(d => d.IsActive && d.Protocol == DeviceProtocol.TcpIp)
+                    .Where(d => d.IsActive && d.Protocol == DeviceProtocol.Tcp)
                     .OrderBy(d => d.Name)
                     .Select(d => new { d.Id, d.Name })
                     .ToListAsync(ct))

@@ -52,7 +52,7 @@ public static class SelfService
     static async Task<(string? Name, int? DepartmentId)> EmployeeAsync(
         CyriLinDbContext db, string id, CancellationToken ct) =>
         await db.Employees.AsNoTracking().Where(e => e.UserId == id)
-            .Select(e => new ValueTuple<string?, int?>(e.UserId, e.DepartmentId))
+            .Select(e => new ValueTuple<string?, int?>(e.Name, e.DepartmentId))
             .FirstOrDefaultAsync(ct);
 
     /// <summary>The employee's today: her shift, the punches assigned to it,

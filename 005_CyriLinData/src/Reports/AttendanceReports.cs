@@ -80,7 +80,7 @@ public static class AttendanceReports
         : RowStyle.Normal;
 
     private static IEnumerable<IGrouping<(string Id, string Name, string? Dept), DailyAttendance>> ByEmployee(IEnumerable<DailyAttendance> days) =>
-        days.GroupBy(d => (d.EmployeeId, d.Name, d.Department))
+        days.GroupBy(d => (Id: d.EmployeeId, d.Name, Dept: d.Department))
             .OrderBy(g => g.Key.Dept ?? "\uFFFF", StringComparer.CurrentCultureIgnoreCase)
             .ThenBy(g => g.Key.Name, StringComparer.CurrentCultureIgnoreCase)
             .ThenBy(g => g.Key.Id);
@@ -226,11 +226,11 @@ public static class AttendanceReports
             {
                 var absent = d.Status == DayStatus.Absent;
                 // An unexcused absence is always unpaid. An excused day is unpaid only for
-                // LicenciaSinGoce, and an excused day with no absence type counts as paid.
+                // UnpaidLeave, and an excused day with no absence type counts as paid.
                 // PayrollTotals splits ExcusedPaid and ExcusedUnpaid the same way.
                 var withPay = absent ? L.T("No") : d.Absence switch
                 {
-                    AbsenceType.LicenciaSinGoce => L.T("No"),
+                    AbsenceType.UnpaidLeave => L.T("No"),
                     _ => L.T("Sí"),
                 };
                 rows.Add(new ReportRow(new[]
@@ -341,8 +341,8 @@ public static class AttendanceReports
                 list.Count(d => d.ShiftName != null && d.Status is not (DayStatus.Holiday or DayStatus.Pending)),
                 list.Count(d => d.Status is DayStatus.Worked or DayStatus.HolidayWorked or DayStatus.RestWorked or DayStatus.WorkedNoSchedule),
                 list.Count(d => d.Status == DayStatus.Absent),
-                list.Count(d => d.Status == DayStatus.Excused && d.Absence != AbsenceType.LicenciaSinGoce),
-                list.Count(d => d.Status == DayStatus.Excused && d.Absence == AbsenceType.LicenciaSinGoce),
+                list.Count(d => d.Status == DayStatus.Excused && d.Absence != AbsenceType.UnpaidLeave),
+                list.Count(d => d.Status == DayStatus.Excused && d.Absence == AbsenceType.UnpaidLeave),
                 list.Count(d => d.LateMinutes > 0),
                 list.Sum(d => d.LateMinutes),
                 list.Sum(d => d.EarlyLeaveMinutes),

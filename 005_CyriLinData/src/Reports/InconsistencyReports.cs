@@ -110,8 +110,8 @@ public static class InconsistencyReports
         static string Box(bool on, string name) => "[" + (on ? "X" : " ") + "]=" + name;
         var sep = "  ";
         return string.Join(sep, [
-            Box(k.HasFlag(InconsistencyKinds.LateEntry), L.T("ENT-Tarde")),
-            Box(k.HasFlag(InconsistencyKinds.EarlyExit), L.T("SAL-Antes")),
+            Box(k.HasFlag(InconsistencyKinds.Late), L.T("ENT-Tarde")),
+            Box(k.HasFlag(InconsistencyKinds.EarlyLeave), L.T("SAL-Antes")),
             Box(k.HasFlag(InconsistencyKinds.Absence), L.T("Ausencias")),
             Box(k.HasFlag(InconsistencyKinds.Incomplete), L.T("Incompletas")),
             Box(k.HasFlag(InconsistencyKinds.Pause), L.T("Pausas")),
@@ -208,14 +208,14 @@ public static class InconsistencyReports
                     L.T("ENT-SAL"), PunchTime(day.In, day.Date), endStr, day.Methods,
                     HB(dayA.DayWorked), HB(dayA.NightWorked), dayA.Extended ? "X" : "",
                     .. InconsistencyCells(entry), .. InconsistencyCells(exit),
-                ], pending ? RowStyle.Pending : RowStyle.Normal));
+                ], pending ? RowStyle.Warning : RowStyle.Normal));
                 // Each extra item gets its own row. Six blanks, the movement, its time and five
                 // blanks fill the 13 fixed columns. The item goes in the first block and the
                 // second block stays blank.
                 foreach (var i in rest)
                     rows.Add(new([
                         .. Enumerable.Repeat("", 6), Movement(i), PunchTime(i.At, day.Date), "", "", "", "", "", .. InconsistencyCells(i), .. InconsistencyCells(null),
-                    ], i.IsPending ? RowStyle.Pending : RowStyle.Normal));
+                    ], i.IsPending ? RowStyle.Warning : RowStyle.Normal));
             }
             rows.Add(new([FooterText(emp.Totals)], RowStyle.Total));
         }
@@ -328,7 +328,7 @@ public static class InconsistencyReports
                     Movement(i), i.At?.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture) ?? "",
                     i.Name, HB(i.UnauthorizedMinutes), HB(i.UnauthorizedDay), HB(i.UnauthorizedNight),
                     HB(i.AuthorizedMinutes), HB(i.AuthorizedDay), HB(i.AuthorizedNight),
-                    i.ReasonName ?? "", UnpaidBox(i)], i.IsPending ? RowStyle.Pending : RowStyle.Normal));
+                    i.ReasonName ?? "", UnpaidBox(i)], i.IsPending ? RowStyle.Warning : RowStyle.Normal));
             var t = e.Totals;
             rows.Add(new([L.F("ENT-Tardes: {0}     Incompletas: {1}     Pausas: {2}     Sobretiempos: D: {3}   N: {4}",
                 HH(t.LateMinutes), HH(0), HH(t.PauseMinutes), HH(t.OvertimeDay), HH(t.OvertimeNight))], RowStyle.Total));

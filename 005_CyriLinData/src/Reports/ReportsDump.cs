@@ -18,5 +18,5 @@ public sealed record ReportTable(
     string Summary)
 {
     /// <summary>The number of data rows, leaving out summary rows.</summary>
-    public int DataRows => Rows.Count(r => r.Style is RowStyle.Normal or RowStyle.Anomaly or RowStyle.Muted);
+    public int DataRows => Rows.Count(r => r.Style is not (RowStyle.Subtotal or RowStyle.Total));
 }

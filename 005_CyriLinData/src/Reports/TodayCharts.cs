@@ -53,7 +53,7 @@ public static class TodayCharts
         // Only an empty department name shows as "—". Only the eight largest by expected staff are
         // kept.
         var byDepartment = todays.Where(d => d.Department is not null).GroupBy(d => d.Department ?? "")
-            .Select(g => new DepartmentAttendance(g.Key.Length == 0 ? "—" : g.Key, g.Count(d => d.Status == DayStatus.Present), g.Count()))
+            .Select(g => new DepartmentAttendance(g.Key.Length == 0 ? "—" : g.Key, g.Count(d => d.Status == DayStatus.Worked), g.Count()))
             .OrderByDescending(x => x.Expected).Take(8).ToList();
 
         // Últimos 7 días de asistencia (presentes = con marca de entrada).

@@ -39,11 +39,11 @@ public static class TodaySummary
 
         var punchesToday = await logs.CountAsync(ct);
 
-        // Headcount: every employee still marked Active. Badge (EnrollNumber)
-        // is the human-facing ID.
+        // Headcount: every employee still active. The badge (UserId) is the
+        // human-facing ID.
         var active = await db.Employees
-            .Where(e => e.Status == "Active")
-            .Select(e => new { UserId = e.EnrollNumber, e.Name })
+            .Where(e => e.IsActive)
+            .Select(e => new { e.UserId, e.Name })
             .ToListAsync(ct);
 
         // Badges are compared by exact, case-sensitive text. Present counts every badge that
@@ -63,9 +63,9 @@ public static class TodaySummary
         // on the badge so punches from unknown badges still show up.
         var raw = await (
                 from l in logs.OrderByDescending(x => x.Timestamp).Take(recent)
-                join e in db.Employees on l.UserId equals e.EnrollNumber into people
+                join e in db.Employees on l.UserId equals e.UserId into people
                 from e in people.DefaultIfEmpty()
-                select new { l.Timestamp, l.UserId, e.Name, l.Device, l.VerifyMode, l.VerifyCode })
+                select new { l.Timestamp, l.UserId, e.Name, Device = l.Device!.Name, l.VerifyMode, l.VerifyCode })
             .ToListAsync(ct);
         // Sorting again after the join keeps the list newest-first, with ties broken by badge, so
         // it comes out in the same order every time.

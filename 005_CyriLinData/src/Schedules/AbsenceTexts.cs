@@ -10,8 +10,8 @@ public static class AbsenceTexts
     /// </summary>
     public static string Name(AbsenceType t) => t switch {
         AbsenceType.Vacation => L.T("Vacaciones"),
-        AbsenceType.Sick => L.T("Incapacidad"),
-        AbsenceType.PermitPaid => L.T("Permiso con goce"),
+        AbsenceType.SickLeave => L.T("Incapacidad"),
+        AbsenceType.PaidLeave => L.T("Permiso con goce"),
         _ => L.T("Permiso sin goce"),
     };
 }

@@ -102,7 +102,7 @@ public sealed class ScheduleResolver
         if (slots.Count == 0)
             return null;
         int idx;
-        if (r.Unit == RotationUnit.Day)
+        if (r.Unit == RotationUnit.Days)
             idx = Mod(date.DayNumber - r.StartDate.DayNumber, slots.Count);
         else
             idx = Mod((WeekStart(date).DayNumber - WeekStart(r.StartDate).DayNumber) / 7,
@@ -113,7 +113,7 @@ public sealed class ScheduleResolver
             return null;
         // En un ciclo por semana, los días que el turno no trabaja son
         // descanso; en un ciclo por día la pauta es de turnos, no de fechas.
-        return r.Unit == RotationUnit.Week && !sh.Days.Includes(date.DayOfWeek)
+        return r.Unit == RotationUnit.Weeks && !sh.Days.Includes(date.DayOfWeek)
                     ? null
                     : sh;
     }

@@ -27,8 +27,8 @@ public static class ScheduleRules
             return L.T("Las tolerancias deben estar entre 0 y 240 minutos.");
         if (s.OvertimeAfterMinutes is < 0 or > 600)
             return L.T("Las horas extra deben empezar entre 0 y 600 minutos después de la salida.");
-        // For any mode but NoTimeClock: 60 minutes in an 8-hour shift passes, 0 or 480 fails.
-        if (s.BreakMode != BreakMode.NoTimeClock &&
+        // For any mode but None: 60 minutes in an 8-hour shift passes, 0 or 480 fails.
+        if (s.BreakMode != BreakMode.None &&
             (s.BreakMinutes <= 0 || TimeSpan.FromMinutes(s.BreakMinutes) >= s.Span))
             return L.T("El almuerzo debe durar más de 0 minutos y menos que el turno.");
         // Days of zero has no weekday, so the shift could never apply.
