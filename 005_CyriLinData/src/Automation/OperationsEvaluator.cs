@@ -1,4 +1,3 @@
-using CyriLin.Core.Operations;
 
 namespace CyriLin.Data.Automation;
 

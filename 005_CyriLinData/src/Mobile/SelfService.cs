@@ -3,7 +3,6 @@ using CyriLin.Core.Abstractions;
 using CyriLin.Core.Entities;
 using CyriLin.Contracts;
 using CyriLin.Core.Localization;
-using CyriLin.Core.Mobile;
 using CyriLin.Data.Attendance;
 using CyriLin.Data.Schedules;
 
@@ -96,7 +95,7 @@ public static class SelfService
         // The inferred labels line up with log2 by index. A punch still labelled Unknown is shown
         // as an entry.
         var punches = log2.Select((l, i) => new DayPunchDto(
-            l.Timestamp, inferred[i] == PunchState.Unknown ? PunchState.Entry : inferred[i],
+            l.Timestamp, inferred[i] == PunchState.Unknown ? PunchState.CheckIn : inferred[i],
             l.Device, false)).ToList();
         var suggestion = PunchSuggestion.Suggest(shift,
             punches.Select(p => p.State).ToList(), now);
