@@ -1,5 +1,7 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace CyriLin.Data.Diagnostics;
 
@@ -42,14 +44,16 @@ public static partial class DataMigrator
             if (identity && t.Database.IsSqlServer())
             {
                 // The setting belongs to one connection, so the insert runs on it, in a transaction.
-                var table = et.GetSchemaQualifiedTableName()!;
+                // A table name cannot be a parameter; it comes from the model, quoted by the provider.
+                var table = t.GetService<ISqlGenerationHelper>().DelimitIdentifier(et.GetTableName()!, et.GetSchema());
+                string on = $"SET IDENTITY_INSERT {table} ON", off = $"SET IDENTITY_INSERT {table} OFF";
                 await t.Database.OpenConnectionAsync(ct);
                 try
                 {
                     await using var tx = await t.Database.BeginTransactionAsync(ct);
-                    await t.Database.ExecuteSqlRawAsync($"SET IDENTITY_INSERT [{table}] ON", ct);
+                    await t.Database.ExecuteSqlRawAsync(on, ct);
                     await t.SaveChangesAsync(ct);
-                    await t.Database.ExecuteSqlRawAsync($"SET IDENTITY_INSERT [{table}] OFF", ct);
+                    await t.Database.ExecuteSqlRawAsync(off, ct);
                     await tx.CommitAsync(ct);
                 }
                 finally { await t.Database.CloseConnectionAsync(); }
