@@ -3,7 +3,6 @@ using CyriLin.Core.Abstractions;
 using CyriLin.Core.Entities;
 using CyriLin.Contracts;
 using CyriLin.Core.Localization;
-using CyriLin.Core.Mobile;
 using CyriLin.Data.Attendance;
 using CyriLin.Data.Schedules;
 
@@ -52,7 +51,7 @@ public static class SelfService
     static async Task<(string? Name, int? DepartmentId)> EmployeeAsync(
         CyriLinDbContext db, string id, CancellationToken ct) =>
         await db.Employees.AsNoTracking().Where(e => e.UserId == id)
-            .Select(e => new ValueTuple<string?, int?>(e.UserId, e.DepartmentId))
+            .Select(e => new ValueTuple<string?, int?>(e.Name, e.DepartmentId))
             .FirstOrDefaultAsync(ct);
 
     /// <summary>The employee's today: her shift, the punches assigned to it,
@@ -96,7 +95,7 @@ public static class SelfService
         // The inferred labels line up with log2 by index. A punch still labelled Unknown is shown
         // as an entry.
         var punches = log2.Select((l, i) => new DayPunchDto(
-            l.Timestamp, inferred[i] == PunchState.Unknown ? PunchState.Entry : inferred[i],
+            l.Timestamp, inferred[i] == PunchState.Unknown ? PunchState.CheckIn : inferred[i],
             l.Device, false)).ToList();
         var suggestion = PunchSuggestion.Suggest(shift,
             punches.Select(p => p.State).ToList(), now);
