@@ -11,7 +11,7 @@ public static class ErrorLog
     private static readonly object Gate = new();
 
     public static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyriLin", "errores.log");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "CyriLin", "errores.log");
 
     public static void Write(string source, Exception ex)
     {
