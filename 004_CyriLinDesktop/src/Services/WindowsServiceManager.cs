@@ -10,14 +10,12 @@ public enum ServiceState { Unknown, NotInstalled, Stopped, Running, Pending }
 
 /// <summary>
 /// El servicio de Windows <see cref="SchedulerPaths.ServiceName"/>: corre este mismo programa, desde
-/// una copia en <see cref="SchedulerPaths.ServiceBinFolder"/>, con el argumento de servicio. Cada
+/// una copia en <see cref="SchedulerPaths.ServiceBinFolder"/>, con el argumento de servicio
+/// (<see cref="CyriLin.Service.ServiceHost.ServiceArgument"/>). Cada
 /// acción pide permiso de administrador y devuelve el texto del error, o null si salió bien.
 /// </summary>
 public static class WindowsServiceManager
 {
-    /// <summary>Argumento con el que el programa arranca en modo servicio.</summary>
-    public const string ServiceArgument = "--service";
-
     public static ServiceState GetState()
     {
         if (!OperatingSystem.IsWindows()) return ServiceState.Unknown;
@@ -46,7 +44,7 @@ public static class WindowsServiceManager
             "New-Item -ItemType Directory -Force $dst | Out-Null",
             "robocopy $src $dst /MIR /R:3 /W:1 /NFL /NDL /NJH /NJS /NP | Out-Null",
             "if ($LASTEXITCODE -ge 8) { exit $LASTEXITCODE }",
-            $"$bin = '\"' + (Join-Path $dst {Quote(exe)}) + '\" {ServiceArgument}'",
+            $"$bin = '\"' + (Join-Path $dst {Quote(exe)}) + '\" {CyriLin.Service.ServiceHost.ServiceArgument}'",
             "if (-not (Get-Service $svc -ErrorAction SilentlyContinue)) { New-Service -Name $svc -BinaryPathName $bin -DisplayName 'CyriLin - Descarga de marcas' -StartupType Automatic | Out-Null }",
             "else { sc.exe config $svc binPath= $bin start= auto | Out-Null }",
             "Start-Service $svc");
