@@ -30,9 +30,9 @@ public sealed class ApiLicense
         _bypass = BiometricoLicense.DeveloperBypass
                   && !config.GetValue<bool>("Licencia:Exigir");
         _options = BiometricoLicense.Options(
-            serverUrl: null,
+            server: null,
             publicKeyPem: TestPublicKey(config),
-            cachePath: null);
+            version: null);
     }
 
     /// <summary>

@@ -21,6 +21,7 @@ builder.Services.AddSingleton(db);
 
 builder.Services.AddSingleton(TimeProvider.System);
 builder.Services.AddSingleton<CompanyClock>();
+builder.Services.AddSingleton<ApiLicense>();
 
 var jwt = builder.Configuration.GetSection("Jwt").Get<JwtSettings>() ?? new JwtSettings();
 var signingKey = jwt.SigningKey(builder.Environment.IsDevelopment(), null);
@@ -174,7 +175,7 @@ if (swagger)
 app.UseCors();
 app.UseAuthentication();
 
-var license = new ApiLicense(builder.Configuration);
+var license = app.Services.GetRequiredService<ApiLicense>();
 // Licence gate. It applies only under /api/v1, and /salud and /licencia stay reachable so clients
 // can still see why they are blocked. A blocked request gets 402 with title "licencia_vencida" and
 // never reaches authorization or the endpoint.
@@ -256,3 +257,6 @@ api.MapGet("/salud", async (CyriLinDbContext db, CancellationToken ct) =>
     .WithSummary("Estado de la API y de la conexión a la base (sin datos sensibles).");
 
 app.Run();
+
+/// <summary>The program's entry type, named so a test host can start it.</summary>
+public partial class Program;

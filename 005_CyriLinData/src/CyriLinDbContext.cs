@@ -89,7 +89,10 @@ public class CyriLinDbContext : DbContext
         {
             e.HasKey(x => x.AttendanceLogId);
             e.Property(x => x.AttendanceLogId).ValueGeneratedNever();
-            e.HasOne<AttendanceLog>().WithOne().HasForeignKey<PunchEvidence>(x => x.AttendanceLogId);
+            e.HasOne(x => x.AttendanceLog).WithOne().HasForeignKey<PunchEvidence>(x => x.AttendanceLogId);
+            // A resent phone punch (same ClientId) is refused by the database.
+            e.HasIndex(x => x.ClientId).IsUnique();
+            e.Property(x => x.Suspicion).HasMaxLength(200);
             // Sites are deleted in the database after their evidence is unlinked.
             e.HasOne<Site>().WithMany().HasForeignKey(x => x.SiteId).OnDelete(DeleteBehavior.ClientSetNull);
         });

@@ -161,6 +161,13 @@ public static class EmployeeEndpoints
     internal static IResult NotFound(string code)
         => Results.Problem(L.F("No existe el empleado {0}.", code), statusCode: 404);
 
+    internal static IResult Conflict(string message) => Results.Problem(message, statusCode: 409);
+
+    internal static IResult Validation(string field, string message)
+        => Results.ValidationProblem(new Dictionary<string, string[]> { [field] = [message] });
+
+    internal static IResult Unprocessable(string message) => Results.Problem(message, statusCode: 422);
+
     /// <summary>
     /// Blank cards are stored as null, never as an empty string.
     /// </summary>

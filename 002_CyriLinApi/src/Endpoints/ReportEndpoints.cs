@@ -61,7 +61,7 @@ public static class ReportEndpoints
                 DateOnly? desde, DateOnly? hasta, string? empleado, int? departamentoId,
                 CancellationToken ct) =>
             {
-                var (defFrom, defTo) = ReportPeriods.Range(ReportPeriod.CurrentFortnight, clock.Today);
+                var (defFrom, defTo) = ReportPeriods.Range(ReportPeriod.Fortnight, clock.Today);
                 // Each bound falls back to the current fortnight separately, so a desde after that
                 // fortnight's end fails the range check.
                 var from = desde ?? defFrom;
@@ -69,7 +69,7 @@ public static class ReportEndpoints
                 if (CheckRange(from, to) is { } error) return error;
 
                 var filter = new AttendanceFilter(empleado, departamentoId);
-                var table = await AttendanceReports.RunAsync(db, AttendanceReportKind.PayrollSummary,
+                var table = await AttendanceReports.RunAsync(db, AttendanceReportKind.Payroll,
                     from, to, filter, clock.Now, ct);
 
                 return Results.Ok(new ReportResponse(table.Title, table.Subtitle,

@@ -6,6 +6,7 @@ using CyriLin.Core.Abstractions;
 using CyriLin.Core.Entities;
 using CyriLin.Core.Localization;
 using CyriLin.Data;
+using CyriLin.Data.Attendance;
 using CyriLin.Data.Mobile;
 using CyriLin.Data.Reports;
 using CyriLin.Data.Schedules;
@@ -89,7 +90,7 @@ public static class SelfEndpoints
             var name = await db.Employees.AsNoTracking()
                 .Where(e => e.UserId == id).Select(e => e.Name).FirstOrDefaultAsync(ct);
             // Falls back to the stored state for any punch the resolver gives no state for.
-            var states = await PunchStateResolver.ResolveAsync(db,
+            var states = await AttendanceEngine.EffectiveStatesAsync(db,
                 punches.Select(r => (r.Id, id, r.Timestamp, r.State)).ToList(), ct);
 
             // Id breaks ties between punches with the same timestamp so the order is stable.
@@ -115,7 +116,7 @@ public static class SelfEndpoints
 
             // Calculado en el servidor (FirstLastReport), nunca por la app: evita que cada cliente reimplemente la regla.
             var result = await FirstLastReport.RunAsync(db,
-                from.ToDateTime(TimeOnly.MinValue), to.ToDateTime(TimeOnly.MinValue), deviceId: null, userId: id, ct);
+                from.ToDateTime(TimeOnly.MinValue), to.ToDateTime(TimeOnly.MinValue), deviceId: null, employee: id, ct);
 
             // Rows are filtered to this employee again even though the report was already run for
             // that employee only.
@@ -126,10 +127,9 @@ public static class SelfEndpoints
             // Each day's minutes were already truncated, so 7h59m50s counts as 479, and the period
             // total is the sum of those truncated values.
             var totalMinutes = rows.Sum(d => d.TotalMinutes);
-            // Late days are those with LateMinutes above zero; open days are those with no last
-            // punch.
+            // Worked days are the days with punches; open days are those with no last punch.
             return Results.Ok(new MySummaryResponse(from, to, rows, totalMinutes, FirstLastReport.Hours(TimeSpan.FromMinutes(totalMinutes)),
-                rows.Count(d => d.LateMinutes > 0), rows.Count(d => !d.Last.HasValue)));
+                rows.Count, rows.Count(d => !d.Last.HasValue)));
         })
         .WithSummary("Mi resumen del período (por defecto la quincena actual): primera y última marca por día y total de horas.")
         .ProducesValidationProblem()
@@ -182,21 +182,21 @@ public static class SelfEndpoints
             var emp = await db.Employees.AsNoTracking().FirstOrDefaultAsync(e => e.UserId == id, ct);
             if (emp is null) return EmployeeEndpoints.NotFound(id);
             // An inactive employee is refused before any timestamp, photo or GPS check.
-            if (!emp.Active) return EmployeeEndpoints.Conflict(L.T("El empleado está inactivo: no puede marcar."));
+            if (!emp.IsActive) return EmployeeEndpoints.Conflict(L.T("El empleado está inactivo: no puede marcar."));
 
             // 2) La marca es de HOY según la zona de la EMPRESA — un teléfono con la hora mal no puede marcar otro día (ni, por tanto, otra quincena).
-            var when = req.Timestamp ?? clock.Now;
+            var when = req.CapturedAt ?? clock.Now;
             // An offline punch queued before midnight and sent after it is refused rather than
             // filed under another day.
-            if (when.Date != clock.Today)
-                return EmployeeEndpoints.Validation("timestamp", L.T("Solo se puede marcar la jornada de hoy."));
+            if (DateOnly.FromDateTime(when) != clock.Today)
+                return EmployeeEndpoints.Validation("capturedAt", L.T("Solo se puede marcar la jornada de hoy."));
             // JSON can bind any integer to the enum, so undefined values are rejected here.
-            if (!Enum.IsDefined(req.Verify))
-                return EmployeeEndpoints.Validation("verify", L.T("Forma de verificación no válida."));
+            if (!Enum.IsDefined(req.State))
+                return EmployeeEndpoints.Validation("state", L.T("Tipo de marca no válido."));
 
             // 3) La empresa exige foto del celular: sin ella NO hay marca (es la prueba de quién marcó).
             var settings = await Geofences.LoadSettingsAsync(db, ct);
-            var photo = Photos.TrimOrNull(req.Photo);
+            var photo = Photos.TrimOrNull(req.PhotoBase64);
             if (settings.PhotoRequired)
             {
                 if (photo is null) return EmployeeEndpoints.Unprocessable(L.T("La foto es obligatoria: tu empresa exige una foto en cada marca."));
@@ -204,12 +204,13 @@ public static class SelfEndpoints
             }
 
             // 4) Prueba de localización del marcaje: si en el teléfono el GPS no resolvió, NO se registra la marca.
-            if (req.Lat is null || req.Lon is null)
+            // A coordinate the phone did not send binds as 0, and 0,0 lies at sea.
+            if (req.Latitude == 0 && req.Longitude == 0)
                 return EmployeeEndpoints.Unprocessable(L.T("No se pudo obtener tu ubicación GPS: activa la ubicación e inténtalo de nuevo."));
 
             // 4bis) Precisión GPS: lo impreciso invalida. Si el teléfono NO informa su precisión, la exigencia se aplica igual.
-            if (Geofences.ExceedsMaxAccuracy(req.Accuracy, settings.MaxAccuracyMeters))
-                return EmployeeEndpoints.Unprocessable(Geofences.AccuracyMessage(settings.MaxAccuracyMeters,
+            if (Geofences.ExceedsMaxAccuracy(req.AccuracyMeters, settings.MaxAccuracyMeters))
+                return EmployeeEndpoints.Unprocessable(Geofences.AccuracyMessage(req.AccuracyMeters, settings.MaxAccuracyMeters,
                     "No se registró la marca: la ubicación del teléfono es imprecisa (precisión de ±{0} m, mayor a los ±{1} m que se exigen). Mueve el celular a un área abierta o espera y repite la marca."));
 
             // 5) Geocerca: se evalúa en el SERVIDOR contra los sitios del empleado (la app solo lo pinta). Fuera de
@@ -217,64 +218,69 @@ public static class SelfEndpoints
             var allowed = await Geofences.SitesForAsync(db, id, ct);
             // A null result means the employee has no sites, which is distinct from being outside
             // them.
-            var fence = Geofences.Evaluate(req.Lat, req.Lon, allowed);
+            var fence = allowed.Count == 0 ? null : Geofences.Check(req.Latitude, req.Longitude, allowed);
             if (fence is null) return EmployeeEndpoints.Unprocessable(L.T("No hay sitios asignados a tu empleado: pide a tu administrador que te asigne uno."));
 
-            // All phone punches share one mobile device row, so the per-device ClientId index
-            // spans every employee, which is why a repeated ClientId can belong to someone else.
+            // All phone punches share one mobile device row, so the ClientId index spans every
+            // employee, which is why a repeated ClientId can belong to someone else.
             var device = await Geofences.EnsureMobileDeviceAsync(db, ct);
             var log = new AttendanceLog
             {
                 DeviceId = device.Id,
                 UserId = id,                       // marcaje propio, trazado al empleado
                 Timestamp = when,
-                Verify = req.Verify,
+                VerifyMode = VerifyMode.Unknown,   // la app no pasa por un método del reloj
                 State = req.State,
-                ReceivedAt = clock.Now,            // hora del servidor (sin confiar en el teléfono)
-                Device = device.Name,
-                Event = $"registrado object {{\"Lat\":{JsonPersistence.Serialize(req.Lat)}}}, {{\"Lon\":{JsonPersistence.Serialize(req.Lon)}}}, {{\"Out\":{(fence.Inside ? 0 : 1)}}}, {{\"Site\":{JsonPersistence.Serialize(fence.Site)}}}, {{\"Offline\":{(req.Offline ? 1 : 0)}}}.",
-                Lat = req.Lat,
-                Lon = req.Lon,
-                Out = !fence.Inside,
-                Photo = photo,
-                Site = fence.Site,
-                Offline = req.Offline,
-                Accuracy = req.Accuracy,
-                AttendanceState = AttendanceStateFlags.Normalize(req.AttendanceState) is { } att && MobilePunchAcceptance.IsAllowed(att) ? att : null,
+                DownloadedUtc = DateTime.UtcNow,   // hora del servidor (sin confiar en el teléfono)
+                Device = device,
+            };
+            var evidence = new PunchEvidence
+            {
+                AttendanceLog = log,
+                Latitude = req.Latitude,
+                Longitude = req.Longitude,
+                OutOfZone = !fence.Inside,
+                OutOfZoneReason = fence.Inside ? null : req.OutOfZoneReason?.Trim(),
+                PhotoBase64 = photo,
+                SiteId = fence.Site?.Id,
+                DistanceMeters = fence.DistanceMeters,
+                CapturedOffline = req.CapturedAt is not null,
+                AccuracyMeters = req.AccuracyMeters,
+                Suspicion = await SelfService.SuspicionAsync(db, id, when, req.Latitude, req.Longitude,
+                    req.MockLocation, req.ClientWarnings, ct),
                 ClientId = req.ClientId,
-                Origin = string.IsNullOrWhiteSpace(req.Origin) ? PunchOrigin.Self : req.Origin.Trim(),
-                NextChangeAt = req.NextChangeAt,  // fin de la constancia de vida
             };
             db.AttendanceLogs.Add(log);
+            db.PunchEvidence.Add(evidence);
 
             // Only a constraint violation with a ClientId is treated as a retry; any other save
             // failure propagates unchanged.
             try { await db.SaveChangesAsync(ct); }
-            catch (DbUpdateException ex) when (log.ClientId is not null && SqliteWriteGate.IsConstraintViolation(ex))
+            catch (DbUpdateException ex) when (evidence.ClientId is not null && SqliteWriteGate.IsConstraintViolation(ex))
             {
-                // Reintento de la cola offline con el mismo ClientId: el índice único del dispositivo ganó. La repetición
+                // Reintento de la cola offline con el mismo ClientId: el índice único ganó. La repetición
                 // devuelve la marca ya registrada sin duplicar.
                 db.ChangeTracker.Clear();
-                var cid = log.ClientId;
+                var cid = evidence.ClientId;
                 // FirstAsync assumes the violated constraint was the ClientId index; if another
                 // constraint failed, no row matches and it throws.
-                var existingId = await db.AttendanceLogs.AsNoTracking()
-                    .Where(p => p.DeviceId == device.Id && p.ClientId == cid)
-                    .Select(p => p.Id)
+                var existingId = await db.PunchEvidence.AsNoTracking()
+                    .Where(p => p.ClientId == cid)
+                    .Select(p => p.AttendanceLogId)
                     .FirstAsync(ct);
                 var dup = await PunchDtoAsync(db, existingId, ct);
                 // A repeat from the same employee returns 200 instead of 201; a ClientId held by
                 // another employee gets 409 without exposing that punch.
                 return dup.UserId == id
-                    ? Results.Ok(new SelfPunchResponse(dup, Accepted: true, Reason: L.T("Esta marca ya estaba registrada (reintento de la cola offline).")))
-                    : EmployeeEndpoints.Conflict(L.F("El ClientId {0} ya está usado en otro cliente. Usa un GUID nuevo por marca.", log.ClientId));
+                    ? Results.Ok(new SelfPunchResponse(dup, L.T("Esta marca ya estaba registrada (reintento de la cola offline)."), Duplicate: true))
+                    : EmployeeEndpoints.Conflict(L.F("El ClientId {0} ya está usado en otro cliente. Usa un GUID nuevo por marca.", evidence.ClientId));
             }
 
             // log.Id is only populated after the successful save.
             var dto = await PunchDtoAsync(db, log.Id, ct);
-            // Outside the fence the punch is still stored and returns 201, with Accepted false and
-            // the fence reason.
-            return Results.Created($"/api/v1/punches/{dto.Id}", new SelfPunchResponse(dto, Accepted: fence.Inside, Reason: fence.Reason));
+            // Outside the fence the punch is still stored and returns 201, flagged out of zone, with
+            // a message that says so.
+            return Results.Created($"/api/v1/punches/{dto.Id}", new SelfPunchResponse(dto, Message(fence, dto)));
         })
         .WithSummary("Marcar entrada o salida desde el teléfono: GPS obligatorio, foto si se exige, geocerca y cola sin conexión (ClientId).")
         .Produces<SelfPunchResponse>(StatusCodes.Status201Created)
@@ -295,6 +301,12 @@ public static class SelfEndpoints
                 { ["hasta"] = [L.F("El rango máximo es de {0} días.", MaxRangeDays)] })
             : null;
     }
+
+    /// <summary>What the phone shows after a punch: out of zone with the distance, offline, or the time.</summary>
+    private static string Message(GeofenceCheck fence, PunchDto dto) =>
+        !fence.Inside ? L.F("Marca registrada fuera de zona: a {0:N0} m de {1}.", fence.DistanceMeters, fence.Site?.Name)
+        : dto.CapturedOffline ? L.T("Marca sin conexión registrada.")
+        : L.F("Marca registrada a las {0:HH:mm}.", dto.Timestamp);
 
     /// <summary>
     /// Single throws unless exactly one row comes back for the id.

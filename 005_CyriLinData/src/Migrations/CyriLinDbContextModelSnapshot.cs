@@ -796,16 +796,42 @@ namespace CyriLin.Data.Migrations
                     b.Property<double?>("AccuracyMeters")
                         .HasColumnType("float");
 
+                    b.Property<bool>("CapturedOffline")
+                        .HasColumnType("bit");
+
+                    b.Property<Guid?>("ClientId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<double?>("DistanceMeters")
+                        .HasColumnType("float");
+
                     b.Property<double?>("Latitude")
                         .HasColumnType("float");
 
                     b.Property<double?>("Longitude")
                         .HasColumnType("float");
 
+                    b.Property<bool>("OutOfZone")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("OutOfZoneReason")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("PhotoBase64")
+                        .HasColumnType("nvarchar(max)");
+
                     b.Property<int?>("SiteId")
                         .HasColumnType("int");
 
+                    b.Property<string>("Suspicion")
+                        .HasMaxLength(200)
+                        .HasColumnType("nvarchar(200)");
+
                     b.HasKey("AttendanceLogId");
+
+                    b.HasIndex("ClientId")
+                        .IsUnique()
+                        .HasFilter("[ClientId] IS NOT NULL");
 
                     b.HasIndex("SiteId");
 
@@ -1243,7 +1269,7 @@ namespace CyriLin.Data.Migrations
 
             modelBuilder.Entity("CyriLin.Core.Entities.PunchEvidence", b =>
                 {
-                    b.HasOne("CyriLin.Core.Entities.AttendanceLog", null)
+                    b.HasOne("CyriLin.Core.Entities.AttendanceLog", "AttendanceLog")
                         .WithOne()
                         .HasForeignKey("CyriLin.Core.Entities.PunchEvidence", "AttendanceLogId")
                         .OnDelete(DeleteBehavior.Cascade)
@@ -1252,6 +1278,8 @@ namespace CyriLin.Data.Migrations
                     b.HasOne("CyriLin.Core.Entities.Site", null)
                         .WithMany()
                         .HasForeignKey("SiteId");
+
+                    b.Navigation("AttendanceLog");
                 });
 
             modelBuilder.Entity("CyriLin.Core.Entities.PushCommand", b =>

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using CyriLin.Core.Entities;
+using CyriLin.Core.Localization;
 
 namespace CyriLin.Data.Mobile;
 
@@ -35,6 +36,37 @@ public static class Geofences
         // Only the reported distance is rounded; the inside test uses the exact value.
         return new GeofenceCheck(nearest.s, Math.Round(nearest.d, 1), nearest.d <= nearest.s.RadiusMeters);
     }
+
+    /// <summary>
+    /// Whether a GPS reading is too imprecise: a limit of 0 means none, and with a limit set a
+    /// reading that reports no accuracy counts as too imprecise.
+    /// </summary>
+    public static bool ExceedsMaxAccuracy(double? accuracy, double maxAccuracyMeters)
+        => maxAccuracyMeters > 0 && (accuracy is not { } a || a > maxAccuracyMeters);
+
+    /// <summary>
+    /// The refusal for an imprecise reading: <paramref name="format"/> gets the reported accuracy
+    /// ({0}, "?" when the phone sent none) and the limit ({1}), both in whole metres.
+    /// </summary>
+    public static string AccuracyMessage(double? accuracy, double maxAccuracyMeters, string format)
+        => L.F(format, accuracy is { } a ? a.ToString("N0") : "?", maxAccuracyMeters.ToString("N0"));
+
+    /// <summary>
+    /// The virtual device ("api") under which the app's punches are stored, created on first use.
+    /// It stays inactive so downloads and clock tasks never try to reach it.
+    /// </summary>
+    public static async Task<Device> EnsureMobileDeviceAsync(CyriLinDbContext db, CancellationToken ct = default)
+    {
+        var device = await db.Devices.FirstOrDefaultAsync(d => d.DriverId == MobileDriverId, ct);
+        if (device is not null) return device;
+        device = new Device { Name = "App móvil / API", DriverId = MobileDriverId, IsActive = false };
+        db.Devices.Add(device);
+        await db.SaveChangesAsync(ct);
+        return device;
+    }
+
+    /// <summary>Driver id of the app's virtual device.</summary>
+    public const string MobileDriverId = "api";
 
     /// <summary>Geocercas aplicables a un empleado (las suyas o las de su departamento).</summary>
     public static async Task<List<Site>> SitesForAsync(CyriLinDbContext db, string? employeeId, CancellationToken ct = default)

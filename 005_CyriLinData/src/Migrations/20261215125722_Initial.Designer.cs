@@ -12,7 +12,7 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 namespace CyriLin.Data.Migrations
 {
     [DbContext(typeof(CyriLinDbContext))]
-    [Migration("20261215120436_Initial")]
+    [Migration("20261215125722_Initial")]
     partial class Initial
     {
         /// <inheritdoc />
@@ -799,16 +799,42 @@ namespace CyriLin.Data.Migrations
                     b.Property<double?>("AccuracyMeters")
                         .HasColumnType("float");
 
+                    b.Property<bool>("CapturedOffline")
+                        .HasColumnType("bit");
+
+                    b.Property<Guid?>("ClientId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<double?>("DistanceMeters")
+                        .HasColumnType("float");
+
                     b.Property<double?>("Latitude")
                         .HasColumnType("float");
 
                     b.Property<double?>("Longitude")
                         .HasColumnType("float");
 
+                    b.Property<bool>("OutOfZone")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("OutOfZoneReason")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("PhotoBase64")
+                        .HasColumnType("nvarchar(max)");
+
                     b.Property<int?>("SiteId")
                         .HasColumnType("int");
 
+                    b.Property<string>("Suspicion")
+                        .HasMaxLength(200)
+                        .HasColumnType("nvarchar(200)");
+
                     b.HasKey("AttendanceLogId");
+
+                    b.HasIndex("ClientId")
+                        .IsUnique()
+                        .HasFilter("[ClientId] IS NOT NULL");
 
                     b.HasIndex("SiteId");
 
@@ -1246,7 +1272,7 @@ namespace CyriLin.Data.Migrations
 
             modelBuilder.Entity("CyriLin.Core.Entities.PunchEvidence", b =>
                 {
-                    b.HasOne("CyriLin.Core.Entities.AttendanceLog", null)
+                    b.HasOne("CyriLin.Core.Entities.AttendanceLog", "AttendanceLog")
                         .WithOne()
                         .HasForeignKey("CyriLin.Core.Entities.PunchEvidence", "AttendanceLogId")
                         .OnDelete(DeleteBehavior.Cascade)
@@ -1255,6 +1281,8 @@ namespace CyriLin.Data.Migrations
                     b.HasOne("CyriLin.Core.Entities.Site", null)
                         .WithMany()
                         .HasForeignKey("SiteId");
+
+                    b.Navigation("AttendanceLog");
                 });
 
             modelBuilder.Entity("CyriLin.Core.Entities.PushCommand", b =>

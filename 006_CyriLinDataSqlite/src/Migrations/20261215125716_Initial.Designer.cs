@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 namespace CyriLin.Data.Sqlite.Migrations
 {
     [DbContext(typeof(CyriLinDbContext))]
-    [Migration("20261215120427_Initial")]
+    [Migration("20261215125716_Initial")]
     partial class Initial
     {
         /// <inheritdoc />
@@ -772,16 +772,41 @@ namespace CyriLin.Data.Sqlite.Migrations
                     b.Property<double?>("AccuracyMeters")
                         .HasColumnType("REAL");
 
+                    b.Property<bool>("CapturedOffline")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<Guid?>("ClientId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<double?>("DistanceMeters")
+                        .HasColumnType("REAL");
+
                     b.Property<double?>("Latitude")
                         .HasColumnType("REAL");
 
                     b.Property<double?>("Longitude")
                         .HasColumnType("REAL");
 
+                    b.Property<bool>("OutOfZone")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("OutOfZoneReason")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("PhotoBase64")
+                        .HasColumnType("TEXT");
+
                     b.Property<int?>("SiteId")
                         .HasColumnType("INTEGER");
 
+                    b.Property<string>("Suspicion")
+                        .HasMaxLength(200)
+                        .HasColumnType("TEXT");
+
                     b.HasKey("AttendanceLogId");
+
+                    b.HasIndex("ClientId")
+                        .IsUnique();
 
                     b.HasIndex("SiteId");
 
@@ -1200,7 +1225,7 @@ namespace CyriLin.Data.Sqlite.Migrations
 
             modelBuilder.Entity("CyriLin.Core.Entities.PunchEvidence", b =>
                 {
-                    b.HasOne("CyriLin.Core.Entities.AttendanceLog", null)
+                    b.HasOne("CyriLin.Core.Entities.AttendanceLog", "AttendanceLog")
                         .WithOne()
                         .HasForeignKey("CyriLin.Core.Entities.PunchEvidence", "AttendanceLogId")
                         .OnDelete(DeleteBehavior.Cascade)
@@ -1209,6 +1234,8 @@ namespace CyriLin.Data.Sqlite.Migrations
                     b.HasOne("CyriLin.Core.Entities.Site", null)
                         .WithMany()
                         .HasForeignKey("SiteId");
+
+                    b.Navigation("AttendanceLog");
                 });
 
             modelBuilder.Entity("CyriLin.Core.Entities.PushCommand", b =>

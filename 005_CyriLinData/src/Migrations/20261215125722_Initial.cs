@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 #pragma warning disable CA1814 // Prefer jagged arrays over multidimensional
 
-namespace CyriLin.Data.Sqlite.Migrations
+namespace CyriLin.Data.Migrations
 {
     /// <inheritdoc />
     public partial class Initial : Migration
@@ -17,16 +17,16 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "AppUsers",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    UserName = table.Column<string>(type: "TEXT", maxLength: 50, nullable: false),
-                    FullName = table.Column<string>(type: "TEXT", nullable: false),
-                    PasswordHash = table.Column<string>(type: "TEXT", nullable: false),
-                    Role = table.Column<int>(type: "INTEGER", nullable: false),
-                    IsActive = table.Column<bool>(type: "INTEGER", nullable: false),
-                    MustChangePassword = table.Column<bool>(type: "INTEGER", nullable: false),
-                    EmployeeId = table.Column<string>(type: "TEXT", nullable: true),
-                    LastLoginUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
+                    Id = table.Column<int>(type: "int", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    UserName = table.Column<string>(type: "nvarchar(50)", maxLength: 50, nullable: false),
+                    FullName = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    PasswordHash = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    Role = table.Column<int>(type: "int", nullable: false),
+                    IsActive = table.Column<bool>(type: "bit", nullable: false),
+                    MustChangePassword = table.Column<bool>(type: "bit", nullable: false),
+                    EmployeeId = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    LastLoginUtc = table.Column<DateTime>(type: "datetime2", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -37,23 +37,23 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "AttendanceRules",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false),
-                    DayStart = table.Column<TimeOnly>(type: "TEXT", nullable: false),
-                    NightStart = table.Column<TimeOnly>(type: "TEXT", nullable: false),
-                    DailyHours = table.Column<int>(type: "INTEGER", nullable: false),
-                    WeeklyHours = table.Column<int>(type: "INTEGER", nullable: false),
-                    OvertimeSurchargePercent = table.Column<int>(type: "INTEGER", nullable: false),
-                    NightSurchargePercent = table.Column<int>(type: "INTEGER", nullable: false),
-                    DefaultToleranceMinutes = table.Column<int>(type: "INTEGER", nullable: false),
-                    DuplicatePunchMinutes = table.Column<int>(type: "INTEGER", nullable: false),
-                    EarlyWindowMinutes = table.Column<int>(type: "INTEGER", nullable: false),
-                    LateWindowMinutes = table.Column<int>(type: "INTEGER", nullable: false),
-                    OvertimeBeforeShift = table.Column<bool>(type: "INTEGER", nullable: false),
-                    OvertimeEntryBlockMinutes = table.Column<int>(type: "INTEGER", nullable: false),
-                    OvertimeExitBlockMinutes = table.Column<int>(type: "INTEGER", nullable: false),
-                    RepeatedPunchMinutes = table.Column<int>(type: "INTEGER", nullable: false),
-                    OvertimeExitToleranceMinutes = table.Column<int>(type: "INTEGER", nullable: false),
-                    OvertimeRequiresAuthorization = table.Column<bool>(type: "INTEGER", nullable: false)
+                    Id = table.Column<int>(type: "int", nullable: false),
+                    DayStart = table.Column<TimeOnly>(type: "time", nullable: false),
+                    NightStart = table.Column<TimeOnly>(type: "time", nullable: false),
+                    DailyHours = table.Column<int>(type: "int", nullable: false),
+                    WeeklyHours = table.Column<int>(type: "int", nullable: false),
+                    OvertimeSurchargePercent = table.Column<int>(type: "int", nullable: false),
+                    NightSurchargePercent = table.Column<int>(type: "int", nullable: false),
+                    DefaultToleranceMinutes = table.Column<int>(type: "int", nullable: false),
+                    DuplicatePunchMinutes = table.Column<int>(type: "int", nullable: false),
+                    EarlyWindowMinutes = table.Column<int>(type: "int", nullable: false),
+                    LateWindowMinutes = table.Column<int>(type: "int", nullable: false),
+                    OvertimeBeforeShift = table.Column<bool>(type: "bit", nullable: false),
+                    OvertimeEntryBlockMinutes = table.Column<int>(type: "int", nullable: false),
+                    OvertimeExitBlockMinutes = table.Column<int>(type: "int", nullable: false),
+                    RepeatedPunchMinutes = table.Column<int>(type: "int", nullable: false),
+                    OvertimeExitToleranceMinutes = table.Column<int>(type: "int", nullable: false),
+                    OvertimeRequiresAuthorization = table.Column<bool>(type: "bit", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -64,13 +64,13 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "AuthorizationReasons",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    Code = table.Column<string>(type: "TEXT", maxLength: 12, nullable: false),
-                    Name = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
-                    IsPaid = table.Column<bool>(type: "INTEGER", nullable: false),
-                    IsActive = table.Column<bool>(type: "INTEGER", nullable: false),
-                    AppliesTo = table.Column<int>(type: "INTEGER", nullable: false)
+                    Id = table.Column<int>(type: "int", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    Code = table.Column<string>(type: "nvarchar(12)", maxLength: 12, nullable: false),
+                    Name = table.Column<string>(type: "nvarchar(100)", maxLength: 100, nullable: false),
+                    IsPaid = table.Column<bool>(type: "bit", nullable: false),
+                    IsActive = table.Column<bool>(type: "bit", nullable: false),
+                    AppliesTo = table.Column<int>(type: "int", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -81,10 +81,10 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "CompanySettings",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false),
-                    Name = table.Column<string>(type: "TEXT", maxLength: 150, nullable: false),
-                    Subtitle = table.Column<string>(type: "TEXT", nullable: true),
-                    Logo = table.Column<byte[]>(type: "BLOB", nullable: true)
+                    Id = table.Column<int>(type: "int", nullable: false),
+                    Name = table.Column<string>(type: "nvarchar(150)", maxLength: 150, nullable: false),
+                    Subtitle = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    Logo = table.Column<byte[]>(type: "varbinary(max)", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -95,10 +95,10 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "Departments",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    Name = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
-                    IsActive = table.Column<bool>(type: "INTEGER", nullable: false)
+                    Id = table.Column<int>(type: "int", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    Name = table.Column<string>(type: "nvarchar(100)", maxLength: 100, nullable: false),
+                    IsActive = table.Column<bool>(type: "bit", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -109,9 +109,9 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "DeviceGroups",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    Name = table.Column<string>(type: "TEXT", nullable: false)
+                    Id = table.Column<int>(type: "int", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    Name = table.Column<string>(type: "nvarchar(max)", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -122,28 +122,28 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "Devices",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    Name = table.Column<string>(type: "TEXT", nullable: false),
-                    Vendor = table.Column<string>(type: "TEXT", nullable: true),
-                    DriverId = table.Column<string>(type: "TEXT", nullable: false),
-                    Host = table.Column<string>(type: "TEXT", nullable: false),
-                    Port = table.Column<int>(type: "INTEGER", nullable: false),
-                    CommKey = table.Column<int>(type: "INTEGER", nullable: false),
-                    UserName = table.Column<string>(type: "TEXT", nullable: true),
-                    Password = table.Column<string>(type: "TEXT", nullable: true),
-                    Location = table.Column<string>(type: "TEXT", nullable: true),
-                    SerialNumber = table.Column<string>(type: "TEXT", maxLength: 64, nullable: true),
-                    Model = table.Column<string>(type: "TEXT", nullable: true),
-                    IsActive = table.Column<bool>(type: "INTEGER", nullable: false),
-                    LastSyncUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
-                    Protocol = table.Column<int>(type: "INTEGER", nullable: false),
-                    PushStatus = table.Column<int>(type: "INTEGER", nullable: false),
-                    LastSeenUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
-                    PushInfo = table.Column<string>(type: "TEXT", maxLength: 2000, nullable: true),
-                    PushOptions = table.Column<string>(type: "TEXT", nullable: true),
-                    AttLogStamp = table.Column<string>(type: "TEXT", nullable: true),
-                    OperLogStamp = table.Column<string>(type: "TEXT", nullable: true)
+                    Id = table.Column<int>(type: "int", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    Name = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    Vendor = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    DriverId = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    Host = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    Port = table.Column<int>(type: "int", nullable: false),
+                    CommKey = table.Column<int>(type: "int", nullable: false),
+                    UserName = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    Password = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    Location = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    SerialNumber = table.Column<string>(type: "nvarchar(64)", maxLength: 64, nullable: true),
+                    Model = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    IsActive = table.Column<bool>(type: "bit", nullable: false),
+                    LastSyncUtc = table.Column<DateTime>(type: "datetime2", nullable: true),
+                    Protocol = table.Column<int>(type: "int", nullable: false),
+                    PushStatus = table.Column<int>(type: "int", nullable: false),
+                    LastSeenUtc = table.Column<DateTime>(type: "datetime2", nullable: true),
+                    PushInfo = table.Column<string>(type: "nvarchar(2000)", maxLength: 2000, nullable: true),
+                    PushOptions = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    AttLogStamp = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    OperLogStamp = table.Column<string>(type: "nvarchar(max)", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -154,15 +154,15 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "EnrollmentOperations",
                 columns: table => new
                 {
-                    Id = table.Column<long>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    TimestampUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    Action = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
-                    DeviceId = table.Column<int>(type: "INTEGER", nullable: true),
-                    UserId = table.Column<string>(type: "TEXT", maxLength: 24, nullable: true),
-                    Success = table.Column<bool>(type: "INTEGER", nullable: false),
-                    Message = table.Column<string>(type: "TEXT", maxLength: 1000, nullable: true),
-                    Actor = table.Column<string>(type: "TEXT", maxLength: 50, nullable: true)
+                    Id = table.Column<long>(type: "bigint", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    TimestampUtc = table.Column<DateTime>(type: "datetime2", nullable: false),
+                    Action = table.Column<string>(type: "nvarchar(32)", maxLength: 32, nullable: false),
+                    DeviceId = table.Column<int>(type: "int", nullable: true),
+                    UserId = table.Column<string>(type: "nvarchar(24)", maxLength: 24, nullable: true),
+                    Success = table.Column<bool>(type: "bit", nullable: false),
+                    Message = table.Column<string>(type: "nvarchar(1000)", maxLength: 1000, nullable: true),
+                    Actor = table.Column<string>(type: "nvarchar(50)", maxLength: 50, nullable: true)
                 },
                 constraints: table =>
                 {
@@ -173,10 +173,10 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "Holidays",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    Date = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                    Name = table.Column<string>(type: "TEXT", nullable: false)
+                    Id = table.Column<int>(type: "int", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    Date = table.Column<DateOnly>(type: "date", nullable: false),
+                    Name = table.Column<string>(type: "nvarchar(max)", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -187,11 +187,11 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "LicenseRecords",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false),
-                    Token = table.Column<string>(type: "TEXT", nullable: true),
-                    IsTrial = table.Column<bool>(type: "INTEGER", nullable: false),
-                    UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    HighWaterMarkUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
+                    Id = table.Column<int>(type: "int", nullable: false),
+                    Token = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    IsTrial = table.Column<bool>(type: "bit", nullable: false),
+                    UpdatedUtc = table.Column<DateTime>(type: "datetime2", nullable: false),
+                    HighWaterMarkUtc = table.Column<DateTime>(type: "datetime2", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -202,11 +202,11 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "MobileSettings",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false),
-                    PhotoRequired = table.Column<bool>(type: "INTEGER", nullable: false),
-                    GeofenceMode = table.Column<int>(type: "INTEGER", nullable: false),
-                    MaxAccuracyMeters = table.Column<double>(type: "REAL", nullable: false),
-                    OfflineHours = table.Column<int>(type: "INTEGER", nullable: false)
+                    Id = table.Column<int>(type: "int", nullable: false),
+                    PhotoRequired = table.Column<bool>(type: "bit", nullable: false),
+                    GeofenceMode = table.Column<int>(type: "int", nullable: false),
+                    MaxAccuracyMeters = table.Column<double>(type: "float", nullable: false),
+                    OfflineHours = table.Column<int>(type: "int", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -217,10 +217,10 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "Positions",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    Name = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
-                    IsActive = table.Column<bool>(type: "INTEGER", nullable: false)
+                    Id = table.Column<int>(type: "int", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    Name = table.Column<string>(type: "nvarchar(100)", maxLength: 100, nullable: false),
+                    IsActive = table.Column<bool>(type: "bit", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -231,12 +231,12 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "ShiftRotations",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    Name = table.Column<string>(type: "TEXT", nullable: false),
-                    Unit = table.Column<int>(type: "INTEGER", nullable: false),
-                    StartDate = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                    IsActive = table.Column<bool>(type: "INTEGER", nullable: false)
+                    Id = table.Column<int>(type: "int", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    Name = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    Unit = table.Column<int>(type: "int", nullable: false),
+                    StartDate = table.Column<DateOnly>(type: "date", nullable: false),
+                    IsActive = table.Column<bool>(type: "bit", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -247,21 +247,21 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "ShiftTemplates",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    Name = table.Column<string>(type: "TEXT", nullable: false),
-                    Code = table.Column<string>(type: "TEXT", maxLength: 20, nullable: true),
-                    Start = table.Column<TimeOnly>(type: "TEXT", nullable: false),
-                    End = table.Column<TimeOnly>(type: "TEXT", nullable: false),
-                    CrossesMidnight = table.Column<bool>(type: "INTEGER", nullable: false),
-                    LateToleranceMinutes = table.Column<int>(type: "INTEGER", nullable: false),
-                    EarlyLeaveToleranceMinutes = table.Column<int>(type: "INTEGER", nullable: false),
-                    BreakMode = table.Column<int>(type: "INTEGER", nullable: false),
-                    BreakMinutes = table.Column<int>(type: "INTEGER", nullable: false),
-                    OvertimeAfterMinutes = table.Column<int>(type: "INTEGER", nullable: false),
-                    Days = table.Column<int>(type: "INTEGER", nullable: false),
-                    Color = table.Column<string>(type: "TEXT", nullable: false),
-                    IsActive = table.Column<bool>(type: "INTEGER", nullable: false)
+                    Id = table.Column<int>(type: "int", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    Name = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    Code = table.Column<string>(type: "nvarchar(20)", maxLength: 20, nullable: true),
+                    Start = table.Column<TimeOnly>(type: "time", nullable: false),
+                    End = table.Column<TimeOnly>(type: "time", nullable: false),
+                    CrossesMidnight = table.Column<bool>(type: "bit", nullable: false),
+                    LateToleranceMinutes = table.Column<int>(type: "int", nullable: false),
+                    EarlyLeaveToleranceMinutes = table.Column<int>(type: "int", nullable: false),
+                    BreakMode = table.Column<int>(type: "int", nullable: false),
+                    BreakMinutes = table.Column<int>(type: "int", nullable: false),
+                    OvertimeAfterMinutes = table.Column<int>(type: "int", nullable: false),
+                    Days = table.Column<int>(type: "int", nullable: false),
+                    Color = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    IsActive = table.Column<bool>(type: "bit", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -272,13 +272,13 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "Sites",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    Name = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
-                    Latitude = table.Column<double>(type: "REAL", nullable: false),
-                    Longitude = table.Column<double>(type: "REAL", nullable: false),
-                    RadiusMeters = table.Column<double>(type: "REAL", nullable: false),
-                    IsActive = table.Column<bool>(type: "INTEGER", nullable: false)
+                    Id = table.Column<int>(type: "int", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    Name = table.Column<string>(type: "nvarchar(100)", maxLength: 100, nullable: false),
+                    Latitude = table.Column<double>(type: "float", nullable: false),
+                    Longitude = table.Column<double>(type: "float", nullable: false),
+                    RadiusMeters = table.Column<double>(type: "float", nullable: false),
+                    IsActive = table.Column<bool>(type: "bit", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -289,17 +289,17 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "InconsistencyAuthorizations",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    EmployeeId = table.Column<string>(type: "TEXT", nullable: false),
-                    Date = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                    To = table.Column<DateOnly>(type: "TEXT", nullable: true),
-                    Type = table.Column<int>(type: "INTEGER", nullable: false),
-                    Minutes = table.Column<int>(type: "INTEGER", nullable: true),
-                    ReasonId = table.Column<int>(type: "INTEGER", nullable: false),
-                    Unpaid = table.Column<bool>(type: "INTEGER", nullable: false),
-                    Notes = table.Column<string>(type: "TEXT", nullable: true),
-                    CreatedBy = table.Column<string>(type: "TEXT", nullable: true)
+                    Id = table.Column<int>(type: "int", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    EmployeeId = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    Date = table.Column<DateOnly>(type: "date", nullable: false),
+                    To = table.Column<DateOnly>(type: "date", nullable: true),
+                    Type = table.Column<int>(type: "int", nullable: false),
+                    Minutes = table.Column<int>(type: "int", nullable: true),
+                    ReasonId = table.Column<int>(type: "int", nullable: false),
+                    Unpaid = table.Column<bool>(type: "bit", nullable: false),
+                    Notes = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    CreatedBy = table.Column<string>(type: "nvarchar(max)", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -316,16 +316,16 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "AttendanceLogs",
                 columns: table => new
                 {
-                    Id = table.Column<long>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    DeviceId = table.Column<int>(type: "INTEGER", nullable: false),
-                    UserId = table.Column<string>(type: "TEXT", maxLength: 24, nullable: false),
-                    Timestamp = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    VerifyMode = table.Column<int>(type: "INTEGER", nullable: false),
-                    VerifyCode = table.Column<int>(type: "INTEGER", nullable: false),
-                    State = table.Column<int>(type: "INTEGER", nullable: false),
-                    WorkCode = table.Column<int>(type: "INTEGER", nullable: false),
-                    DownloadedUtc = table.Column<DateTime>(type: "TEXT", nullable: false)
+                    Id = table.Column<long>(type: "bigint", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    DeviceId = table.Column<int>(type: "int", nullable: false),
+                    UserId = table.Column<string>(type: "nvarchar(24)", maxLength: 24, nullable: false),
+                    Timestamp = table.Column<DateTime>(type: "datetime2", nullable: false),
+                    VerifyMode = table.Column<int>(type: "int", nullable: false),
+                    VerifyCode = table.Column<int>(type: "int", nullable: false),
+                    State = table.Column<int>(type: "int", nullable: false),
+                    WorkCode = table.Column<int>(type: "int", nullable: false),
+                    DownloadedUtc = table.Column<DateTime>(type: "datetime2", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -342,8 +342,8 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "DeviceGroupMembers",
                 columns: table => new
                 {
-                    GroupId = table.Column<int>(type: "INTEGER", nullable: false),
-                    DeviceId = table.Column<int>(type: "INTEGER", nullable: false)
+                    GroupId = table.Column<int>(type: "int", nullable: false),
+                    DeviceId = table.Column<int>(type: "int", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -366,11 +366,11 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "EmployeeDevices",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    EmployeeId = table.Column<string>(type: "TEXT", nullable: false),
-                    DeviceId = table.Column<int>(type: "INTEGER", nullable: true),
-                    GroupId = table.Column<int>(type: "INTEGER", nullable: true)
+                    Id = table.Column<int>(type: "int", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    EmployeeId = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    DeviceId = table.Column<int>(type: "int", nullable: true),
+                    GroupId = table.Column<int>(type: "int", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -391,17 +391,17 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "PushCommands",
                 columns: table => new
                 {
-                    Id = table.Column<long>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    DeviceId = table.Column<int>(type: "INTEGER", nullable: false),
-                    Command = table.Column<string>(type: "TEXT", nullable: false),
-                    Description = table.Column<string>(type: "TEXT", nullable: true),
-                    Status = table.Column<int>(type: "INTEGER", nullable: false),
-                    SentUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
-                    Attempts = table.Column<int>(type: "INTEGER", nullable: false),
-                    CompletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
-                    ReturnCode = table.Column<int>(type: "INTEGER", nullable: true),
-                    Result = table.Column<string>(type: "TEXT", nullable: true)
+                    Id = table.Column<long>(type: "bigint", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    DeviceId = table.Column<int>(type: "int", nullable: false),
+                    Command = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    Description = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    Status = table.Column<int>(type: "int", nullable: false),
+                    SentUtc = table.Column<DateTime>(type: "datetime2", nullable: true),
+                    Attempts = table.Column<int>(type: "int", nullable: false),
+                    CompletedUtc = table.Column<DateTime>(type: "datetime2", nullable: true),
+                    ReturnCode = table.Column<int>(type: "int", nullable: true),
+                    Result = table.Column<string>(type: "nvarchar(max)", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -418,17 +418,17 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "Employees",
                 columns: table => new
                 {
-                    UserId = table.Column<string>(type: "TEXT", maxLength: 24, nullable: false),
-                    Name = table.Column<string>(type: "TEXT", nullable: false),
-                    CardNumber = table.Column<string>(type: "TEXT", maxLength: 20, nullable: true),
-                    Password = table.Column<string>(type: "TEXT", nullable: true),
-                    Privilege = table.Column<int>(type: "INTEGER", nullable: false),
-                    VerifyMode = table.Column<int>(type: "INTEGER", nullable: true),
-                    IsActive = table.Column<bool>(type: "INTEGER", nullable: false),
-                    DepartmentId = table.Column<int>(type: "INTEGER", nullable: true),
-                    PositionId = table.Column<int>(type: "INTEGER", nullable: true),
-                    CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false)
+                    UserId = table.Column<string>(type: "nvarchar(24)", maxLength: 24, nullable: false),
+                    Name = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    CardNumber = table.Column<string>(type: "nvarchar(20)", maxLength: 20, nullable: true),
+                    Password = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    Privilege = table.Column<int>(type: "int", nullable: false),
+                    VerifyMode = table.Column<int>(type: "int", nullable: true),
+                    IsActive = table.Column<bool>(type: "bit", nullable: false),
+                    DepartmentId = table.Column<int>(type: "int", nullable: true),
+                    PositionId = table.Column<int>(type: "int", nullable: true),
+                    CreatedUtc = table.Column<DateTime>(type: "datetime2", nullable: false),
+                    UpdatedUtc = table.Column<DateTime>(type: "datetime2", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -449,11 +449,11 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "RotationSlots",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    Index = table.Column<int>(type: "INTEGER", nullable: false),
-                    ShiftTemplateId = table.Column<int>(type: "INTEGER", nullable: true),
-                    RotationId = table.Column<int>(type: "INTEGER", nullable: true)
+                    Id = table.Column<int>(type: "int", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    Index = table.Column<int>(type: "int", nullable: false),
+                    ShiftTemplateId = table.Column<int>(type: "int", nullable: true),
+                    RotationId = table.Column<int>(type: "int", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -476,11 +476,11 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "SiteAssignments",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    EmployeeId = table.Column<string>(type: "TEXT", nullable: true),
-                    DepartmentId = table.Column<int>(type: "INTEGER", nullable: true),
-                    SiteId = table.Column<int>(type: "INTEGER", nullable: true)
+                    Id = table.Column<int>(type: "int", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    EmployeeId = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    DepartmentId = table.Column<int>(type: "int", nullable: true),
+                    SiteId = table.Column<int>(type: "int", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -497,11 +497,18 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "PunchEvidence",
                 columns: table => new
                 {
-                    AttendanceLogId = table.Column<long>(type: "INTEGER", nullable: false),
-                    Latitude = table.Column<double>(type: "REAL", nullable: true),
-                    Longitude = table.Column<double>(type: "REAL", nullable: true),
-                    AccuracyMeters = table.Column<double>(type: "REAL", nullable: true),
-                    SiteId = table.Column<int>(type: "INTEGER", nullable: true)
+                    AttendanceLogId = table.Column<long>(type: "bigint", nullable: false),
+                    Latitude = table.Column<double>(type: "float", nullable: true),
+                    Longitude = table.Column<double>(type: "float", nullable: true),
+                    AccuracyMeters = table.Column<double>(type: "float", nullable: true),
+                    SiteId = table.Column<int>(type: "int", nullable: true),
+                    DistanceMeters = table.Column<double>(type: "float", nullable: true),
+                    OutOfZone = table.Column<bool>(type: "bit", nullable: false),
+                    OutOfZoneReason = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    PhotoBase64 = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    CapturedOffline = table.Column<bool>(type: "bit", nullable: false),
+                    ClientId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
+                    Suspicion = table.Column<string>(type: "nvarchar(200)", maxLength: 200, nullable: true)
                 },
                 constraints: table =>
                 {
@@ -523,13 +530,13 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "Absences",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    EmployeeId = table.Column<string>(type: "TEXT", nullable: false),
-                    Type = table.Column<int>(type: "INTEGER", nullable: false),
-                    From = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                    To = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                    Notes = table.Column<string>(type: "TEXT", nullable: true)
+                    Id = table.Column<int>(type: "int", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    EmployeeId = table.Column<string>(type: "nvarchar(24)", nullable: false),
+                    Type = table.Column<int>(type: "int", nullable: false),
+                    From = table.Column<DateOnly>(type: "date", nullable: false),
+                    To = table.Column<DateOnly>(type: "date", nullable: false),
+                    Notes = table.Column<string>(type: "nvarchar(max)", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -546,16 +553,16 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "BiometricTemplates",
                 columns: table => new
                 {
-                    Id = table.Column<long>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    UserId = table.Column<string>(type: "TEXT", maxLength: 24, nullable: false),
-                    Type = table.Column<int>(type: "INTEGER", nullable: false),
-                    Index = table.Column<int>(type: "INTEGER", nullable: false),
-                    Format = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
-                    Data = table.Column<byte[]>(type: "BLOB", nullable: false),
-                    IsDuress = table.Column<bool>(type: "INTEGER", nullable: false),
-                    SourceDeviceId = table.Column<int>(type: "INTEGER", nullable: true),
-                    UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false)
+                    Id = table.Column<long>(type: "bigint", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    UserId = table.Column<string>(type: "nvarchar(24)", maxLength: 24, nullable: false),
+                    Type = table.Column<int>(type: "int", nullable: false),
+                    Index = table.Column<int>(type: "int", nullable: false),
+                    Format = table.Column<string>(type: "nvarchar(64)", maxLength: 64, nullable: false),
+                    Data = table.Column<byte[]>(type: "varbinary(max)", nullable: false),
+                    IsDuress = table.Column<bool>(type: "bit", nullable: false),
+                    SourceDeviceId = table.Column<int>(type: "int", nullable: true),
+                    UpdatedUtc = table.Column<DateTime>(type: "datetime2", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -572,10 +579,10 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "DeviceUsers",
                 columns: table => new
                 {
-                    DeviceId = table.Column<int>(type: "INTEGER", nullable: false),
-                    UserId = table.Column<string>(type: "TEXT", nullable: false),
-                    Uid = table.Column<int>(type: "INTEGER", nullable: false),
-                    LastSeenUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
+                    DeviceId = table.Column<int>(type: "int", nullable: false),
+                    UserId = table.Column<string>(type: "nvarchar(24)", nullable: false),
+                    Uid = table.Column<int>(type: "int", nullable: false),
+                    LastSeenUtc = table.Column<DateTime>(type: "datetime2", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -598,15 +605,15 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "ScheduleAssignments",
                 columns: table => new
                 {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    EmployeeId = table.Column<string>(type: "TEXT", nullable: true),
-                    DepartmentId = table.Column<int>(type: "INTEGER", nullable: true),
-                    ShiftTemplateId = table.Column<int>(type: "INTEGER", nullable: true),
-                    RotationId = table.Column<int>(type: "INTEGER", nullable: true),
-                    From = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                    To = table.Column<DateOnly>(type: "TEXT", nullable: true),
-                    Notes = table.Column<string>(type: "TEXT", nullable: true)
+                    Id = table.Column<int>(type: "int", nullable: false)
+                        .Annotation("SqlServer:Identity", "1, 1"),
+                    EmployeeId = table.Column<string>(type: "nvarchar(24)", nullable: true),
+                    DepartmentId = table.Column<int>(type: "int", nullable: true),
+                    ShiftTemplateId = table.Column<int>(type: "int", nullable: true),
+                    RotationId = table.Column<int>(type: "int", nullable: true),
+                    From = table.Column<DateOnly>(type: "date", nullable: false),
+                    To = table.Column<DateOnly>(type: "date", nullable: true),
+                    Notes = table.Column<string>(type: "nvarchar(max)", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -770,6 +777,13 @@ namespace CyriLin.Data.Sqlite.Migrations
                 column: "ReasonId");
 
             migrationBuilder.CreateIndex(
+                name: "IX_PunchEvidence_ClientId",
+                table: "PunchEvidence",
+                column: "ClientId",
+                unique: true,
+                filter: "[ClientId] IS NOT NULL");
+
+            migrationBuilder.CreateIndex(
                 name: "IX_PunchEvidence_SiteId",
                 table: "PunchEvidence",
                 column: "SiteId");
@@ -783,7 +797,8 @@ namespace CyriLin.Data.Sqlite.Migrations
                 name: "IX_RotationSlots_RotationId_Index",
                 table: "RotationSlots",
                 columns: new[] { "RotationId", "Index" },
-                unique: true);
+                unique: true,
+                filter: "[RotationId] IS NOT NULL");
 
             migrationBuilder.CreateIndex(
                 name: "IX_RotationSlots_ShiftTemplateId",
