@@ -113,7 +113,9 @@ public partial class AttendanceViewModel : ObservableObject
         var raw = await joined.OrderByDescending(j => j.p.Timestamp)
             .Select(j => new { j.p.Id, j.p.Timestamp, j.p.UserId, j.Name, Device = j.p.Device!.Name, j.p.VerifyMode, j.p.VerifyCode, j.p.State,
                 IsMobile = j.x != null, Latitude = j.x == null ? null : j.x.Latitude, Longitude = j.x == null ? null : j.x.Longitude,
-                Accuracy = j.x == null ? null : j.x.AccuracyMeters, SiteId = j.x == null ? null : j.x.SiteId })
+                Accuracy = j.x == null ? null : j.x.AccuracyMeters, SiteId = j.x == null ? null : j.x.SiteId,
+                Distance = j.x == null ? null : j.x.DistanceMeters, OutOfZone = j.x != null && j.x.OutOfZone,
+                Suspicious = j.x != null && j.x.Suspicion != null, Offline = j.x != null && j.x.CapturedOffline })
             .Take(MaxRows).ToListAsync();
         var sites = await ctx.Sites.AsNoTracking().ToDictionaryAsync(s => s.Id);
 
@@ -123,17 +125,18 @@ public partial class AttendanceViewModel : ObservableObject
             {
                 // UTC timestamps are shown in local time. Other kinds are used unchanged.
                 var local = x.Timestamp.Kind == DateTimeKind.Utc ? DateTime.SpecifyKind(x.Timestamp.ToLocalTime(), DateTimeKind.Local) : x.Timestamp;
-                // A mobile punch is measured against its site: outside the radius is out of zone, and
-                // a GPS accuracy that reaches across the edge makes the call doubtful.
+                // A mobile punch keeps the distance measured when it was made; a site assigned later is
+                // measured now. A GPS accuracy that reaches across the edge makes the call doubtful.
                 var site = x.SiteId is { } sid ? sites.GetValueOrDefault(sid) : null;
-                double? distance = site != null && x.Latitude is { } lat && x.Longitude is { } lon
-                    ? CyriLin.Data.Mobile.Geofences.DistanceMeters(site.Latitude, site.Longitude, lat, lon) : null;
-                var outOfZone = distance > site?.RadiusMeters;
-                var doubtful = distance is { } dm && x.Accuracy is { } acc && Math.Abs(dm - site!.RadiusMeters) < acc;
+                var computed = x.Distance is null && site != null && x.Latitude is not null && x.Longitude is not null;
+                var distance = computed
+                    ? CyriLin.Data.Mobile.Geofences.DistanceMeters(site!.Latitude, site.Longitude, x.Latitude!.Value, x.Longitude!.Value)
+                    : x.Distance;
+                var doubtful = site != null && distance is { } dm && x.Accuracy is { } acc && Math.Abs(dm - site.RadiusMeters) < acc;
                 return new AttendanceRow(local, x.UserId, x.Name ?? $"#{x.UserId}", x.Device,
                     CyriLin.Core.Abstractions.VerifyCodes.Describe(x.VerifyMode, x.VerifyCode), Labels.State(x.State),
-                    x.Id, x.IsMobile, site?.Name, distance, outOfZone, Doubtful: doubtful,
-                    Latitude: x.Latitude, Longitude: x.Longitude, Accuracy: x.Accuracy);
+                    x.Id, x.IsMobile, site?.Name, distance, x.OutOfZone || (computed && distance > site!.RadiusMeters),
+                    x.Suspicious, x.Offline, doubtful, x.Latitude, x.Longitude, x.Accuracy, computed);
             }).ToList();
         foreach (var r in shown)
         {

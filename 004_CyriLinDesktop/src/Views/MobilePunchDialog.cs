@@ -35,15 +35,20 @@ public sealed class MobilePunchDialog : Window
 
         var e = info.Evidence;
         var site = info.Site;
-        double? distance = site != null && e.Latitude is double lat && e.Longitude is double lon
-            ? CyriLin.Data.Mobile.Geofences.DistanceMeters(site.Latitude, site.Longitude, lat, lon) : null;
+        // The distance measured when the punch was made; for a site assigned later, measured now.
+        double? distance = e.DistanceMeters ?? (site != null && e.Latitude is double lat && e.Longitude is double lon
+            ? CyriLin.Data.Mobile.Geofences.DistanceMeters(site.Latitude, site.Longitude, lat, lon) : null);
 
         var rows = new List<(string Label, string Value)>
         {
             (L.T("Fecha/hora"), info.Timestamp.ToString("yyyy-MM-dd HH:mm:ss")),
             (L.T("Estado"), info.State),
             (L.T("Sitio"), site?.Name ?? L.T("(ninguno asignado)")),
+            (L.T("Fuera de zona"), Si(e.OutOfZone) + (e.OutOfZoneReason is { } why ? " — " + why : "")),
+            (L.T("Sin conexión"), Si(e.CapturedOffline)),
         };
+        if (e.Suspicion is { } suspicion)
+            rows.Add((L.T("Sospechosa"), suspicion));
         if (distance is double d && site != null)
             rows.Add((L.T("Distancia al centro"), L.F("{0:N0} m (radio {1:N0} m)", d, site.RadiusMeters)));
         if (e.AccuracyMeters is double acc)
@@ -67,14 +72,16 @@ public sealed class MobilePunchDialog : Window
 
         var photo = new Border
         {
-            Width = 150, Height = 190, CornerRadius = new Avalonia.CornerRadius(8),
+            Width = 150, Height = 190, CornerRadius = new Avalonia.CornerRadius(8), ClipToBounds = true,
             Background = Avalonia.Media.Brushes.LightGray,
-            Child = new TextBlock
-            {
-                Text = L.T("Sin foto"),
-                HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
-                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-            },
+            Child = Photo(e.PhotoBase64) is { } bitmap
+                ? new Image { Source = bitmap, Stretch = Avalonia.Media.Stretch.UniformToFill }
+                : new TextBlock
+                {
+                    Text = L.T("Sin foto"),
+                    HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
+                    VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                },
         };
 
         var map = new IconButton { Icon = "map", Text = L.T("Abrir en el mapa"), IsEnabled = e.Latitude != null && e.Longitude != null };
@@ -106,6 +113,14 @@ public sealed class MobilePunchDialog : Window
     }
 
     static Control WithColumn(Control c, int col) { Grid.SetColumn(c, col); return c; }
+
+    /// <summary>The photo the app sent (JPEG or PNG in base64), or null when there is none or it is unreadable.</summary>
+    static Avalonia.Media.Imaging.Bitmap? Photo(string? base64)
+    {
+        if (string.IsNullOrEmpty(base64)) return null;
+        try { return new Avalonia.Media.Imaging.Bitmap(new MemoryStream(Convert.FromBase64String(base64))); }
+        catch { return null; }
+    }
 
     internal static string Si(bool b) => b ? L.T("Sí") : L.T("No");
 
