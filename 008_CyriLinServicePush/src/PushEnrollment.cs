@@ -36,10 +36,7 @@ public sealed class PushEnrollment : IBiometricEnrollment
             new HashSet<BiometricType> { BiometricType.Fingerprint, BiometricType.Face, BiometricType.Palm },
             new HashSet<BiometricType> { BiometricType.Fingerprint, BiometricType.Face, BiometricType.Palm });
         // Exposed through the capabilities so callers can check a template before uploading it.
-        c.Rejects = Rejects;
-        c.LongCards = true;
-        c.VerifyPerUser = Caps.VerifyPerUser;
-        Capabilities = c;
+        Capabilities = c with { Rejects = Rejects, LongCards = true, VerifyPerUser = Caps.VerifyPerUser };
     }
 
     /// <summary>
@@ -200,10 +197,10 @@ public sealed class PushEnrollment : IBiometricEnrollment
         // The extra note is added only while the clock has not reported its functions.
         string msg = L.T("Pedido enviado: en la próxima consulta el reloj pedirá la biometría y la enviará a la app.")
             + (Caps.IsKnown ? "" : " " + L.T("El reloj aún no informó sus funciones: si no lo admite, el error quedará en la bitácora."));
-        progress?.Report(new EnrollProgress(EnrollStage.Submitted, 0, 0, msg));
+        progress?.Report(new EnrollProgress(EnrollStage.Completed, 0, 0, msg));
         // Success means only that the command was queued; the biometric arrives later through the
         // clock's own check-in.
-        return new EnrollOutcome(true, EnrollStage.Submitted, msg, null);
+        return new EnrollOutcome(true, EnrollStage.Completed, msg, null);
     }
 
     /// <summary>

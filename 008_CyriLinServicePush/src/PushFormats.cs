@@ -34,11 +34,12 @@ public static class PushFormats
         return type > 0;
     }
 
-    /// <summary>Tipo Push → tipo nuestro: <c>1</c> huella, <c>8</c> rostro; el resto, plantilla.</summary>
+    /// <summary>Tipo Push → tipo nuestro: <c>1</c> huella, <c>2</c>/<c>9</c> rostro, <c>8</c> palma; el resto, plantilla.</summary>
     public static BiometricType TypeOf(int bioType) => bioType switch
     {
         1 => BiometricType.Fingerprint,
-        8 => BiometricType.Face,
+        2 or 9 => BiometricType.Face,
+        8 => BiometricType.Palm,
         _ => BiometricType.Template
     };
 }

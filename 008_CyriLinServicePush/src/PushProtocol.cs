@@ -120,7 +120,7 @@ public static class PushProtocol
             int workcode = cols.Length > 4 && int.TryParse(cols[4], out int wc) ? wc : 0;
             punches.Add(new AttendancePunch(
                 cols[0].Trim(), when, MapVerify(verifyCode), MapState(stateCode), workcode,
-                VerifyCode: verifyCode, StateCode: stateCode));
+                RawVerifyCode: verifyCode, RawState: stateCode));
         }
         return punches;
     }

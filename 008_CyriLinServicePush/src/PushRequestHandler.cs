@@ -416,7 +416,11 @@ public sealed class PushRequestHandler(IDbContextFactory<CyriLinDbContext> dbFac
             .ToListAsync(ct);
 
         if (cmds.Count == 0)
+        {
+            // Las opciones recién informadas se guardan aunque no haya nada que enviar.
+            await db.SaveChangesAsync(ct);
             return "OK";
+        }
 
         var sentUtc = DateTime.UtcNow;
         foreach (var c in cmds)

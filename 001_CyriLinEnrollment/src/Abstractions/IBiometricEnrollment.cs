@@ -3,7 +3,7 @@ using CyriLin.Core.Abstractions;
 namespace CyriLin.Enrollment.Abstractions;
 
 /// <summary>Tipo de dato biométrico.</summary>
-public enum BiometricType { Fingerprint = 1, Face = 2, Palm = 3 }
+public enum BiometricType { Fingerprint = 1, Face = 2, Palm = 3, Template = 4 }
 
 /// <summary>
 /// Contrato de ENROLAMIENTO biométrico, estable e independiente del hardware. Cada driver lo implementa

@@ -8,6 +8,11 @@ using ZkClock;
 
 namespace CyriLin.Tests.Data;
 
+/// <summary>Tests that set the global licence gate (<see cref="LicenseGate.IsAllowed"/>); they run alone.</summary>
+[CollectionDefinition("LicenseGate", DisableParallelization = true)]
+public sealed class LicenseGateCollection;
+
+[Collection("LicenseGate")]
 public class SyncTests
 {
     private const string Clock = """

@@ -11,6 +11,8 @@ namespace CyriLin.Service;
 /// </summary>
 public sealed partial class SettingsDbContextFactory : IDbContextFactory<CyriLinDbContext>
 {
+    private readonly DbContextOptions<CyriLinDbContext> _options;
+
     public SettingsDbContextFactory(SchedulerSettings settings) => _options = Build(settings);
 
     public static DbContextOptions<CyriLinDbContext> Build(SchedulerSettings s)
