@@ -18,6 +18,10 @@ using CyriLin.Service.Push;
 
 namespace CyriLin.Tests.Desktop;
 
+/// <summary>Desktop tests share one headless session and the globals (licence gate, language): they run alone.</summary>
+[CollectionDefinition("Desktop", DisableParallelization = true)]
+public sealed class DesktopCollection;
+
 /// <summary>The desktop's start: the login window over a new SQLite file, the first administrator,
 /// the main window with its menu, and a refused password. Runs on Avalonia's headless platform; desktop
 /// test classes share the "Desktop" collection so that they never run at the same time.</summary>
