@@ -80,7 +80,8 @@ public partial class DatabaseModeViewModel : ObservableObject
         _companyName = companyName ?? (() => null);
         _settingsFile = settingsFile ?? DatabaseSettings.DefaultFile;
         _deployFile = deployFile ?? DeploySettings.DefaultFile;
-        CurrentText = L.F("En uso ahora: {0}", currentLabel);
+        _currentLabel = currentLabel;
+        L.Changed += () => OnPropertyChanged(nameof(CurrentText));
 
         Modes = new[]
         {
@@ -96,7 +97,7 @@ public partial class DatabaseModeViewModel : ObservableObject
             Database = saved.Database;
             User = saved.User;
             Trust = saved.TrustServerCertificate;
-            HasSavedPassword = saved.ProtectedPassword is not null;
+            HasSavedPassword = !string.IsNullOrEmpty(saved.ProtectedPassword);
         }
 
         var deleteSaved = DeploySettings.Load(_deployFile);
@@ -118,7 +119,8 @@ public partial class DatabaseModeViewModel : ObservableObject
         SelectedAddress = Addresses.FirstOrDefault();
     }
 
-    public string CurrentText { get; }
+    public string CurrentText => L.F("En uso ahora: {0}", _currentLabel);
+    private readonly string _currentLabel;
     public IReadOnlyList<DatabaseModeCard> Modes { get; }
 
     /// <summary>Pregunta de sí/no (la responde la ventana). Devuelve true si acepta.</summary>

@@ -26,7 +26,8 @@ public partial class DatabaseSettingsViewModel : ObservableObject
     public DatabaseSettingsViewModel(string currentProvider, string currentLabel, string localSqliteConnection)
     {
         _localSqlite = localSqliteConnection;
-        CurrentText = L.F("En uso ahora: {0}", currentLabel);
+        _currentLabel = currentLabel;
+        L.Changed += () => OnPropertyChanged(nameof(CurrentText));
 
         var s = DatabaseSettings.Load();
         if (s != null)
@@ -53,7 +54,8 @@ public partial class DatabaseSettingsViewModel : ObservableObject
     public ObservableCollection<string> Log { get; } = new();
 
     /// <summary>Línea del encabezado: cuál base está en uso ahora mismo.</summary>
-    public string CurrentText { get; }
+    public string CurrentText => L.F("En uso ahora: {0}", _currentLabel);
+    private readonly string _currentLabel;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsSqlite))]
@@ -169,7 +171,7 @@ public partial class DatabaseSettingsViewModel : ObservableObject
             };
             // SQLite needs no password, but SQL Server settings are never written without one, and
             // the file stays untouched.
-            if (s.IsSqlServer && s.ProtectedPassword == null)
+            if (s.IsSqlServer && string.IsNullOrEmpty(s.ProtectedPassword))
             {
                 Show(L.T("Para usar SQL Server escriba la contraseña."), true);
                 return;
@@ -178,7 +180,7 @@ public partial class DatabaseSettingsViewModel : ObservableObject
             // Clearing the typed password keeps plaintext out of the view model, and
             // HasSavedPassword switches PasswordHint to the "saved" text.
             Password = "";
-            HasSavedPassword = s.ProtectedPassword != null;
+            HasSavedPassword = !string.IsNullOrEmpty(s.ProtectedPassword);
             Show(L.F("Ajustes guardados ({0}). El cambio de base se aplica al reiniciar la app.",
                 s.IsSqlServer ? "SQL Server" : "SQLite"), false);
             // The audit entry always goes to the local SQLite file, whichever provider was just

@@ -35,6 +35,8 @@ public partial class LicenseViewModel : ObservableObject
         // The gate reads this view model's live State through the lambda, so it follows every
         // later Set. Each new instance replaces the gate that an earlier one installed.
         LicenseGate.IsAllowed = () => IsAllowed;
+        // Every text of the page comes from L, so a language change re-reads them all.
+        L.Changed += () => OnPropertyChanged(string.Empty);
     }
 
     /// <summary>Se dispara cada vez que cambia el estado de la licencia.</summary>

@@ -146,8 +146,9 @@ public partial class MainWindowViewModel : ObservableObject
             if (e.PropertyName == "Name")
                 OnPropertyChanged(nameof(HasCompanyName));
         };
-        // LogoutText is computed from the current language, so it is re-raised on every change.
-        L.Changed += () => OnPropertyChanged(nameof(LogoutText));
+        // LogoutText, LogoutTip and UserText are computed from the current language, so they are
+        // re-raised on every change.
+        L.Changed += () => { OnPropertyChanged(nameof(LogoutText)); OnPropertyChanged(nameof(LogoutTip)); OnPropertyChanged(nameof(UserText)); };
 
         Sites = new SitesViewModel(db, Status);
         Users = new UsersViewModel(db, Status, CurrentUser.UserName);
@@ -548,6 +549,13 @@ public partial class MainWindowViewModel : ObservableObject
             await Attendance.SearchAsync();
             await Employees.SearchAsync();
             await Enrollment.SearchAsync();
+            // Users and the audit log are loaded only for administrators (InitializeAsync).
+            if (IsAdmin)
+            {
+                await Users.LoadAsync();
+                await Audit.LoadActionsAsync();
+                await Audit.SearchAsync();
+            }
             Status.Info(L.T("Idioma cambiado a español."));
         }
         catch

@@ -57,6 +57,7 @@ public partial class UsersViewModel : ObservableObject
         _isActive = true;
         _password = "";
         _password2 = "";
+        L.Changed += () => OnPropertyChanged(nameof(RolesHelp));
     }
 
     public ObservableCollection<AppUserRow> Rows { get; }
