@@ -28,9 +28,10 @@ public sealed class DesktopCollection;
 [Collection("Desktop")]
 public sealed class LoginWindowTests : IDisposable
 {
-    /// <summary>The desktop's App on the headless platform, one session for the whole test assembly.</summary>
+    /// <summary>The desktop's App on the headless platform, one session for the whole test assembly; drawn with
+    /// Skia, so that images (the QR code) hold their pixels.</summary>
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(LoginWindowTests).Assembly);
 
