@@ -1,5 +1,6 @@
 using System.Net.Mail;
 using Avalonia.Media;
+using Avalonia.Threading;
 using CyriLin.Core.Localization;
 using CyriLin.Data;
 using CyriLin.Data.Licensing;
@@ -35,8 +36,9 @@ public partial class LicenseViewModel : ObservableObject
         // The gate reads this view model's live State through the lambda, so it follows every
         // later Set. Each new instance replaces the gate that an earlier one installed.
         LicenseGate.IsAllowed = () => IsAllowed;
-        // Every text of the page comes from L, so a language change re-reads them all.
-        L.Changed += () => OnPropertyChanged(string.Empty);
+        // Every text of the page comes from L, so a language change re-reads them all, on the UI
+        // thread where the page's buttons and progress bar read them.
+        L.Changed += () => Dispatcher.UIThread.Post(() => OnPropertyChanged(string.Empty));
     }
 
     /// <summary>Se dispara cada vez que cambia el estado de la licencia.</summary>

@@ -1177,6 +1177,7 @@ internal static class EnUi
         ["Ajustar hora del reloj"] = "Set the clock time",
         ["Conectando a {0}…"] = "Connecting to {0}…",
         ["Listo."] = "Done.",
+        ["Listo. Base de datos: {0}"] = "Ready. Database: {0}",
         ["Guardando en la base…"] = "Saving to the database…",
         ["Enviando a {0} ({1} de {2})…"] = "Sending to {0} ({1} of {2})…",
         ["Importación completa."] = "Import complete.",

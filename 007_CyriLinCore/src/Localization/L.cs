@@ -35,7 +35,8 @@ public static class L
     {
         Language = code == "en" ? "en" : "es";
         var culture = Language == "en" ? English : Spanish;
-        CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = culture;
+        // Only the defaults: a culture set on the thread is undone when the async method that set it
+        // returns (the language menu's command is one), and would then hide these on the UI thread.
         CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = culture;
         Changed?.Invoke();
     }

@@ -78,7 +78,7 @@ public sealed class AdministrationTests : IDisposable
     }
 
     [Fact]
-    public Task ViewerMadeOnTheUsersPageSeesOnlyTodayAndReports_AWeakPasswordIsRefused() => Session.Dispatch(async () =>
+    public Task UsersPage_AWeakPasswordIsRefused_AViewerSeesTodayAndReports_ResetAndDeactivate() => Session.Dispatch(async () =>
     {
         var shell = await AdminShellAsync();
         var users = shell.Users;
@@ -99,6 +99,16 @@ public sealed class AdministrationTests : IDisposable
 
         var viewer = Shell((await LogInAsync("consulta", "Clave2024y"))!);
         Assert.Equal(new[] { "hoy", "reportes" }, viewer.Pages.Where(p => p.IsPage).Select(p => p.Key));
+
+        // A reset password replaces the old one; a deactivated user can no longer sign in.
+        users.Selected = users.Rows.Single(r => r.UserName == "consulta");
+        users.Password = users.Password2 = "Nueva2024z";
+        await users.ResetPasswordCommand.ExecuteAsync(null);
+        Assert.Null(await LogInAsync("consulta", "Clave2024y"));
+        Assert.NotNull(await LogInAsync("consulta", "Nueva2024z"));
+        users.IsActive = false;
+        await users.SaveCommand.ExecuteAsync(null);
+        Assert.Null(await LogInAsync("consulta", "Nueva2024z"));
         return true;
     }, CancellationToken.None);
 
@@ -115,6 +125,25 @@ public sealed class AdministrationTests : IDisposable
         Assert.Equal(L.T("No puede quitarse a sí mismo el rol de administrador ni desactivarse."), shell.Status.Message);
         await users.LoadAsync();
         Assert.Equal(AppRole.Admin, users.Rows.Single(r => r.UserName == "admin").Role);
+        return true;
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task EnglishFromTheLanguageMenuTranslatesTextsAndFormatsDates() => Session.Dispatch(async () =>
+    {
+        var shell = await AdminShellAsync();
+        try
+        {
+            L.SetLanguage("es"); // as App does at start
+            await shell.SetLanguageCommand.ExecuteAsync("en");
+            Assert.Equal("No license", shell.License.StatusText);
+            Assert.Equal("Tuesday, December 15, 2026", new DateTime(2026, 12, 15).ToString("D"));
+            Assert.Equal("en", SkinService.ReadSetting("lang"));
+        }
+        finally
+        {
+            L.SetLanguage("es");
+        }
         return true;
     }, CancellationToken.None);
 
