@@ -4,6 +4,7 @@ using System.Threading.Channels;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CyriLin.Core.Entities;
+using CyriLin.Core.Localization;
 using CyriLin.Data;
 
 namespace CyriLin.Desktop.ViewModels;
@@ -12,13 +13,25 @@ namespace CyriLin.Desktop.ViewModels;
 public sealed partial class ClockSyncNode : ObservableObject
 {
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(StateText))]
     private ClockSyncState _state;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(StateText))]
     private int _count;
 
     [ObservableProperty]
     private string? _error;
+
+    /// <summary>El estado como se lee en el overlay; el detalle de un error va en el registro por reloj.</summary>
+    public string StateText => State switch
+    {
+        ClockSyncState.Connecting => L.T("Conectando"),
+        ClockSyncState.Downloading => L.F("Descargando: {0} marcas", Count),
+        ClockSyncState.Done => L.F("Terminado: {0} marcas nuevas", Count),
+        ClockSyncState.Error => L.T("Con error"),
+        _ => L.T("En espera"),
+    };
 
     public ClockSyncNode(string name)
     {

@@ -33,9 +33,9 @@ public static class TodayCharts
             if (t >= new TimeOnly(5, 0) && idx < slots.Count) counts[idx]++;
         }
         var byHour = slots.Select((b, i) => new ChartPoint(b.ToString("HH:mm"), counts[i])).ToList();
-        // This is the most common scheduled start among people who clocked in. It is null when
-        // nobody did.
-        var firstBucket = todays.Where(d => d.In is not null).GroupBy(d => d.ScheduledStart!.Value.ToString("HH:mm"))
+        // This is the most common scheduled start among people with a shift who clocked in. It is
+        // null when nobody did.
+        var firstBucket = todays.Where(d => d.In is not null && d.ScheduledStart is not null).GroupBy(d => d.ScheduledStart!.Value.ToString("HH:mm"))
             .OrderByDescending(g => g.Count()).Select(g => g.Key).FirstOrDefault();
 
         // Totales del día (mismo cálculo de estado que el analítico).
