@@ -29,7 +29,7 @@ public partial class ShiftEditor : ObservableObject
     [ObservableProperty] private decimal? _lateTolerance;
     [ObservableProperty] private decimal? _earlyTolerance;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Summary), nameof(BreakEnabled))]
-    private BreakOption _break;
+    private BreakOption _break = BreakOption.All[0];
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Summary))]
     private decimal? _breakMinutes;
     [ObservableProperty] private decimal? _overtimeAfter;
