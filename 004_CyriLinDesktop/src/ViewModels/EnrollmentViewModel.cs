@@ -183,6 +183,9 @@ public partial class EnrollmentViewModel : ObservableObject
         IEnumerable<Employee> q = empleados;
         if (!string.IsNullOrEmpty(f))
             q = q.Where(e => e.UserId.Contains(f, StringComparison.OrdinalIgnoreCase) || e.Name.Contains(f, StringComparison.OrdinalIgnoreCase));
+        // Clearing the list makes the grid drop its selection; the employee is selected again by code
+        // so the callers' LoadTemplatesAsync and the next command still see them.
+        var keep = Selected?.UserId;
         Employees.Clear();
         foreach (var e in q)
         {
@@ -190,6 +193,7 @@ public partial class EnrollmentViewModel : ObservableObject
             var hInfo = huellas.TryGetValue(e.UserId, out var i) ? i : (0, (string?)null);
             Employees.Add(new EnrollEmployeeRow(e.UserId, e.Name, e.CardNumber, e.IsActive, hInfo.Item1, caras.Contains(e.UserId), e.Privilege, e.Password, "", palmas.Contains(e.UserId) ? 1 : 0, e.VerifyMode));
         }
+        if (keep is not null) Selected = Employees.FirstOrDefault(e => e.UserId == keep);
     });
 
     /// <summary>
@@ -203,8 +207,12 @@ public partial class EnrollmentViewModel : ObservableObject
         if (Selected is null) return;
         await using var ctx = await _db.CreateDbContextAsync();
         var devs = await ctx.Devices.AsNoTracking().ToDictionaryAsync(d => d.Id, d => d.Name);
-        foreach (var t in await ctx.Set<CyriLin.Enrollment.Data.StoredTemplate>().AsNoTracking()
-            .Where(t => t.UserId == Selected.UserId).OrderBy(t => t.Type).ThenBy(t => t.Index).ToListAsync())
+        var stored = await ctx.Set<CyriLin.Enrollment.Data.StoredTemplate>().AsNoTracking()
+            .Where(t => t.UserId == Selected.UserId).OrderBy(t => t.Type).ThenBy(t => t.Index).ToListAsync();
+        // Two loads can overlap (the selection restored by SearchAsync, then the caller's own load):
+        // the list is cleared again just before it is filled, so it never holds both.
+        Templates.Clear();
+        foreach (var t in stored)
             Templates.Add(new TemplateRow(t.Type, t.Index,
                 t.SourceDeviceId is int d && devs.TryGetValue(d, out var n) ? n : "-",
                 t.UpdatedUtc.ToLocalTime(), t.Data?.Length ?? 0, t.Format));

@@ -88,7 +88,7 @@ public partial class UsbEnrollViewModel : ObservableObject
                         Sample = p.Sample;
                         // IsError reflects only the latest report, so a later non-error stage
                         // clears an earlier error.
-                        IsError = p.Stage == EnrollStage.Failed;
+                        IsError = p.Stage == EnrollStage.SampleRejected;
                     });
 
                     // La pasada entera (capturar y promediar) también fuera del hilo de UI.

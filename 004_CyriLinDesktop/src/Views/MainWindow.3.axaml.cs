@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         await new FingerDialog { DataContext = fingerDialog }.ShowDialog(this);
     }
 
-    private async Task EditEmployeeAsync(string userId)
+    private async Task EditEmployeeAsync(string? userId)
     {
         if (_vm == null) return;
         // Captured once so the save callback and every step after the dialog use the same view
