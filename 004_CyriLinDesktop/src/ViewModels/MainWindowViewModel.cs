@@ -531,17 +531,23 @@ public partial class MainWindowViewModel : ObservableObject
     public LanguageOption CurrentLanguage => Languages.First(l => l.Code == L.Language);
 
     [RelayCommand]
-    private async Task SetLanguage(string code)
+    private Task SetLanguage(string code)
     {
         // Picking the current language does nothing and skips the reloads.
         if (code == L.Language)
-            return;
+            return Task.CompletedTask;
 
         // The language is switched and saved before the lists reload, so they reload with
-        // translated text.
+        // translated text. It is switched outside the async reload: the culture set inside an
+        // async method is undone when that method returns.
         L.SetLanguage(code);
         SkinService.WriteSetting("lang", code);
         OnPropertyChanged(nameof(CurrentLanguage));
+        return ReloadTranslatedAsync();
+    }
+
+    private async Task ReloadTranslatedAsync()
+    {
         try
         {
             await Devices.LoadAsync();

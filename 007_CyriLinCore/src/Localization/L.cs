@@ -35,8 +35,7 @@ public static class L
     {
         Language = code == "en" ? "en" : "es";
         var culture = Language == "en" ? English : Spanish;
-        // Only the defaults: a culture set on the thread is undone when the async method that set it
-        // returns (the language menu's command is one), and would then hide these on the UI thread.
+        CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = culture;
         CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = culture;
         Changed?.Invoke();
     }
