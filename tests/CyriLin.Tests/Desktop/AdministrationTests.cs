@@ -21,25 +21,8 @@ namespace CyriLin.Tests.Desktop;
 /// <summary>The administration pages through the view models the main window builds: users, audit log,
 /// the database-mode QR code and updates. These jobs do not ask for the licence.</summary>
 [Collection("Desktop")]
-public sealed class AdministrationTests : IDisposable
+public sealed class AdministrationTests : DesktopTest
 {
-    private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(AdministrationTests).Assembly);
-
-    private readonly string _dir = Directory.CreateTempSubdirectory("cyrilin-admin-").FullName;
-    private readonly IDbContextFactory<CyriLinDbContext> _db;
-    private readonly Func<bool> _gate = LicenseGate.IsAllowed;
-
-    public AdministrationTests()
-    {
-        SkinService.SettingsDirectory = _dir;
-        _db = new SimpleDbContextFactory(false, $"Data Source={Path.Combine(_dir, "test.db")};Pooling=False");
-    }
-
-    public void Dispose()
-    {
-        LicenseGate.IsAllowed = _gate;
-        Directory.Delete(_dir, true);
-    }
 
     /// <summary>Signs in through the login view model as the login window does; null when refused.</summary>
     private async Task<AppUser?> LogInAsync(string user, string password)

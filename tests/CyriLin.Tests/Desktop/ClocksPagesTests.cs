@@ -17,14 +17,10 @@ namespace CyriLin.Tests.Desktop;
 /// <summary>Pages Hoy, Marcas and Relojes: their jobs through the view models the main window builds, against the
 /// stand-in clock, behind the licence gate opened by the test's own developer bypass.</summary>
 [Collection("Desktop")]
-public sealed class ClocksPagesTests : IDisposable
+public sealed class ClocksPagesTests : DesktopTest
 {
-    private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(LoginWindowTests).Assembly);
     private static readonly string Today = DateTime.Today.ToString("yyyy-MM-dd");
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("cyrilin-clocks-").FullName;
-    private readonly IDbContextFactory<CyriLinDbContext> _db;
-    private readonly Func<bool> _gate = LicenseGate.IsAllowed;
     private readonly ZkClockServer _clock = ZkClockServer.Start($"""
         user|1|1001|Ana Peña
         user|2|1002|Luis
@@ -34,17 +30,10 @@ public sealed class ClocksPagesTests : IDisposable
         punch|1001|{Today} 12:02:00|1|1
         """);
 
-    public ClocksPagesTests()
+    public override void Dispose()
     {
-        SkinService.SettingsDirectory = _dir;
-        _db = new SimpleDbContextFactory(false, $"Data Source={Path.Combine(_dir, "test.db")};Pooling=False");
-    }
-
-    public void Dispose()
-    {
-        LicenseGate.IsAllowed = _gate;
         _clock.Dispose();
-        Directory.Delete(_dir, true);
+        base.Dispose();
     }
 
     /// <summary>The main window's view model over a new database, as App builds it, with the licence bypassed here only.</summary>

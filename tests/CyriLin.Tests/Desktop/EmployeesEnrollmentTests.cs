@@ -20,25 +20,8 @@ namespace CyriLin.Tests.Desktop;
 /// <summary>The Empleados and Enrolamiento pages through the view models the shell builds, over a new SQLite
 /// file and the stand-in clock; the licence is opened for the test only and put back afterwards.</summary>
 [Collection("Desktop")]
-public sealed class EmployeesEnrollmentTests : IDisposable
+public sealed class EmployeesEnrollmentTests : DesktopTest
 {
-    private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(LoginWindowTests).Assembly);
-
-    private readonly string _dir = Directory.CreateTempSubdirectory("cyrilin-enroll-").FullName;
-    private readonly IDbContextFactory<CyriLinDbContext> _db;
-    private readonly Func<bool> _gate = LicenseGate.IsAllowed;
-
-    public EmployeesEnrollmentTests()
-    {
-        SkinService.SettingsDirectory = _dir;
-        _db = new SimpleDbContextFactory(false, $"Data Source={Path.Combine(_dir, "test.db")};Pooling=False");
-    }
-
-    public void Dispose()
-    {
-        LicenseGate.IsAllowed = _gate;
-        Directory.Delete(_dir, true);
-    }
 
     private static Device Clock(ZkClockServer clock) =>
         new() { Name = "Entrada", DriverId = "zkteco-tcp", Host = "127.0.0.1", Port = clock.Port, IsActive = true };

@@ -26,25 +26,12 @@ public sealed class DesktopCollection;
 /// the main window with its menu, and a refused password. Runs on Avalonia's headless platform; desktop
 /// test classes share the "Desktop" collection so that they never run at the same time.</summary>
 [Collection("Desktop")]
-public sealed class LoginWindowTests : IDisposable
+public sealed class LoginWindowTests : DesktopTest
 {
     /// <summary>The desktop's App on the headless platform, one session for the whole test assembly; drawn with
     /// Skia, so that images (the QR code) hold their pixels.</summary>
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
-
-    private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(LoginWindowTests).Assembly);
-
-    private readonly string _dir = Directory.CreateTempSubdirectory("cyrilin-desktop-").FullName;
-    private readonly Microsoft.EntityFrameworkCore.IDbContextFactory<CyriLinDbContext> _db;
-
-    public LoginWindowTests()
-    {
-        SkinService.SettingsDirectory = _dir;
-        _db = new SimpleDbContextFactory(false, $"Data Source={Path.Combine(_dir, "test.db")};Pooling=False");
-    }
-
-    public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>Shows the login window as App does and waits for its view model to be ready.</summary>
     private async Task<(LoginWindow Window, LoginViewModel Vm)> OpenLoginAsync()

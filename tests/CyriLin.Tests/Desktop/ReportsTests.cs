@@ -22,21 +22,9 @@ namespace CyriLin.Tests.Desktop;
 /// <summary>The Reportes page: the gallery, Primero y último, the attendance reports and the inconsistency
 /// reports, through the view models as the main window builds them, over the fortnight 2025-11-01..15.</summary>
 [Collection("Desktop")]
-public sealed class ReportsTests : IDisposable
+public sealed class ReportsTests : DesktopTest
 {
-    private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(ReportsTests).Assembly);
     private static readonly DateTime Day1 = new(2025, 11, 1);
-
-    private readonly string _dir = Directory.CreateTempSubdirectory("cyrilin-reports-").FullName;
-    private readonly IDbContextFactory<CyriLinDbContext> _db;
-
-    public ReportsTests()
-    {
-        SkinService.SettingsDirectory = _dir;
-        _db = new SimpleDbContextFactory(false, $"Data Source={Path.Combine(_dir, "test.db")};Pooling=False");
-    }
-
-    public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>Employees 1001.. on an 08:00–17:00 shift Monday to Friday, punching 07:55 and 17:05 on each
     /// working day of the fortnight, but 1001 (Ana) comes at 08:30 on the 5th and not at all on the 12th.</summary>
