@@ -25,7 +25,6 @@ public sealed class ZkClockServer : IDisposable
     private readonly List<ClockPunch> _punches = [];
     private readonly List<ClockFinger> _fingers = [];
     private readonly Dictionary<string, string> _options = new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<Connection> _connections = [];
     private readonly TcpListener _listener;
     private readonly CancellationTokenSource _stop = new();
     private TimeSpan _offset;
@@ -72,18 +71,6 @@ public sealed class ZkClockServer : IDisposable
     public ClockPunch[] Punches { get { lock (_gate) return [.. _punches]; } }
     public ClockFinger[] Fingers { get { lock (_gate) return [.. _fingers]; } }
 
-    /// <summary>
-    /// Sends an event (command 500, <paramref name="code"/> in the session field) to every connected
-    /// client, as the clock does when a card is read.
-    /// </summary>
-    public void RaiseEvent(ushort code, byte[] data)
-    {
-        Connection[] all;
-        lock (_connections) all = [.. _connections];
-        foreach (var c in all)
-            c.SendAsync(500, code, 0, data).GetAwaiter().GetResult();
-    }
-
     public void Dispose()
     {
         _stop.Cancel();
@@ -103,8 +90,6 @@ public sealed class ZkClockServer : IDisposable
 
     private sealed class Connection(NetworkStream stream)
     {
-        private readonly SemaphoreSlim _write = new(1, 1);
-
         public async Task SendAsync(ushort command, ushort session, ushort replyId, byte[] data)
         {
             var packet = new byte[8 + data.Length];
@@ -117,9 +102,7 @@ public sealed class ZkClockServer : IDisposable
             Magic.CopyTo(frame, 0);
             BinaryPrimitives.WriteUInt32LittleEndian(frame.AsSpan(4), (uint)packet.Length);
             packet.CopyTo(frame, 8);
-            await _write.WaitAsync();
-            try { await stream.WriteAsync(frame); }
-            finally { _write.Release(); }
+            await stream.WriteAsync(frame);
         }
     }
 
@@ -128,7 +111,6 @@ public sealed class ZkClockServer : IDisposable
         using var _ = client;
         var stream = client.GetStream();
         var conn = new Connection(stream);
-        lock (_connections) _connections.Add(conn);
         ushort session = 0;
         var authorised = false;
         byte[]? outgoing = null;   // table prepared by 1503, read by 1504
@@ -187,10 +169,6 @@ public sealed class ZkClockServer : IDisposable
             }
         }
         catch (Exception e) when (e is IOException or EndOfStreamException or OperationCanceledException or ObjectDisposedException) { }
-        finally
-        {
-            lock (_connections) _connections.Remove(conn);
-        }
     }
 
     /// <summary>One command of an authorised session, under the data lock: reply code and payload.</summary>
