@@ -18,18 +18,18 @@ public static class UpdateService
     private static UpdateManager Manager(UpdateSettings s) =>
         new(s.Url, new UpdateOptions { ExplicitChannel = s.Channel });
 
-    /// <summary>Solo lee la instalación propia; la carpeta del programa hace de origen.</summary>
-    private static UpdateManager? Installation()
+    /// <summary>Solo lee la instalación propia, una vez; la carpeta del programa hace de origen.</summary>
+    private static readonly Lazy<UpdateManager?> Installation = new(() =>
     {
         try { return new UpdateManager(AppContext.BaseDirectory); }
         catch { return null; }
-    }
+    });
 
-    public static bool IsInstalled => Installation()?.IsInstalled == true;
+    public static bool IsInstalled => Installation.Value?.IsInstalled == true;
 
     /// <summary>La versión instalada; fuera del instalador, la del ensamblado.</summary>
     public static string CurrentVersion =>
-        (Installation() is { IsInstalled: true } m ? m.CurrentVersion?.ToString() : null)
+        (Installation.Value is { IsInstalled: true } m ? m.CurrentVersion?.ToString() : null)
         ?? typeof(UpdateService).Assembly.GetName().Version?.ToString(3) ?? "";
 
     /// <summary>La versión nueva del canal, o null si la app está al día.</summary>

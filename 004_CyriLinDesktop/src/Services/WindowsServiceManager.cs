@@ -16,12 +16,13 @@ public enum ServiceState { Unknown, NotInstalled, Stopped, Running, Pending }
 /// </summary>
 public static class WindowsServiceManager
 {
-    public static ServiceState GetState()
+    /// <summary>El estado del servicio <paramref name="serviceName"/>; por omisión, el de descarga.</summary>
+    public static ServiceState GetState(string serviceName = SchedulerPaths.ServiceName)
     {
         if (!OperatingSystem.IsWindows()) return ServiceState.Unknown;
         try
         {
-            using var sc = new ServiceController(SchedulerPaths.ServiceName);
+            using var sc = new ServiceController(serviceName);
             return sc.Status switch
             {
                 ServiceControllerStatus.Running => ServiceState.Running,

@@ -132,7 +132,7 @@ public partial class AttendanceViewModel : ObservableObject
                 var distance = computed
                     ? CyriLin.Data.Mobile.Geofences.DistanceMeters(site!.Latitude, site.Longitude, x.Latitude!.Value, x.Longitude!.Value)
                     : x.Distance;
-                var doubtful = site != null && distance is { } dm && x.Accuracy is { } acc && Math.Abs(dm - site.RadiusMeters) < acc;
+                var doubtful = CyriLin.Data.Mobile.SelfService.IsDoubtful(distance, site?.RadiusMeters, x.Accuracy);
                 return new AttendanceRow(local, x.UserId, x.Name ?? $"#{x.UserId}", x.Device,
                     CyriLin.Core.Abstractions.VerifyCodes.Describe(x.VerifyMode, x.VerifyCode), Labels.State(x.State),
                     x.Id, x.IsMobile, site?.Name, distance, x.OutOfZone || (computed && distance > site!.RadiusMeters),

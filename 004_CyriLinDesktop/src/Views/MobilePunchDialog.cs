@@ -35,16 +35,19 @@ public sealed class MobilePunchDialog : Window
 
         var e = info.Evidence;
         var site = info.Site;
-        // The distance measured when the punch was made; for a site assigned later, measured now.
-        double? distance = e.DistanceMeters ?? (site != null && e.Latitude is double lat && e.Longitude is double lon
-            ? CyriLin.Data.Mobile.Geofences.DistanceMeters(site.Latitude, site.Longitude, lat, lon) : null);
+        // The distance measured when the punch was made; for a site assigned later, measured now, and then
+        // out of zone beyond the radius, as the Marcas grid shows it.
+        var computed = e.DistanceMeters is null && site != null && e.Latitude is double && e.Longitude is double;
+        double? distance = computed
+            ? CyriLin.Data.Mobile.Geofences.DistanceMeters(site!.Latitude, site.Longitude, e.Latitude!.Value, e.Longitude!.Value)
+            : e.DistanceMeters;
 
         var rows = new List<(string Label, string Value)>
         {
             (L.T("Fecha/hora"), info.Timestamp.ToString("yyyy-MM-dd HH:mm:ss")),
             (L.T("Estado"), info.State),
             (L.T("Sitio"), site?.Name ?? L.T("(ninguno asignado)")),
-            (L.T("Fuera de zona"), Si(e.OutOfZone) + (e.OutOfZoneReason is { } why ? " — " + why : "")),
+            (L.T("Fuera de zona"), Si(e.OutOfZone || (computed && distance > site!.RadiusMeters)) + (e.OutOfZoneReason is { } why ? " — " + why : "")),
             (L.T("Sin conexión"), Si(e.CapturedOffline)),
         };
         if (e.Suspicion is { } suspicion)
@@ -56,7 +59,7 @@ public sealed class MobilePunchDialog : Window
             rows.Add((L.T("Precisión del GPS"), L.F("{0:N0} m", acc)));
             // La precisión alcanza el borde del círculo: no se sabe de qué lado quedó.
             if (distance is double dd && site != null)
-                rows.Add((L.T("Dudosa (la precisión cruza el borde)"), Si(Math.Abs(dd - site.RadiusMeters) < acc)));
+                rows.Add((L.T("Dudosa (la precisión cruza el borde)"), Si(CyriLin.Data.Mobile.SelfService.IsDoubtful(dd, site.RadiusMeters, acc))));
         }
 
         var details = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,12,*"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top };
