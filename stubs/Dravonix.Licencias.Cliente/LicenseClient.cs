@@ -10,7 +10,7 @@ public sealed class LicenseClient
     public LicenseClient(LicenseOptions options, HttpClient? http = null) => _server = options.BaseAddress;
 
     /// <summary>Sends one request to the licence server; returns its refusal.</summary>
-    public Task<LicenseText> PostAsync(string action, IReadOnlyDictionary<string, string?> fields, CancellationToken ct = default)
+    public Task<LicenseText> PostAsync(string action, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
         return Task.FromResult(new LicenseText("LicNoServer", _server?.ToString()));

@@ -30,16 +30,14 @@ public sealed class LicenseManager(LicenseOptions options, LicenseStore store, L
     };
 
     public Task<LicenseState> StartTrialAsync(string email, string? name, string? company, CancellationToken ct = default)
-        => SendAsync("trial", new() { ["email"] = email, ["name"] = name, ["company"] = company }, ct);
+        => SendAsync("trial", ct);
 
     public Task<LicenseState> ActivateAsync(string key, string email, string? name, string? company, CancellationToken ct = default)
-        => SendAsync("activate", new() { ["key"] = key, ["email"] = email, ["name"] = name, ["company"] = company }, ct);
+        => SendAsync("activate", ct);
 
-    public Task<LicenseState> RevalidateAsync(CancellationToken ct = default)
-        => SendAsync("revalidate", new() { ["token"] = store.Load().Token }, ct);
+    public Task<LicenseState> RevalidateAsync(CancellationToken ct = default) => SendAsync("revalidate", ct);
 
-    public Task<LicenseState> ReleaseAsync(CancellationToken ct = default)
-        => SendAsync("release", new() { ["token"] = store.Load().Token }, ct);
+    public Task<LicenseState> ReleaseAsync(CancellationToken ct = default) => SendAsync("release", ct);
 
     /// <summary>True when a token's revalidation date is at most WarnDaysLeft days away (or past).</summary>
     public bool ShouldRevalidate(LicenseState state)
@@ -47,12 +45,6 @@ public sealed class LicenseManager(LicenseOptions options, LicenseStore store, L
 
     /// <summary>The server's answer leaves the stored token as it is: the state is the local one with the
     /// server's message.</summary>
-    private async Task<LicenseState> SendAsync(string action, Dictionary<string, string?> fields, CancellationToken ct)
-    {
-        fields["software"] = options.SoftwareCode;
-        fields["version"] = options.Version;
-        fields["hwid"] = fingerprint.Compute();
-        var answer = await client.PostAsync(action, fields, ct);
-        return Resolve() with { Text = answer };
-    }
+    private async Task<LicenseState> SendAsync(string action, CancellationToken ct)
+        => Resolve() with { Text = await client.PostAsync(action, ct) };
 }

@@ -89,8 +89,10 @@ public sealed class CaptureDevice : IAsyncDisposable
     {
         var fps = _ch.FramesPerSecond;
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds((double)Math.Max(1, fps.Denominator) / Math.Max(1, fps.Numerator)));
+        // One surface for every frame: each frame paints all of it.
+        using var surface = SKSurface.Create(new SKImageInfo(_ch.Width, _ch.Height, SKColorType.Rgba8888, SKAlphaType.Opaque));
         for (long n = 0; await timer.WaitForNextTickAsync(ct); n++)
-            await queue.WriteAsync(Render(_ch.Width, _ch.Height, n), ct);
+            await queue.WriteAsync(Render(surface, _ch.Width, _ch.Height, n), ct);
     }
 
     private async Task DeliverAsync(ChannelReader<byte[]> queue, CancellationToken ct)
@@ -100,9 +102,8 @@ public sealed class CaptureDevice : IAsyncDisposable
     }
 
     /// <summary>Frame <paramref name="n"/>: a light gradient whose hue turns, and a skin-toned oval that sways.</summary>
-    private static byte[] Render(int width, int height, long n)
+    private static byte[] Render(SKSurface surface, int width, int height, long n)
     {
-        using var surface = SKSurface.Create(new SKImageInfo(width, height, SKColorType.Rgba8888, SKAlphaType.Opaque));
         var canvas = surface.Canvas;
         var hue = n % 360f;
         using (var background = new SKPaint())

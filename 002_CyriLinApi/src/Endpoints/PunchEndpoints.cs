@@ -67,8 +67,7 @@ public static class PunchEndpoints
         {
             var from = desde ?? clock.Today;
             var to = hasta ?? from;
-            if (to < from) return Results.ValidationProblem(new Dictionary<string, string[]>
-                { ["hasta"] = [Core.Localization.L.T("La fecha final debe ser posterior a la inicial.")] });
+            if (to < from) return EmployeeEndpoints.Validation("hasta", Core.Localization.L.T("La fecha final debe ser posterior a la inicial."));
             var (page, size) = EmployeeEndpoints.Paging(pagina, tamano);
 
             var rows = await QueryPunches(db, from.ToDateTime(TimeOnly.MinValue), to.ToDateTime(TimeOnly.MinValue),
@@ -87,9 +86,12 @@ public static class PunchEndpoints
         group.MapGet("/{id:long}", async (long id, CyriLinDbContext db, CancellationToken ct) =>
         {
             var row = (await LoadSitesAsync(db, [id], ct)).SingleOrDefault();
-            return row is null
-                ? Results.Problem(Core.Localization.L.T("La marca no existe."), statusCode: 404)
-                : Results.Ok(Punches.ToDto(row, await Punches.EntityNamesAsync(db, ct)));
+            if (row is null)
+                return Results.Problem(Core.Localization.L.T("La marca no existe."), statusCode: 404);
+            // An automatic state is shown as the attendance engine reads it, as in the list.
+            var states = await AttendanceEngine.EffectiveStatesAsync(db, [(row.Id, row.UserId, row.Timestamp, row.State)], ct);
+            return Results.Ok(Punches.ToDto(row with { State = states.GetValueOrDefault(row.Id, row.State) },
+                await Punches.EntityNamesAsync(db, ct)));
         })
         .WithSummary("Una marca, con su evidencia si vino de la app.")
         .Produces<PunchDto>().ProducesProblem(404);
