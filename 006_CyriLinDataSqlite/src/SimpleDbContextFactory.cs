@@ -18,7 +18,7 @@ public sealed class SimpleDbContextFactory : IDbContextFactory<CyriLinDbContext>
         if (useSqlServer)
         {
             builder.UseSqlServer(connectionString);
-            Location = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(connectionString).DataSource;
+            Location = "";
         }
         else
         {
@@ -29,7 +29,7 @@ public sealed class SimpleDbContextFactory : IDbContextFactory<CyriLinDbContext>
         _options = builder.Options;
     }
 
-    /// <summary>Dónde está la base: el archivo SQLite o el servidor SQL.</summary>
+    /// <summary>El archivo SQLite; vacío en SQL Server.</summary>
     public string Location { get; }
 
     public CyriLinDbContext CreateDbContext() => new(_options);

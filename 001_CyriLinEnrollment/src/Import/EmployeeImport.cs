@@ -98,7 +98,7 @@ public static class EmployeeImport
                 : r.Code.Length > 9 ? L.T("El código admite hasta 9 dígitos.")
                 : codeLines.TryGetValue(r.Code, out var codeLine) ? L.F("Código repetido (ya está en la fila {0}).", codeLine)
                 : name.Length == 0 ? L.T("Falta el nombre.")
-                : r.Card.Length > 0 && !ulong.TryParse(r.Card, NumberStyles.None, CultureInfo.InvariantCulture, out _)
+                : r.Card.Length > 0 && !(ulong.TryParse(r.Card, NumberStyles.None, CultureInfo.InvariantCulture, out var cardNumber) && cardNumber > 0)
                     ? L.T("La tarjeta debe ser numérica.")
                 : r.Card.Length > 0 && cardOwners.TryGetValue(r.Card, out var owner) && owner != r.Code
                     ? L.F("La tarjeta ya es del empleado {0}.", owner)

@@ -42,6 +42,7 @@ public sealed class ZkFingerSdkScanner : IFingerprintScanner
             _device = ZKFPM_OpenDevice(0);
             if (_device == IntPtr.Zero) { Status = L.T("No se pudo abrir el lector USB (¿lo usa otro programa?)."); return; }
             _db = ZKFPM_DBInit();
+            if (_db == IntPtr.Zero) { Status = L.T("No se pudo iniciar ZKFinger SDK."); return; }
             _image = new byte[Parameter(ParamWidth) * Parameter(ParamHeight)];
         }
         catch (DllNotFoundException)
