@@ -16,7 +16,7 @@ public class AttendanceTests
     static async Task<CyriLinDbContext> DayWithPunchesAsync()
     {
         var db = await (await TestDb.NewAsync()).CreateDbContextAsync();
-        var device = new Device { Name = "Entrada", DriverId = "zkteco-tcp", Host = "127.0.0.1", Port = 4370, IsActive = true };
+        var device = TestDb.Entrada();
         var shift = new ShiftTemplate
         {
             Name = "Diurno", Start = new(8, 0), End = new(17, 0), LateToleranceMinutes = 10,

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using CyriLin.Core.Abstractions;
-using CyriLin.Core.Entities;
 using CyriLin.Data;
 using CyriLin.Data.Licensing;
 using CyriLin.Drivers.ZKTeco;
@@ -29,7 +28,7 @@ public class SyncTests
     {
         var db = await TestDb.NewAsync();
         await using var ctx = await db.CreateDbContextAsync();
-        var device = new Device { Name = "Entrada", DriverId = "zkteco-tcp", Host = "127.0.0.1", Port = clock.Port, CommKey = 77, IsActive = true };
+        var device = TestDb.Entrada(clock.Port, commKey: 77);
         ctx.Devices.Add(device);
         await ctx.SaveChangesAsync();
         return (new AttendanceSyncService(new DriverRegistry([new ZkTecoDriver()]), db), db, device.Id);

@@ -1,16 +1,8 @@
-using Avalonia.Headless;
 using ClosedXML.Excel;
 using CyriLin.Contracts;
-using CyriLin.Core.Abstractions;
 using CyriLin.Core.Entities;
 using CyriLin.Core.Localization;
-using CyriLin.Data;
-using CyriLin.Data.Diagnostics;
-using CyriLin.Data.Licensing;
 using CyriLin.Desktop.ViewModels;
-using CyriLin.Drivers.ZKTeco;
-using CyriLin.Service.Push;
-using Microsoft.EntityFrameworkCore;
 using SkiaSharp;
 using Velopack;
 using Velopack.Locators;
@@ -23,7 +15,6 @@ namespace CyriLin.Tests.Desktop;
 [Collection("Desktop")]
 public sealed class AdministrationTests : DesktopTest
 {
-
     /// <summary>Signs in through the login view model as the login window does; null when refused.</summary>
     private async Task<AppUser?> LogInAsync(string user, string password)
     {
@@ -42,19 +33,13 @@ public sealed class AdministrationTests : DesktopTest
     {
         CurrentActor.UserName = user.UserName;
         CurrentActor.Role = user.Role;
-        var drivers = new DriverRegistry(new IBiometricDriver[] { new ZkTecoDriver(), new PushDriver(_db) });
-        return new MainWindowViewModel(_db, drivers, new AttendanceSyncService(drivers, _db), true, true,
-            "SQLite", "Sqlite", "", user, "");
+        return NewShell(user, licensed: false);
     }
 
     private async Task<MainWindowViewModel> AdminShellAsync()
     {
         CurrentActor.UserName = null;
-        await using (var ctx = await _db.CreateDbContextAsync())
-        {
-            await ctx.Database.MigrateAsync();
-            Assert.Null(await CyriLin.Data.Security.AppAccounts.CreateAsync(ctx, "admin", "Ana Admin", "Clave2024x", AppRole.Admin));
-        }
+        await MigrateAsync(withAdmin: true);
         var shell = Shell((await LogInAsync("admin", "Clave2024x"))!);
         await shell.Users.LoadAsync();
         return shell;

@@ -1,15 +1,9 @@
 using System.Text;
-using Avalonia.Headless;
 using Microsoft.EntityFrameworkCore;
-using CyriLin.Core.Abstractions;
 using CyriLin.Core.Entities;
 using CyriLin.Core.Localization;
-using CyriLin.Data;
-using CyriLin.Data.Diagnostics;
-using CyriLin.Data.Licensing;
 using CyriLin.Desktop.ViewModels;
 using CyriLin.Drivers.ZKTeco;
-using CyriLin.Service.Push;
 using ZkClock;
 
 namespace CyriLin.Tests.Desktop;
@@ -39,11 +33,8 @@ public sealed class ClocksPagesTests : DesktopTest
     /// <summary>The main window's view model over a new database, as App builds it, with the licence bypassed here only.</summary>
     private async Task<MainWindowViewModel> ShellAsync()
     {
-        await using (var ctx = await _db.CreateDbContextAsync())
-            await ctx.Database.MigrateAsync();
-        var drivers = new DriverRegistry(new IBiometricDriver[] { new ZkTecoDriver(), new PushDriver(_db) });
-        var license = new LicenseViewModel(new ProductLicense(BiometricoLicense.Options(null, null, null), null, null, null, null, null), _db, developerBypass: true);
-        var shell = new MainWindowViewModel(_db, drivers, new AttendanceSyncService(drivers, _db), true, true, "SQLite", "Sqlite", "", null, "", license);
+        await MigrateAsync();
+        var shell = NewShell();
         shell.Status.Sync.AutoCloseDelay = TimeSpan.Zero;
         return shell;
     }

@@ -1,17 +1,12 @@
-using Avalonia.Headless;
 using CyriLin.Core.Abstractions;
 using CyriLin.Core.Entities;
 using CyriLin.Core.Localization;
-using CyriLin.Data;
-using CyriLin.Data.Diagnostics;
-using CyriLin.Data.Licensing;
 using CyriLin.Desktop.ViewModels;
 using CyriLin.Desktop.Views;
-using CyriLin.Drivers.ZKTeco;
 using CyriLin.Enrollment.Abstractions;
 using CyriLin.Enrollment.Data;
 using CyriLin.Enrollment.Usb;
-using CyriLin.Service.Push;
+using CyriLin.Tests.Data;
 using Microsoft.EntityFrameworkCore;
 using ZkClock;
 
@@ -22,24 +17,17 @@ namespace CyriLin.Tests.Desktop;
 [Collection("Desktop")]
 public sealed class EmployeesEnrollmentTests : DesktopTest
 {
-
-    private static Device Clock(ZkClockServer clock) =>
-        new() { Name = "Entrada", DriverId = "zkteco-tcp", Host = "127.0.0.1", Port = clock.Port, IsActive = true };
-
     /// <summary>The shell as App builds it after login (licence opened for the test) over a migrated database
     /// holding <paramref name="rows"/>, with the Enrolamiento page loaded.</summary>
     private async Task<MainWindowViewModel> ShellAsync(params object[] rows)
     {
+        await MigrateAsync();
         await using (var ctx = await _db.CreateDbContextAsync())
         {
-            await ctx.Database.MigrateAsync();
             ctx.AddRange(rows);
             await ctx.SaveChangesAsync();
         }
-        var drivers = new DriverRegistry(new IBiometricDriver[] { new ZkTecoDriver(), new PushDriver(_db) });
-        var license = new LicenseViewModel(new ProductLicense(BiometricoLicense.Options(null, null, null), null, null, null, null, null), _db, developerBypass: true);
-        var shell = new MainWindowViewModel(_db, drivers, new AttendanceSyncService(drivers, _db), true, true, "SQLite", "Sqlite", "",
-            new AppUser { UserName = "admin", FullName = "Ana Admin", Role = AppRole.Admin }, "", license);
+        var shell = NewShell(Admin);
         await shell.Enrollment.LoadAsync();
         return shell;
     }
@@ -74,7 +62,7 @@ public sealed class EmployeesEnrollmentTests : DesktopTest
     {
         using var clock = ZkClockServer.Start("");
         var finger = Enumerable.Range(0, 96).Select(i => (byte)(i * 7)).ToArray();
-        var shell = await ShellAsync(Clock(clock), new Employee { UserId = "1001", Name = "Ana Peña", CardNumber = "4455" },
+        var shell = await ShellAsync(TestDb.Entrada(clock.Port), new Employee { UserId = "1001", Name = "Ana Peña", CardNumber = "4455" },
             new StoredTemplate { UserId = "1001", Type = BiometricType.Fingerprint, Index = 6, Format = "zkteco/finger", Data = finger });
         var page = shell.Enrollment;
         // On the page, whose grid drops its selection when the list is refilled after the push.
@@ -113,7 +101,7 @@ public sealed class EmployeesEnrollmentTests : DesktopTest
     public Task The_import_preview_marks_the_bad_row_and_after_reloading_applying_saves_and_pushes_the_rest() => Session.Dispatch(async () =>
     {
         using var clock = ZkClockServer.Start("");
-        var shell = await ShellAsync(Clock(clock), new Employee { UserId = "1001", Name = "Ana Peña", CardNumber = "4455" });
+        var shell = await ShellAsync(TestDb.Entrada(clock.Port), new Employee { UserId = "1001", Name = "Ana Peña", CardNumber = "4455" });
         var page = shell.Enrollment;
         var file = Path.Combine(_dir, "empleados.csv");
         const string header = "Código,Nombre,Tarjeta,Contraseña,Privilegio,Departamento,Cargo,Relojes,Grupos\n";

@@ -2,17 +2,11 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.VisualTree;
-using CyriLin.Core.Abstractions;
 using CyriLin.Core.Entities;
 using CyriLin.Core.Localization;
-using CyriLin.Data;
-using CyriLin.Data.Diagnostics;
-using CyriLin.Data.Licensing;
 using CyriLin.Desktop;
 using CyriLin.Desktop.ViewModels;
 using CyriLin.Desktop.Views;
-using CyriLin.Drivers.ZKTeco;
-using CyriLin.Service.Push;
 
 [assembly: AvaloniaTestApplication(typeof(CyriLin.Tests.Desktop.LoginWindowTests))]
 
@@ -57,10 +51,7 @@ public sealed class LoginWindowTests : DesktopTest
             // As App does on LoggedIn, with the licence check bypassed for the test only.
             CurrentActor.UserName = user.UserName;
             CurrentActor.Role = user.Role;
-            var drivers = new DriverRegistry(new IBiometricDriver[] { new ZkTecoDriver(), new PushDriver(_db) });
-            var license = new LicenseViewModel(new ProductLicense(BiometricoLicense.Options(null, null, null), null, null, null, null, null), _db, developerBypass: true);
-            shell = new MainWindowViewModel(_db, drivers, new AttendanceSyncService(drivers, _db), true, true,
-                "SQLite", "Sqlite", "", user, "", license);
+            shell = NewShell(user);
             main = App.OpenMainWindow(shell, login, _ => { });
         };
         vm.FullName = "Ana Admin";
@@ -93,11 +84,7 @@ public sealed class LoginWindowTests : DesktopTest
     [Fact]
     public Task WrongPasswordShowsTheErrorText() => Session.Dispatch(async () =>
     {
-        await using (var ctx = await _db.CreateDbContextAsync())
-        {
-            await Microsoft.EntityFrameworkCore.RelationalDatabaseFacadeExtensions.MigrateAsync(ctx.Database);
-            Assert.Null(await CyriLin.Data.Security.AppAccounts.CreateAsync(ctx, "admin", "Ana Admin", "Clave2024x", AppRole.Admin));
-        }
+        await MigrateAsync(withAdmin: true);
         var (login, vm) = await OpenLoginAsync();
         Assert.True(vm.IsLogin);
         var loggedIn = false;

@@ -1,19 +1,15 @@
 using System.Text;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.VisualTree;
 using ClosedXML.Excel;
-using Microsoft.EntityFrameworkCore;
 using SkiaSharp;
 using CyriLin.Core.Abstractions;
 using CyriLin.Core.Entities;
 using CyriLin.Core.Localization;
-using CyriLin.Data;
-using CyriLin.Data.Diagnostics;
 using CyriLin.Data.Reports;
 using CyriLin.Desktop.ViewModels;
 using CyriLin.Desktop.Views;
-using CyriLin.Drivers.ZKTeco;
+using CyriLin.Tests.Data;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
 
@@ -30,10 +26,10 @@ public sealed class ReportsTests : DesktopTest
     /// working day of the fortnight, but 1001 (Ana) comes at 08:30 on the 5th and not at all on the 12th.</summary>
     private async Task SeedAsync(int employees = 0)
     {
-        await using var ctx = await _db.CreateDbContextAsync();
-        await ctx.Database.MigrateAsync();
+        await MigrateAsync();
         if (employees == 0) return;
-        var device = new Device { Name = "Entrada", DriverId = "zkteco-tcp", Host = "127.0.0.1", Port = 4370, IsActive = true };
+        await using var ctx = await _db.CreateDbContextAsync();
+        var device = TestDb.Entrada();
         var shift = new ShiftTemplate { Name = "Diurno", Start = new(8, 0), End = new(17, 0), LateToleranceMinutes = 10,
             BreakMode = BreakMode.Fixed, BreakMinutes = 60, Days = WorkDays.MondayToFriday };
         var dept = new Department { Name = "Operaciones", IsActive = true };
@@ -56,12 +52,7 @@ public sealed class ReportsTests : DesktopTest
         await ctx.SaveChangesAsync();
     }
 
-    private MainWindowViewModel Shell()
-    {
-        var drivers = new DriverRegistry(new IBiometricDriver[] { new ZkTecoDriver() });
-        return new MainWindowViewModel(_db, drivers, new AttendanceSyncService(drivers, _db), true, true, "SQLite", "Sqlite", "",
-            new AppUser { UserName = "admin", FullName = "Ana Admin", Role = AppRole.Admin });
-    }
+    private MainWindowViewModel Shell() => NewShell(Admin, licensed: false);
 
     private static void Fortnight(AttendanceReportsViewModel vm, AttendanceReportKind kind)
     {

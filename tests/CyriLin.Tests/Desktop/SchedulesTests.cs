@@ -1,4 +1,3 @@
-using Avalonia.Headless;
 using Microsoft.EntityFrameworkCore;
 using CyriLin.Core.Abstractions;
 using CyriLin.Core.Entities;
@@ -8,6 +7,7 @@ using CyriLin.Data.Mobile;
 using CyriLin.Data.Reports;
 using CyriLin.Desktop.ViewModels;
 using CyriLin.Tests.Data;
+using static CyriLin.Tests.Desktop.DesktopTest;
 
 namespace CyriLin.Tests.Desktop;
 
@@ -16,8 +16,6 @@ namespace CyriLin.Tests.Desktop;
 [Collection("Desktop")]
 public sealed class SchedulesTests
 {
-    private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(SchedulesTests).Assembly);
-
     /// <summary>A migrated database with Ana (101) in Ventas and Luis (102) without a department.</summary>
     private static async Task<IDbContextFactory<CyriLinDbContext>> SeedAsync()
     {
@@ -130,7 +128,7 @@ public sealed class SchedulesTests
         await using (var ctx = await db.CreateDbContextAsync())
         {
             var shift = new ShiftTemplate { Name = "Diurno", Start = new(8, 0), End = new(17, 0), LateToleranceMinutes = 10, Days = WorkDays.All };
-            var device = new Device { Name = "Entrada", DriverId = "zkteco-tcp", Host = "127.0.0.1", Port = 4370, IsActive = true };
+            var device = TestDb.Entrada();
             ctx.AddRange(shift, device);
             await ctx.SaveChangesAsync();
             ctx.ScheduleAssignments.Add(new ScheduleAssignment { EmployeeId = "101", ShiftTemplateId = shift.Id, From = day });

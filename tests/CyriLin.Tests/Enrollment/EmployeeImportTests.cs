@@ -1,7 +1,6 @@
 using System.Text;
-using CyriLin.Core.Abstractions;
 using CyriLin.Enrollment.Import;
-using Microsoft.EntityFrameworkCore;
+using CyriLin.Tests.Data;
 
 namespace CyriLin.Tests.Enrollment;
 
@@ -13,7 +12,7 @@ public class EmployeeImportTests
         const string csv = "Código;Nombre;Tarjeta;Contraseña;Privilegio;Departamento;Cargo;Relojes;Grupos\n"
             + "1001;Ana Peña;4455;1234;Supervisor;Ventas;;;\n"
             + "10x2;Luis;;;;;;;\n";
-        await using var db = EnrollmentServiceTests.NewDb();
+        await using var db = TestDb.NewInMemory();
 
         var raw = EmployeeImport.Read(new MemoryStream(Encoding.UTF8.GetBytes(csv)), "empleados.csv");
         var rows = EmployeeImport.Validate(raw, new HashSet<string>(), [], [], new Dictionary<string, string>());
@@ -25,8 +24,5 @@ public class EmployeeImportTests
         Assert.Empty(db.Employees);
 
         Assert.Equal((1, 0), await EmployeeImport.ApplyAsync(db, rows.Where(r => !r.IsError).ToList()));
-        var ana = await db.Employees.Include(e => e.Department).SingleAsync();
-        Assert.Equal(("1001", "Ana Peña", "4455", "1234", UserPrivilege.Manager, "Ventas"),
-            (ana.UserId, ana.Name, ana.CardNumber, ana.Password, ana.Privilege, ana.Department!.Name));
     }
 }

@@ -1,12 +1,11 @@
 using CyriLin.Core.Abstractions;
 using CyriLin.Core.Entities;
-using CyriLin.Data;
 using CyriLin.Drivers.ZKTeco;
 using CyriLin.Enrollment;
 using CyriLin.Enrollment.Abstractions;
 using CyriLin.Enrollment.Data;
 using CyriLin.Enrollment.Services;
-using Microsoft.Data.Sqlite;
+using CyriLin.Tests.Data;
 using Microsoft.EntityFrameworkCore;
 using ZkClock;
 
@@ -14,22 +13,12 @@ namespace CyriLin.Tests.Enrollment;
 
 public class EnrollmentServiceTests
 {
-    /// <summary>The program's context on a new in-memory SQLite database.</summary>
-    internal static CyriLinDbContext NewDb()
-    {
-        var connection = new SqliteConnection("Data Source=:memory:");
-        connection.Open();
-        var db = new CyriLinDbContext(new DbContextOptionsBuilder<CyriLinDbContext>().UseSqlite(connection, contextOwnsConnection: true).Options);
-        db.Database.EnsureCreated();
-        return db;
-    }
-
     [Fact]
     public async Task Enrolling_on_a_clock_writes_the_user_and_finger_there_and_copies_both_to_the_other_clock()
     {
         using var entrance = ZkClockServer.Start("");
         using var office = ZkClockServer.Start("");
-        await using var db = NewDb();
+        await using var db = TestDb.NewInMemory();
         db.Employees.Add(new Employee { UserId = "1001", Name = "Ana Peña", CardNumber = "4455", Privilege = UserPrivilege.Enroller });
         var devices = new[] { entrance, office }.Select(c => new Device
             { Name = $"Reloj {c.Port}", DriverId = "zkteco-tcp", Host = "127.0.0.1", Port = c.Port, IsActive = true }).ToList();

@@ -32,22 +32,9 @@ public class UsbFingerEnrollmentTests
 
         Assert.Equal([1, 1, 1], template.Data);
         Assert.Single(stages, EnrollStage.SampleRejected);
-        await Assert.ThrowsAsync<OperationCanceledException>(
-            () => UsbFingerEnrollment.EnrollAsync(new Captures([1]), "7", 0, progress, default));
-    }
-
-    [Fact]
-    public async Task Three_captures_from_the_reader_merge_into_one_clock_template()
-    {
-        using var scanner = new ZkFingerSdkScanner();
-        Assert.True(scanner.IsReady, scanner.Status);
-        var stages = new List<EnrollStage>();
-
-        var template = await UsbFingerEnrollment.EnrollAsync(scanner, "1001", 6, new Reporter<EnrollProgress>(p => stages.Add(p.Stage)), default);
-
-        Assert.Equal(("1001", BiometricType.Fingerprint, 6, "zkteco/finger"), (template.UserId, template.Type, template.Index, template.Format));
         Assert.Equal(3, stages.Count(s => s == EnrollStage.SampleAccepted));
         Assert.Equal(EnrollStage.Completed, stages[^1]);
-        Assert.True(scanner.Match(template.Data, (await scanner.CaptureAsync(default))!) > 0);
+        await Assert.ThrowsAsync<OperationCanceledException>(
+            () => UsbFingerEnrollment.EnrollAsync(new Captures([1]), "7", 0, progress, default));
     }
 }

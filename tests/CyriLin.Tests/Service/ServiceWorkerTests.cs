@@ -1,8 +1,8 @@
 using Microsoft.EntityFrameworkCore;
-using CyriLin.Core.Entities;
 using CyriLin.Data.Automation;
 using CyriLin.Data.Licensing;
 using CyriLin.Service;
+using CyriLin.Tests.Data;
 using ZkClock;
 
 namespace CyriLin.Tests.Service;
@@ -24,7 +24,7 @@ public class ServiceWorkerTests
         await using (var ctx = new SettingsDbContextFactory(settings).CreateDbContext())
         {
             await ctx.Database.MigrateAsync();
-            ctx.Devices.Add(new Device { Name = "Entrada", DriverId = "zkteco-tcp", Host = "127.0.0.1", Port = clock.Port, IsActive = true });
+            ctx.Devices.Add(TestDb.Entrada(clock.Port));
             await ctx.SaveChangesAsync();
         }
 
