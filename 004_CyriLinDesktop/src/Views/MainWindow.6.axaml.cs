@@ -44,7 +44,7 @@ public partial class MainWindow : Window
         new FuncDataTemplate<object>((_, _) => CreateTag("Result"));
 
     /// <summary>Items panel laying the items out in three columns.</summary>
-    internal static ITemplate<Panel?> ThreeColumnPanelTemplate { get; } =
+    public static ITemplate<Panel?> ThreeColumnPanelTemplate { get; } =
         new FuncTemplate<Panel?>(() => new UniformGrid { Columns = 3 });
 
     /// <summary>
