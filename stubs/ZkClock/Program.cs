@@ -14,6 +14,7 @@
 //   user|<uid>|<user id>|<name>[|<privilege>|<card>|<password>|<group>]
 //   punch|<user id>|<yyyy-MM-dd HH:mm:ss>[|<state 0-5>|<verify code>]   (defaults 0 and 1)
 //   finger|<uid>|<finger 0-9>|<template in base64>
+//   card|<number>             a card held to the reader: sent as a card event after each card-event subscription
 //
 // Users go out as 72-byte records, punches as 40-byte records.
 

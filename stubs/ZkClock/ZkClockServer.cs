@@ -19,6 +19,7 @@ public sealed class ZkClockServer : IDisposable
 {
     private static readonly byte[] Magic = [0x50, 0x50, 0x82, 0x7D];
     private static readonly Encoding Text = Encoding.Latin1;
+    private const uint CardEvent = 0x0800;
 
     private readonly object _gate = new();
     private readonly List<ClockUser> _users = [];
@@ -28,6 +29,7 @@ public sealed class ZkClockServer : IDisposable
     private readonly TcpListener _listener;
     private readonly CancellationTokenSource _stop = new();
     private TimeSpan _offset;
+    private uint? _heldCard;
     private int _nextSession = 1;
 
     /// <summary>Reads the data (the file format of Program.cs) and listens on 127.0.0.1:<paramref name="port"/> (0: a free port).</summary>
@@ -50,6 +52,7 @@ public sealed class ZkClockServer : IDisposable
                     _punches.Add(new ClockPunch(f[1], DateTime.ParseExact(f[2], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
                         int.Parse(At(3, "0")), int.Parse(At(4, "1"))));
                     break;
+                case "card": _heldCard = uint.Parse(f[1]); break;
                 case "finger": _fingers.Add(new ClockFinger(int.Parse(f[1]), int.Parse(f[2]), Convert.FromBase64String(f[3]))); break;
                 default: throw new FormatException($"unknown record: {line}");
             }
@@ -165,6 +168,8 @@ public sealed class ZkClockServer : IDisposable
 
                 await conn.SendAsync(code, session, replyId, answer);
                 if (cmd == 61 && code == 2000) await EnrollAsync(conn, data);
+                if (cmd == 500 && code == 2000 && _heldCard is uint card && (BinaryPrimitives.ReadUInt32LittleEndian(data) & CardEvent) != 0)
+                    await conn.SendAsync(500, (ushort)CardEvent, 0, U32(card)); // the held card read: event code 0x0800, card number
                 if (cmd == 1001) return;
             }
         }

@@ -58,6 +58,23 @@ public sealed class EmployeesEnrollmentTests : DesktopTest
     }, CancellationToken.None);
 
     [Fact]
+    public Task The_card_held_to_the_clock_fills_the_card_field_and_another_owner_is_named() => Session.Dispatch(async () =>
+    {
+        using var clock = ZkClockServer.Start("card|4455");
+        var shell = await ShellAsync(TestDb.Entrada(clock.Port), new Employee { UserId = "1001", Name = "Ana Peña", CardNumber = "4455" });
+        var page = shell.Enrollment;
+        await page.NewEmployeeCommand.ExecuteAsync(null);
+        page.NewUserId = "1002";
+
+        await page.ReadCardCommand.ExecuteAsync(null);
+        Assert.Equal("4455", page.NewCard);
+        Assert.Equal((true, L.F("Tarjeta {0} leída, pero ya es de {1} — {2}. No se puede repetir.", "4455", "1001", "Ana Peña")),
+            (shell.Status.IsError, shell.Status.Message));
+        shell.Shutdown();
+        return true;
+    }, CancellationToken.None);
+
+    [Fact]
     public Task Push_then_pull_round_trips_the_user_and_the_template_through_the_clock() => Session.Dispatch(async () =>
     {
         using var clock = ZkClockServer.Start("");
