@@ -70,6 +70,7 @@ public partial class AssignmentsViewModel : ObservableObject
 
     // Vista previa.
     [ObservableProperty] private string _previewTitle = "";
+    private int _previewGeneration;
 
     /// <summary>
     /// The setter inverts the flag, so both radio buttons can bind two-way to one field.
@@ -287,6 +288,7 @@ public partial class AssignmentsViewModel : ObservableObject
     {
         // Cleared before the null check, so losing the employee also empties the preview.
         Preview.Clear();
+        var generation = ++_previewGeneration;
         var e = Employee;
         if (e == null) { PreviewTitle = ""; return; }
         PreviewTitle = L.F("Horario de {0} — {1} (próximos 14 días)", e.UserId, e.Name);
@@ -294,6 +296,8 @@ public partial class AssignmentsViewModel : ObservableObject
         {
             await using var ctx = await _db.CreateDbContextAsync();
             var resolver = await ScheduleResolver.LoadAsync(ctx);
+            // A newer preview started while loading; it fills the list instead.
+            if (generation != _previewGeneration) return;
             var from = DateOnly.FromDateTime(DateTime.Today);
             // Covers today plus the next 13 days, 14 in all.
             for (var i = 0; i < 14; i++)
