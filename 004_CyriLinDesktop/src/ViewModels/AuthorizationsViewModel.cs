@@ -134,7 +134,7 @@ public partial class AuthorizationsViewModel : ObservableObject
     [RelayCommand]
     private Task AuthorizeAsync() => bie.RunAsync(async () =>
     {
-        var selected = Rows.Where(r => r.IsSelected).ToList();
+        var selected = Rows.Where(r => r.IsSelected && r.Item.IsPending).ToList();
         if (selected.Count == 0) { bie.Error(L.T("Marque las inconsistencias que quiere autorizar.")); return; }
         if (Reason is not { } reason) { bie.Error(L.T("Elija el motivo de la autorización.")); return; }
 

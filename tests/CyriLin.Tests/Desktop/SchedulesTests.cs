@@ -152,6 +152,14 @@ public sealed class SchedulesTests
 
         Assert.Equal(0, await LateCountAsync());
         Assert.DoesNotContain(au.Rows, r => r.Item.Type == InconsistencyType.Late);
+
+        // Listed again with "pending only" off, the authorized late arrival gets no second authorization.
+        au.PendingOnly = false;
+        await au.SearchCommand.ExecuteAsync(null);
+        au.SelectAllCommand.Execute(null);
+        await au.AuthorizeCommand.ExecuteAsync(null);
+        await using (var ctx = await db.CreateDbContextAsync())
+            Assert.Equal(1, await ctx.InconsistencyAuthorizations.CountAsync());
         return true;
     }, CancellationToken.None);
 
