@@ -95,11 +95,14 @@ public partial class DeviceGroupsViewModel : ObservableObject
         foreach (var d in await ctx.Devices.AsNoTracking().OrderBy(d => d.Name).ToListAsync())
             Devices.Add(new CheckItem(d.Id, d.Name, d.IsActive ? d.Host : L.T("inactivo")));
 
-        // Setting Selected also reloads the ticks for that group through OnSelectedChanged.
+        // Setting Selected does not notify when the new row equals the old one, so the ticks for
+        // that group are reloaded here as well.
         Selected = Groups.FirstOrDefault(g => g.Id == sel);
         // Nada seleccionado: formulario listo para crear uno nuevo.
         if (Selected is null)
             New();
+        else
+            await MarkMembersAsync(Selected.Id);
     }
 
     /// <summary>Marca en la lista de relojes los que ya pertenecen al grupo.</summary>
