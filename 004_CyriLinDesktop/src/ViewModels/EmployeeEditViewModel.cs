@@ -158,6 +158,7 @@ public partial class EmployeeEditViewModel : ObservableObject
 
         // Saved first, so the employee row exists before its assignments are written.
         await ctx.SaveChangesAsync();
+        code = emp.UserId;
 
         LeavingDevices = await DeviceAssignments.SetAsync(ctx, code,
             Devices.Where(d => d.IsChecked).Select(d => d.Id),
