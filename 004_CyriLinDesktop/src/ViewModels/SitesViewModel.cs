@@ -173,11 +173,16 @@ public partial class SitesViewModel : ObservableObject
         OfflineHours = (decimal)settings.OfflineHours;
 
         // Rows are rebuilt as new instances, so the selection is matched by id. If the site no
-        // longer exists, New() clears the editor.
+        // longer exists, New() clears the editor. Setting Selected does not notify when the new row
+        // equals the old one, so the site is reloaded here as well.
         Selected = Rows.FirstOrDefault(r => r.Id == selectedId);
         if (Selected is null)
         {
             New();
+        }
+        else
+        {
+            await LoadSiteAsync(Selected.Id);
         }
     }
 
@@ -196,7 +201,7 @@ public partial class SitesViewModel : ObservableObject
         var s = await ctx.Sites.AsNoTracking()
             .Include(x => x.Assignments)
             .FirstOrDefaultAsync(x => x.Id == id);
-        if (s is null)
+        if (s is null || Selected?.Id != id)
         {
             return;
         }
