@@ -64,7 +64,7 @@ public partial class UsersViewModel : ObservableObject
     public IReadOnlyList<RoleOption> Roles => RoleOption.All;
     public bool IsEmployeeRole => Role.Role == AppRole.Employee;
 
-    public string? UserNameError => !IsNew && UserName.Trim().Length > 0
+    public string? UserNameError => IsNew && UserName.Trim().Length > 0
         ? AppAccounts.ValidateUserName(UserName) : null;
 
     public bool HasUserNameError => UserNameError is not null;

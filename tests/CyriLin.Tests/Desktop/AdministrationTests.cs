@@ -51,6 +51,8 @@ public sealed class AdministrationTests : DesktopTest
         var shell = await AdminShellAsync();
         var users = shell.Users;
         users.NewCommand.Execute(null);
+        users.UserName = "con sulta";
+        Assert.Equal(L.T("El usuario solo admite letras, números, punto, guion y guion bajo."), users.UserNameError);
         users.UserName = "consulta";
         users.FullName = "Carla Consulta";
         users.Role = RoleOption.All.Single(r => r.Role == AppRole.Viewer);
