@@ -27,6 +27,7 @@ public sealed class CameraCaptureWindow : Window
     private byte[]? _lastFrame;
     private bool _frozen;
     private long _lastShown;
+    private int _generation;
 
     public byte[]? Photo { get; private set; }
 
@@ -149,6 +150,7 @@ public sealed class CameraCaptureWindow : Window
         // The previous device is stopped before another is opened, so only one callback ever
         // writes _lastFrame.
         await StopAsync();
+        var gen = _generation;
         try
         {
             var d = _descriptors[index];
@@ -182,6 +184,11 @@ public sealed class CameraCaptureWindow : Window
                     catch { /* frame incompleto: se omite */ }
                 });
             });
+            if (gen != _generation)
+            {
+                try { await dev.DisposeAsync(); } catch { /* ya liberada */ }
+                return;
+            }
             _device = dev;
             await dev.StartAsync();
             // Capture becomes available only once the device has started.
@@ -216,6 +223,7 @@ public sealed class CameraCaptureWindow : Window
         // The field is cleared before any await, so a second StopAsync (from a camera switch plus
         // Closed) finds null and returns.
         var d = _device; _device = null;
+        _generation++;
         if (d is null) return;
         try { await d.StopAsync(); } catch { /* cámara ya cerrada o desconectada */ }
         try { await d.DisposeAsync(); } catch { /* ya liberada */ }
