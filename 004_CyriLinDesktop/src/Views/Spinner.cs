@@ -43,8 +43,9 @@ public sealed class Spinner : Avalonia.Controls.Control
     private void StartLoop() {
         // Attaching and becoming visible can both call this; one frame-request chain at a time.
         if (_animating) return;
+        if (TopLevel.GetTopLevel(this) is not { } topLevel) return;
         _animating = true;
-        TopLevel.GetTopLevel(this)?.RequestAnimationFrame(OnFrame);
+        topLevel.RequestAnimationFrame(OnFrame);
     }
 
     private void OnFrame(TimeSpan _) {
