@@ -190,7 +190,7 @@ public sealed class AttendanceSyncService
         int added = 0;
         if (punches.Count > 0)
         {
-            var min = punches.Min(p => p.Timestamp);
+            var min = TruncateToSecond(punches.Min(p => p.Timestamp));
             var existingPunches = await db.AttendanceLogs
                 .Where(a => a.DeviceId == deviceId && a.Timestamp >= min)
                 .Select(a => new { a.UserId, a.Timestamp })
