@@ -87,9 +87,9 @@ public static class DailyTasks
                 var now = await work;
                 results.Add(new TimeSyncResult(d.Id, d.Name, true, L.F("Hora ajustada a {0:yyyy-MM-dd HH:mm:ss}", now)));
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
-                // Cancellation is rethrown. Any other error, including driver errors rethrown by
+                // Caller cancellation is rethrown. Any other error, including driver errors rethrown by
                 // awaiting the work, marks only this clock as failed.
                 results.Add(new TimeSyncResult(d.Id, d.Name, false, ex.GetBaseException().Message));
             }
