@@ -208,6 +208,7 @@ public static class DeploymentScripts
         .AppendLine("  'DRAVONIX_API_Database__Provider=SqlServer', \"DRAVONIX_API_ConnectionStrings__Dravonix=$cs\", \"DRAVONIX_API_Jwt__KeyFile=$key\")")
         .AppendLine("# La configuracion del servicio solo la leen los administradores (registro de servicios de Windows).")
         .AppendLine("New-ItemProperty -Path \"HKLM:\\SYSTEM\\CurrentControlSet\\Services\\$svc\" -Name Environment -PropertyType MultiString -Value $envVars -Force | Out-Null")
+        .AppendLine("$acl = Get-Acl \"HKLM:\\SYSTEM\\CurrentControlSet\\Services\\$svc\"; $acl.SetSecurityDescriptorSddlForm('D:P(A;CI;KA;;;SY)(A;CI;KA;;;BA)', 'Access'); Set-Acl \"HKLM:\\SYSTEM\\CurrentControlSet\\Services\\$svc\" $acl")
         .AppendLine("$pwd = $null; $cs = $null")
         .AppendLine("sc.exe failure $svc reset= 86400 actions= restart/60000/restart/60000/restart/60000 | Out-Null")
         .AppendLine("Start-Service $svc")
