@@ -102,7 +102,8 @@ public static class SqlServerDiagnostics
         var (host, port) = HostPort(csb.DataSource);
         // The 5-second TCP probe separates network or firewall problems from login errors, and
         // fails sooner than the connection timeout (15 s by default in BuildSqlServer).
-        if (!await PortOpenAsync(host, port, TimeSpan.FromSeconds(5), ct))
+        // Port 0 means the port is not known here (named instance or LocalDB), so no probe is made.
+        if (port > 0 && !await PortOpenAsync(host, port, TimeSpan.FromSeconds(5), ct))
             return new SqlTestResult(false, null,
                 Core.Localization.L.F("No se pudo abrir {0}:{1}.", host, port),
                 Core.Localization.L.F("Red o firewall: el puerto {0} no responde desde esta PC (internet, firewall de la empresa o del antivirus).", port));
@@ -166,12 +167,14 @@ public static class SqlServerDiagnostics
     /// <summary>"servidor,puerto" → (host, puerto); con instancia o tcp:.</summary>
     private static (string Host, int Port) HostPort(string dataSource)
     {
-        // Example: "tcp:srv,1444" gives ("srv", 1444); "SRV\SQLEXPRESS" gives ("SRV", 1433).
+        // Example: "tcp:srv,1444" gives ("srv", 1444); "SRV\SQLEXPRESS" gives ("SRV", 0).
         var s = dataSource.Replace("tcp:", "", StringComparison.OrdinalIgnoreCase).Trim();
         var parts = s.Split(',');
         // A missing or non-numeric port falls back to 1433, the SQL Server default.
         int port = parts.Length > 1 && int.TryParse(parts[1], out var p) ? p : 1433;
         var host = parts[0].Split('\\')[0];     // quita instancia nombrada
+        if (host == "." || host.Equals("(local)", StringComparison.OrdinalIgnoreCase)) host = "localhost";
+        if (parts.Length == 1 && (parts[0].Contains('\\') || host.StartsWith("(localdb)", StringComparison.OrdinalIgnoreCase))) port = 0;
         return (host, port);
     }
 
