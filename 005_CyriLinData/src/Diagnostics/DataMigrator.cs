@@ -134,13 +134,13 @@ public static partial class DataMigrator
             var tgt = await CountAsync(t, et, ct);
 
             // Completeness is judged by row count alone, not by comparing contents.
-            if (tgt == src)
+            if (tgt == src && !IsSeeded(et))
             {
                 progress?.Report(L.F("{0}: ya copiada ({1:N0}).", table, tgt));
                 result.Add(new TableCopy(table, src, tgt));
                 continue;
             }
-            if (tgt > src)
+            if (tgt > src && !IsSeeded(et))
             {
                 progress?.Report(L.F("{0}: el destino tiene más filas ({1:N0} de {2:N0}); no se toca.", table, tgt, src));
                 result.Add(new TableCopy(table, src, tgt));
