@@ -189,7 +189,7 @@ public sealed class ZkTcpDevice : IBiometricDevice, IAsyncDisposable, IZkCommand
     {
         var sizes = await ReadSizesAsync(ct);
         // With no records the device is not frozen at all.
-        if (sizes.Records == 0) return [];
+        if (_sizesOk && sizes.Records == 0) return [];
 
         var userIdByUid = new Dictionary<int, string>();
 
@@ -217,7 +217,7 @@ public sealed class ZkTcpDevice : IBiometricDevice, IAsyncDisposable, IZkCommand
         }
         finally
         {
-            await EnableAsync(ct);
+            await EnableAsync(CancellationToken.None);
         }
     }
 
@@ -233,7 +233,7 @@ public sealed class ZkTcpDevice : IBiometricDevice, IAsyncDisposable, IZkCommand
         }
         finally
         {
-            await EnableAsync(ct);
+            await EnableAsync(CancellationToken.None);
         }
     }
 
@@ -266,7 +266,7 @@ public sealed class ZkTcpDevice : IBiometricDevice, IAsyncDisposable, IZkCommand
     {
         await DisableAsync(ct);
         try { return await ReadRawUsersCoreAsync(ct); }
-        finally { await EnableAsync(ct); }
+        finally { await EnableAsync(CancellationToken.None); }
     }
 
     private async Task<List<ZkProtocol.RawUser>> ReadRawUsersCoreAsync(CancellationToken ct)
