@@ -30,7 +30,7 @@ public static class ApiPackage
         for (var d = new DirectoryInfo(appFolder ?? AppContext.BaseDirectory); d != null; d = d.Parent)
         {
             if (!File.Exists(Path.Combine(d.FullName, "CyriLin.sln"))) continue;
-            var sln = Path.Combine(d.FullName, "002_CyriLinApi", "CyriLin.Api.csproj");
+            var sln = Path.Combine(d.FullName, "src", "CyriLin.Api", "CyriLin.Api.csproj");
             return File.Exists(sln) ? sln : null;
         }
         return null;
