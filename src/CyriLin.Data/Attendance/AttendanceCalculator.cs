@@ -5,10 +5,10 @@ namespace CyriLin.Data.Attendance;
 
 /// <summary>
 /// Motor de cálculo — puro, sin IO. Recibe punches crudos + turno + ventana y
-/// devuelve el desglose diario por las reglas de asistencia (Mejoras.md §5.2):
+/// devuelve el desglose diario por las reglas de asistencia:
 /// máx. 9 h/día y 45 h/semana; lo demás es tiempo extra dividido en horas día
 /// y noche. Las horas nocturnas se detectan cronológicamente por franja
-/// configurable (§5.3/§5.4). Es el equivalente de lo que hacía la vista
+/// configurable. Es el equivalente de lo que hacía la vista
 /// WorkedHoursReport del sistema viejo.
 /// </summary>
 public sealed class AttendanceCalculator(
@@ -69,8 +69,7 @@ public sealed class AttendanceCalculator(
     /// matutina). Sin esto un punch entre las dos ventanas, p.ej. el regreso del
     /// almuerzo 15:30 en un almuerzo 14:00-18:00 con la ventana "8,0,0", se pide a
     /// alguna y su ventana amplísima gana; el motor se queda sin salida, se conforma
-    /// con la entrada de la mañana como salida y calcula 11.48 h desde las 07:43
-    /// (Mantenimiento 2026-06-18, AttendanceRich8h).
+    /// con la entrada de la mañana como salida y calcula 11.48 h desde las 07:43.
     /// </summary>
     public static Dictionary<DateOnly, List<DateTime>> AssignToDays(
         IReadOnlyList<DateTime> punches, IEnumerable<DaySchedule> days,
@@ -280,7 +279,7 @@ public sealed class AttendanceCalculator(
         // El tope diario y la semanal son lados de la misma moneda: no puede haber más de 9
         // horas "del día" por jornada, así que se toma hasta que cabe y el resto se vuelve
         // día. Sin esto, un horario partido con comida de 1 hora muestra 10:27 del día y otras
-        // filas de la misma semana muestran 2:03 (Mantenimiento 2026-10-25 y 2026-10-22).
+        // filas de la misma semana muestran 2:03.
         // El reparto se ordena por ese tope, no por el listado de turnos del UI.
         int cap = Math.Min(Minutes(shift.ExpectedWork), Rules.DailyHours * 60);
         if (worked > cap)
@@ -321,8 +320,8 @@ public sealed class AttendanceCalculator(
         };
     }
 
-    /// <summary>Semana de Lun–Dom (el módulo asume esa numeración de días; Mejoras.md
-    /// §6). Todos los días de la semana comparten el cap: el excedente se quita
+    /// <summary>Semana de Lun–Dom (el módulo asume esa numeración de días).
+    /// Todos los días de la semana comparten el cap: el excedente se quita
     /// de las horas ordinarias, desde el cierre hacia atrás.</summary>
     private void ApplyWeeklyCap(List<DailyAttendance> rows)
     {

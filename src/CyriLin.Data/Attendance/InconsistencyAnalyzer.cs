@@ -7,7 +7,7 @@ namespace CyriLin.Data.Attendance;
 
 /// <summary>
 /// Analiza cada día frente a su jornada efectiva y lista las inconsistencias
-/// de RQ02, marcando la parte cubierta por las autorizaciones.
+/// del día, marcando la parte cubierta por las autorizaciones.
 /// </summary>
 public sealed class InconsistencyAnalyzer
 {
@@ -36,7 +36,7 @@ public sealed class InconsistencyAnalyzer
         var items = new List<Inconsistency>();
         var start = d.ScheduledStart;
         var end = d.ScheduledEnd;
-        // Marcajes compactados por repetidos (RNF08).
+        // Marcajes compactados por repetidos.
         var p = IgnoreRepeats(d.Punches, rules.RepeatedPunchMinutes);
 
         switch (d.Status)
@@ -141,7 +141,7 @@ public sealed class InconsistencyAnalyzer
     }
 
     /// <summary>Descuento o extra desde el borde indicado: duración mínima
-    /// útil (E16.T6) y bloques informativos (RQ02).</summary>
+    /// útil y bloques informativos.</summary>
     private static int Block(int minutes, int block) =>
         block > 1 ? Math.Max(0, minutes) / block * block : Math.Max(0, minutes);
 
@@ -162,7 +162,7 @@ public sealed class InconsistencyAnalyzer
         {
             if (entry < start)
             {
-                // Bloques (E16.T6/RQ02): lo elegible se mide en bloques
+                // Bloques: lo elegible se mide en bloques
                 // completos y lo que sobre no se cuenta.
                 var raw = (int)Math.Floor((start - entry).TotalMinutes);
                 var minutes = Block(raw, rules.OvertimeEntryBlockMinutes);
@@ -172,7 +172,7 @@ public sealed class InconsistencyAnalyzer
             // The late minutes come from the day's own computation, not from the gap between the
             // start and the entry.
             if (d.LateMinutes > 0)
-                // La mora va del inicio de la jornada a la entrada (RQ19.E09).
+                // La mora va del inicio de la jornada a la entrada.
                 items.Add(make(InconsistencyType.Late, 'E', entry, start, entry, d.LateMinutes));
         }
 
@@ -197,7 +197,7 @@ public sealed class InconsistencyAnalyzer
         if (p.Count >= 4 && p.Count % 2 == 0)
         {
             // Tolerancia acumulada del día: cada sobrebreak descuenta lo que
-            // excede; lo que cabe todavía cancela descuento (RNF08.T3).
+            // excede; lo que cabe todavía cancela descuento.
             var tolerance = d.BreakAllowanceMinutes;
             // Odd indexes are break exits and the next punch is the return. For example, 08:00,
             // 12:00, 13:00, 17:00 gives one gap, 12:00 to 13:00.
@@ -231,7 +231,7 @@ public sealed class InconsistencyAnalyzer
     }
 
     /// <summary>Código persistido de la ausencia, para el informe y la
-    /// nómina (RQ11).</summary>
+    /// nómina.</summary>
     private static string? AbsenceCode(AbsenceType? t) => t switch
     {
         AbsenceType.Vacation => "VAC",
@@ -241,7 +241,7 @@ public sealed class InconsistencyAnalyzer
         _ => null,
     };
 
-    /// <summary>Marca como autorizada la parte acordada (RQ15). Con minutos
+    /// <summary>Marca como autorizada la parte acordada. Con minutos
     /// acotados, los reparte entre las piezas del tipo, salidas primero.</summary>
     private List<Inconsistency> ApplyAuthorizations(DailyAttendance d, List<Inconsistency> items)
     {

@@ -3,10 +3,10 @@ using CyriLin.Core.Entities;
 namespace CyriLin.Data.Attendance;
 
 /// <summary>
-/// Aplica las autorizaciones al tiempo laborado antes de la nómina (RQ15):
+/// Aplica las autorizaciones al tiempo laborado antes de la nómina:
 /// descuenta la mora y la salida anticipada autorizadas, reconoce la extra
 /// autorizada antes del turno y limita la extra a lo autorizado cuando las
-/// reglas lo exigen (CV034).
+/// reglas lo exigen.
 /// </summary>
 public static class PayrollAuthorizations
 {
@@ -54,10 +54,10 @@ public static class PayrollAuthorizations
         var overDay = d.OvertimeDayMinutes;
         var overNight = d.OvertimeNightMinutes;
 
-        // CV034.T3: lo trabajado antes del turno, en bloques completos, es
+        // Lo trabajado antes del turno, en bloques completos, es
         // tiempo extra hasta donde lo cubre la autorización. Sin autorización
         // obligatoria, la extra ya registrada consume primero parte de ella;
-        // con autorización obligatoria, el tope se aplica después (CV034.T4).
+        // con autorización obligatoria, el tope se aplica después.
         if (!rules.OvertimeBeforeShift
             && d.In is { } workedIn && d.ScheduledStart is { } shiftStart && workedIn < shiftStart)
         {
@@ -86,7 +86,7 @@ public static class PayrollAuthorizations
             }
         }
 
-        // CV034.T4: con autorización obligatoria, la extra no autorizada
+        // Con autorización obligatoria, la extra no autorizada
         // queda sin pagar.
         if (rules.OvertimeRequiresAuthorization)
         {

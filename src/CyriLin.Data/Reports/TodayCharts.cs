@@ -4,7 +4,7 @@ using CyriLin.Data.Reports;
 namespace CyriLin.Data.Reports;
 
 /// <summary>
-/// Datos del tablero de "hoy" (Dashboard/RF-38): marcaciones por franja de 30 min, total
+/// Datos del tablero de "hoy" (Dashboard): marcaciones por franja de 30 min, total
 /// presentes/tarde/ausentes/justificados/pendientes, distribución por departamento y asistencia
 /// de los últimos 7 días. Se entrega la jornada como dato (sin lógica en la interfaz), igual que
 /// los informes.

@@ -3,7 +3,7 @@ using CyriLin.Core.Abstractions;
 namespace CyriLin.Data.Reports;
 
 /// <summary>
-/// Marcación reciente (Dashboard/RF-38): un registro de asistencia con el colaborador, el
+/// Marcación reciente (Dashboard): un registro de asistencia con el colaborador, el
 /// dispositivo que la capturó y el método con que se identificó. Es un dato — la interfaz no
 /// decide qué muestra; el origen y el orden los fija la consulta.
 /// </summary>
