@@ -109,7 +109,7 @@ public static class ApiPackage
             // Written as UTF-8 with a BOM so Windows PowerShell reads accented text correctly.
             // Port 5261 matches LEAME and ApiUrl.
             await File.WriteAllTextAsync(Path.Combine(stage, "instalar-api.ps1"),
-                Deployment.DeploymentScripts.ServerPackageInstaller(5261),
+                Deployment.DeploymentScripts.ServerPackageInstaller(DeploymentScripts.DefaultPort),
                 new System.Text.UTF8Encoding(true), ct);
             await File.WriteAllTextAsync(Path.Combine(stage, "LEAME.txt"),
                 "API de Dravonix Biometrico para un servidor Windows propio.\r\n\r\n" +

@@ -32,5 +32,5 @@ public static class LocalAddresses
         return found.OrderByDescending(x => x.HasGateway).Select(x => x.Ip).Distinct().ToList();
     }
 
-    public static string ApiUrl(string ip, int port = 5261) => $"http://{ip}:{port}/";
+    public static string ApiUrl(string ip, int port = DeploymentScripts.DefaultPort) => $"http://{ip}:{port}/";
 }

@@ -12,7 +12,7 @@ public static class InconsistencyReports
     public static async Task<InconsistencyResult> RunAsync(
         CyriLinDbContext db, DateOnly from, DateOnly to,
         AttendanceFilter? filter = null,
-        InconsistencyKinds kinds = (InconsistencyKinds)127,
+        InconsistencyKinds kinds = InconsistencyKinds.All,
         DateTime? now = null, CancellationToken ct = default)
     {
         // A reversed range is swapped so both the engine and the authorization query see from <=
