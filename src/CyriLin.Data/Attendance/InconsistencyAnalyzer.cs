@@ -203,8 +203,7 @@ public sealed class InconsistencyAnalyzer
             // 12:00, 13:00, 17:00 gives one gap, 12:00 to 13:00.
             for (int i = 1; i + 1 < p.Count; i += 2)
             {
-                var hueco = p[i];
-                DateTime lo = hueco;
+                DateTime lo = p[i];
                 var hi = p[i + 1];
                 // A gap is only inside if it lies entirely within the shift. A gap that crosses a
                 // shift edge gets no tolerance and is reported as ExcessBreak.
