@@ -30,8 +30,8 @@ public static class ApiPackage
         for (var d = new DirectoryInfo(appFolder ?? AppContext.BaseDirectory); d != null; d = d.Parent)
         {
             if (!File.Exists(Path.Combine(d.FullName, "CyriLin.sln"))) continue;
-            var sln = Path.Combine(d.FullName, "src", "CyriLin.Api", "CyriLin.Api.csproj");
-            return File.Exists(sln) ? sln : null;
+            var project = Path.Combine(d.FullName, "src", "CyriLin.Api", "CyriLin.Api.csproj");
+            return File.Exists(project) ? project : null;
         }
         return null;
     }
