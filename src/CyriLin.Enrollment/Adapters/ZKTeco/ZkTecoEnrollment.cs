@@ -79,7 +79,7 @@ public sealed class ZkTecoEnrollment : IBiometricEnrollment
             _ch.UserPacketSize is 28 or 72;
         if (sizeTrustedByReadback)
         {
-            await ExpectOkAsync(8,
+            await ExpectOkAsync(ZkEnrollCommands.UserWrq,
                 ZkCodec.EncodeUser(rec, _ch.UserPacketSize), L.T("escribir usuario"), ct);
             await RefreshAsync(ct);
             return;
@@ -88,7 +88,7 @@ public sealed class ZkTecoEnrollment : IBiometricEnrollment
         foreach (int sz in new[] { 72, 28 })
         {
             if ((await _ch.SendCommandAsync(
-                8, ZkCodec.EncodeUser(rec, sz), ct)).IsOk)
+                ZkEnrollCommands.UserWrq, ZkCodec.EncodeUser(rec, sz), ct)).IsOk)
             {
                 await RefreshAsync(ct);
                 // An OK reply without the user appearing moves on to the next size instead of
@@ -121,7 +121,7 @@ public sealed class ZkTecoEnrollment : IBiometricEnrollment
         if (u is null) return;
         byte[] args = new byte[2];
         BinaryPrimitives.WriteUInt16LittleEndian(args, (ushort)u.Uid);
-        await ExpectOkAsync(18, args, L.T("borrar usuario"), ct);
+        await ExpectOkAsync(ZkEnrollCommands.DeleteUser, args, L.T("borrar usuario"), ct);
         await RefreshAsync(ct);
     }
 
@@ -140,8 +140,8 @@ public sealed class ZkTecoEnrollment : IBiometricEnrollment
         // No abrir el buffer de datos cuando el reloj anuncia cero plantillas.
         var capacity = await _device.GetDeviceInfoAsync(ct);
         if (capacity.FingerprintCount == 0) return Array.Empty<BiometricTemplate>();
-        var raw = await _ch.ReadLargeDataAsync(7,
-            ZkCodec.FctArgs(2, 0), ct);
+        var raw = await _ch.ReadLargeDataAsync(ZkEnrollCommands.DbRrq,
+            ZkCodec.FctArgs(ZkEnrollCommands.FctFingerTmp, 0), ct);
         return ZkCodec.DecodeFingers(raw)
             .Where(f => users.ContainsKey(f.Uid))
             .Select(f => new BiometricTemplate(
@@ -184,9 +184,9 @@ public sealed class ZkTecoEnrollment : IBiometricEnrollment
         BinaryPrimitives.WriteUInt32LittleEndian(args, 12u);
         BinaryPrimitives.WriteUInt16LittleEndian(args.AsSpan(4), 0);
         BinaryPrimitives.WriteUInt16LittleEndian(args.AsSpan(6), 8);
-        await ExpectOkAsync(110, args, L.T("guardar plantillas"), ct);
+        await ExpectOkAsync(ZkEnrollCommands.SaveUserTemps, args, L.T("guardar plantillas"), ct);
         // The reply is not checked, so this call cannot fail an upload that was already saved.
-        await _ch.SendCommandAsync(1502, Array.Empty<byte>(), ct);
+        await _ch.SendCommandAsync(ZkEnrollCommands.FreeData, Array.Empty<byte>(), ct);
         await RefreshAsync(ct);
     }
 
@@ -210,14 +210,14 @@ public sealed class ZkTecoEnrollment : IBiometricEnrollment
                 Encoding.Latin1.GetBytes(userId, 0, Math.Min(userId.Length, 24))
                     .CopyTo(args.AsSpan());
                 args[24] = (byte)fid;
-                r = await _ch.SendCommandAsync(134, args, ct);
+                r = await _ch.SendCommandAsync(ZkEnrollCommands.DelUserTempById, args, ct);
             }
             else
             {
                 byte[] args = new byte[3];
                 BinaryPrimitives.WriteUInt16LittleEndian(args, (ushort)u.Uid);
                 args[2] = (byte)fid;
-                r = await _ch.SendCommandAsync(19, args, ct);
+                r = await _ch.SendCommandAsync(ZkEnrollCommands.DeleteUserTemp, args, ct);
             }
             // Borrar una plantilla ausente no debe abortar el borrado del resto;
             // sí es un error cuando el usuario pidió un índice concreto.
@@ -259,10 +259,10 @@ public sealed class ZkTecoEnrollment : IBiometricEnrollment
             BinaryPrimitives.WriteUInt32LittleEndian(args, ZkCodec.NumericUserId(userId));
             args[4] = (byte)tempId;
         }
-        await _ch.SendCommandAsync(62, Array.Empty<byte>(), ct);
+        await _ch.SendCommandAsync(ZkEnrollCommands.CancelCapture, Array.Empty<byte>(), ct);
         try
         {
-            await ExpectOkAsync(61, args, L.T("iniciar enrolamiento"), ct);
+            await ExpectOkAsync(ZkEnrollCommands.StartEnroll, args, L.T("iniciar enrolamiento"), ct);
             progress?.Report(new EnrollProgress(EnrollStage.WaitingForSample, 1, 3,
                 type == BiometricType.Face
                     ? L.T("Mire a la cámara del reloj.")
@@ -293,11 +293,11 @@ public sealed class ZkTecoEnrollment : IBiometricEnrollment
             {
                 // These calls use CancellationToken.None so the cleanup still runs after a
                 // cancellation.
-                await _ch.SendCommandAsync(500,
+                await _ch.SendCommandAsync(ZkEnrollCommands.RegEvent,
                     new byte[4], CancellationToken.None);
-                await _ch.SendCommandAsync(62,
+                await _ch.SendCommandAsync(ZkEnrollCommands.CancelCapture,
                     Array.Empty<byte>(), CancellationToken.None);
-                await _ch.SendCommandAsync(60,
+                await _ch.SendCommandAsync(ZkEnrollCommands.StartVerify,
                     Array.Empty<byte>(), CancellationToken.None);
             }
             catch { /* el device puede estar ocupado; no enmascarar el resultado principal */ }
@@ -307,20 +307,20 @@ public sealed class ZkTecoEnrollment : IBiometricEnrollment
     // ---------------- helpers ----------------
     async Task SendBufferAsync(byte[] buffer, CancellationToken ct)
     {
-        await _ch.SendCommandAsync(1502, Array.Empty<byte>(), ct);
+        await _ch.SendCommandAsync(ZkEnrollCommands.FreeData, Array.Empty<byte>(), ct);
         byte[] prep = new byte[4];
         BinaryPrimitives.WriteUInt32LittleEndian(prep, (uint)buffer.Length);
-        await ExpectOkAsync(1500, prep, L.T("preparar datos"), ct);
+        await ExpectOkAsync(ZkEnrollCommands.PrepareData, prep, L.T("preparar datos"), ct);
         // The buffer goes out in slices of at most MaxChunk bytes, each of which must be
         // acknowledged. For example, 2500 bytes are sent as 1024, 1024 and 452, and an empty
         // buffer sends only the length.
         for (int off = 0; off < buffer.Length; off += MaxChunk)
-            await ExpectOkAsync(1501,
+            await ExpectOkAsync(ZkEnrollCommands.Data,
                 buffer[off..Math.Min(off + MaxChunk, buffer.Length)], L.T("enviar datos"), ct);
     }
 
     Task RefreshAsync(CancellationToken ct)
-        => ExpectOkAsync(1013, Array.Empty<byte>(), L.T("refrescar datos"), ct);
+        => ExpectOkAsync(ZkEnrollCommands.RefreshData, Array.Empty<byte>(), L.T("refrescar datos"), ct);
 
     async Task ExpectOkAsync(ushort cmd, byte[] data, string what, CancellationToken ct)
     {
@@ -383,11 +383,11 @@ internal static class ZkEnrollEventLoop
     /// </summary>
     static EnrollOutcome? Fail(ushort? code) => code switch
     {
-        4 => new(false, EnrollStage.SampleRejected,
+        ZkEnrollCommands.EnrollMismatch => new(false, EnrollStage.SampleRejected,
             L.T("Las muestras no coinciden. Intente de nuevo.")),
-        5 => new(false, EnrollStage.Duplicate,
+        ZkEnrollCommands.EnrollDuplicate => new(false, EnrollStage.Duplicate,
             L.T("Esa huella ya está registrada para otra persona.")),
-        null or 6 => new(false, EnrollStage.TimedOut,
+        null or ZkEnrollCommands.EnrollTimeout => new(false, EnrollStage.TimedOut,
             L.T("Tiempo agotado esperando la muestra.")),
         _ => null,
     };
