@@ -134,8 +134,7 @@ public sealed class SyncService(DbContext db, IDeviceConnector connector, Enroll
         // Con una selección de usuarios el push es deliberadamente incremental: nunca se quita nada.
         if (onlyUserIds != null) options = options with { RemoveInactiveFromDevices = false };
 
-        var empsAll = await db.Set<Employee>().AsNoTracking().ToListAsync(ct);
-        var emps = empsAll;
+        var emps = await db.Set<Employee>().AsNoTracking().ToListAsync(ct);
         if (onlyUserIds != null)
         {
             // Selección parcial por UserId.
