@@ -16,7 +16,7 @@ public static class PunchLabels
         var n = states.Count;
         var result = new PunchState[n];
         // Only the punched break mode labels lunch and return.
-        var thirdBreak = breakMode == BreakMode.Punched;
+        var punchedBreak = breakMode == BreakMode.Punched;
         for (var i = 0; i < n; i++)
         {
             if (states[i] != PunchState.Unknown)
@@ -31,9 +31,9 @@ public static class PunchLabels
                 ? PunchState.CheckIn
                 : i == n - 1
                     ? PunchState.CheckOut
-                    : thirdBreak && i == 1
+                    : punchedBreak && i == 1
                         ? PunchState.BreakOut
-                        : thirdBreak && i == 2 && n >= 4
+                        : punchedBreak && i == 2 && n >= 4
                             ? PunchState.BreakIn
                             : PunchState.Unknown;
         }

@@ -15,7 +15,7 @@ internal sealed record ZkFingerRecord(int Uid, int FingerIndex, int Flag, byte[]
 internal static partial class ZkCodec
 {
     // lossless single-byte round trip
-    private static readonly Encoding Ascii = Encoding.Latin1;
+    private static readonly Encoding Latin1 = Encoding.Latin1;
 
     /// <summary>
     /// Eight bytes: fct then ext, each a little-endian Int32. For example, fct 1 and ext 0 give 01
@@ -42,7 +42,7 @@ internal static partial class ZkCodec
             return;
         }
 
-        var b = Ascii.GetBytes(s);
+        var b = Latin1.GetBytes(s);
         b.AsSpan(0, Math.Min(b.Length, dest.Length)).CopyTo(dest);
     }
 
@@ -53,7 +53,7 @@ internal static partial class ZkCodec
     static string ReadStr(ReadOnlySpan<byte> src)
     {
         var end = src.IndexOf((byte)0);
-        return Ascii.GetString(end < 0 ? src : src[..end]).Trim();
+        return Latin1.GetString(end < 0 ? src : src[..end]).Trim();
     }
 
     /// <summary>Card on the wire is 32 bits: anything that does not fit becomes 0.</summary>

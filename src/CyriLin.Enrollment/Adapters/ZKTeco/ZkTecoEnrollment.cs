@@ -138,8 +138,8 @@ public sealed class ZkTecoEnrollment : IBiometricEnrollment
         // dropped below.
         if (users.Count == 0) return Array.Empty<BiometricTemplate>();
         // No abrir el buffer de datos cuando el reloj anuncia cero plantillas.
-        var capacity = await _device.GetDeviceInfoAsync(ct);
-        if (capacity.FingerprintCount == 0) return Array.Empty<BiometricTemplate>();
+        var info = await _device.GetDeviceInfoAsync(ct);
+        if (info.FingerprintCount == 0) return Array.Empty<BiometricTemplate>();
         var raw = await _ch.ReadLargeDataAsync(ZkEnrollCommands.DbRrq,
             ZkCodec.FctArgs(ZkEnrollCommands.FctFingerTmp, 0), ct);
         return ZkCodec.DecodeFingers(raw)
