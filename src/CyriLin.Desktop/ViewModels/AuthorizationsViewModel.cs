@@ -17,21 +17,21 @@ namespace CyriLin.Desktop.ViewModels;
 /// </summary>
 public partial class AuthorizationsViewModel : ObservableObject
 {
-    private readonly IDbContextFactory<CyriLinDbContext> bid;
-    private readonly StatusViewModel bie;
+    private readonly IDbContextFactory<CyriLinDbContext> _db;
+    private readonly StatusViewModel _status;
     /// <summary>
     /// Confirmation prompt taking title, message and button text; false cancels the action.
     /// </summary>
-    private readonly Func<string, string, string, Task<bool>> bif;
+    private readonly Func<string, string, string, Task<bool>> _confirm;
 
     public AuthorizationsViewModel(
         IDbContextFactory<CyriLinDbContext> db,
         StatusViewModel status,
         Func<string, string, string, Task<bool>> confirm)
     {
-        bid = db;
-        bie = status;
-        bif = confirm;
+        _db = db;
+        _status = status;
+        _confirm = confirm;
         Rows = [];
         Reasons = [];
         // Seeded with the "all" entry so the department picker has a valid value before LoadAsync
@@ -55,7 +55,7 @@ public partial class AuthorizationsViewModel : ObservableObject
 
     public async Task LoadAsync()
     {
-        await using var ctx = await bid.CreateDbContextAsync();
+        await using var ctx = await _db.CreateDbContextAsync();
 
         var reasons = await ctx.AuthorizationReasons.AsNoTracking()
             .Where(r => r.IsActive).OrderBy(r => r.Code).ToListAsync();
@@ -89,23 +89,23 @@ public partial class AuthorizationsViewModel : ObservableObject
     }
 
     [RelayCommand]
-    public Task SearchAsync() => bie.RunAsync(async () =>
+    public Task SearchAsync() => _status.RunAsync(async () =>
     {
         var (from, to) = Range();
         // A difference of 92 days passes and 93 is rejected, so at most 93 calendar days are
         // searched, counting both ends.
         if (to.DayNumber - from.DayNumber > 92)
         {
-            bie.Error(L.T("Elija un rango de hasta 3 meses."));
+            _status.Error(L.T("Elija un rango de hasta 3 meses."));
             return;
         }
-        bie.Info(L.T("Analizando inconsistencias…"));
+        _status.Info(L.T("Analizando inconsistencias…"));
         var filter = new AttendanceFilter(EmployeeFilter, Department?.Id);
         // The query runs off the UI thread; Rows is only touched after the await resumes on the
         // caller's context.
         var result = await Task.Run(async () =>
         {
-            await using var ctx = await bid.CreateDbContextAsync();
+            await using var ctx = await _db.CreateDbContextAsync();
             return await InconsistencyReports.RunAsync(ctx, from, to, filter);
         });
 
@@ -116,7 +116,7 @@ public partial class AuthorizationsViewModel : ObservableObject
                 Rows.Add(new InconsistencyRow(item, emp.Name));
         // With PendingOnly set, both counts are the same.
         Summary = L.F("{0} inconsistencia(s), {1} pendiente(s).", Rows.Count, Rows.Count(r => r.Item.IsPending));
-        bie.Info(Summary);
+        _status.Info(Summary);
     });
 
     [RelayCommand]
@@ -132,11 +132,11 @@ public partial class AuthorizationsViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private Task AuthorizeAsync() => bie.RunAsync(async () =>
+    private Task AuthorizeAsync() => _status.RunAsync(async () =>
     {
         var selected = Rows.Where(r => r.IsSelected && r.Item.IsPending).ToList();
-        if (selected.Count == 0) { bie.Error(L.T("Marque las inconsistencias que quiere autorizar.")); return; }
-        if (Reason is not { } reason) { bie.Error(L.T("Elija el motivo de la autorización.")); return; }
+        if (selected.Count == 0) { _status.Error(L.T("Marque las inconsistencias que quiere autorizar.")); return; }
+        if (Reason is not { } reason) { _status.Error(L.T("Elija el motivo de la autorización.")); return; }
 
         int? minutes = null;
         // Empty minutes means authorizing the whole inconsistency and is stored as null; otherwise
@@ -144,7 +144,7 @@ public partial class AuthorizationsViewModel : ObservableObject
         if (Minutes.Trim().Length > 0)
         {
             if (!int.TryParse(Minutes.Trim(), out var parsed) || parsed <= 0)
-            { bie.Error(L.T("Los minutos deben ser un número mayor que cero (vacío = todo)."));
+            { _status.Error(L.T("Los minutos deben ser un número mayor que cero (vacío = todo)."));
                 return; }
             minutes = parsed;
         }
@@ -155,10 +155,10 @@ public partial class AuthorizationsViewModel : ObservableObject
         var skipped = selected.Count - allowed.Count;
         if (allowed.Count == 0)
         {
-            bie.Error(L.F("El motivo {0} no aplica a las inconsistencias marcadas.", reason.Reason.Code));
+            _status.Error(L.F("El motivo {0} no aplica a las inconsistencias marcadas.", reason.Reason.Code));
             return;
         }
-        if (!await bif(L.T("Autorizar inconsistencias"),
+        if (!await _confirm(L.T("Autorizar inconsistencias"),
                 L.F("Se autorizarán {0} inconsistencia(s) con el motivo \"{1}\"{2}.{3} ¿Continuar?",
                     allowed.Count, reason, Unpaid ? L.T(" (sin goce)") : "",
                     skipped > 0
@@ -167,7 +167,7 @@ public partial class AuthorizationsViewModel : ObservableObject
                 L.T("Autorizar")))
             return;
 
-        await using var ctx = await bid.CreateDbContextAsync();
+        await using var ctx = await _db.CreateDbContextAsync();
         foreach (var item in allowed)
             ctx.InconsistencyAuthorizations.Add(new InconsistencyAuthorization
             {
@@ -188,27 +188,27 @@ public partial class AuthorizationsViewModel : ObservableObject
         // Refreshes the list with its pending states; the status message that follows replaces the
         // search summary.
         await SearchAsync();
-        bie.Info(L.F("{0} inconsistencia(s) autorizadas con {1}.", allowed.Count, reason.Reason.Code));
+        _status.Info(L.F("{0} inconsistencia(s) autorizadas con {1}.", allowed.Count, reason.Reason.Code));
     });
 
     [RelayCommand]
-    private Task RemoveAsync() => bie.RunAsync(async () =>
+    private Task RemoveAsync() => _status.RunAsync(async () =>
     {
         // Only rows that already have an authorization qualify, and Distinct keeps each Id once.
         var ids = Rows.Where(r => r.IsSelected && r.Item.AuthorizationId is not null)
             .Select(r => r.Item.AuthorizationId!.Value).Distinct().ToList();
-        if (ids.Count == 0) { bie.Error(L.T("Marque inconsistencias autorizadas para quitarles la autorización.")); return; }
-        if (!await bif(L.T("Quitar autorización"),
+        if (ids.Count == 0) { _status.Error(L.T("Marque inconsistencias autorizadas para quitarles la autorización.")); return; }
+        if (!await _confirm(L.T("Quitar autorización"),
                 L.F("Se quitarán {0} autorización(es); esas inconsistencias vuelven a quedar pendientes. ¿Continuar?",
                     ids.Count), L.T("Quitar")))
             return;
-        await using var ctx = await bid.CreateDbContextAsync();
+        await using var ctx = await _db.CreateDbContextAsync();
         // Deletes in the database directly, without loading or tracking the entities, so no
         // SaveChanges is needed.
         await ctx.InconsistencyAuthorizations.Where(a => ids.Contains(a.Id)).ExecuteDeleteAsync();
         await Audit.WriteAsync(ctx, "Unauthorize", L.F("{0} autorización(es) quitadas.", ids.Count));
         await SearchAsync();
-        bie.Info(L.F("{0} autorización(es) quitadas.", ids.Count));
+        _status.Info(L.F("{0} autorización(es) quitadas.", ids.Count));
     });
 
     [ObservableProperty] private DateTime? _from;
