@@ -100,11 +100,11 @@ public partial class DatabaseModeViewModel : ObservableObject
             HasSavedPassword = !string.IsNullOrEmpty(saved.ProtectedPassword);
         }
 
-        var deleteSaved = DeploySettings.Load(_deployFile);
-        PublishUrl = deleteSaved.PublishUrl;
-        SiteName = deleteSaved.SiteName;
-        DeployUser = deleteSaved.User;
-        PublicApiUrl = deleteSaved.PublicApiUrl;
+        var savedDeploy = DeploySettings.Load(_deployFile);
+        PublishUrl = savedDeploy.PublishUrl;
+        SiteName = savedDeploy.SiteName;
+        DeployUser = savedDeploy.User;
+        PublicApiUrl = savedDeploy.PublicApiUrl;
 
         // Any provider other than "SqlServer" (case-insensitive) opens on the local card. The LAN
         // card is never preselected.
@@ -314,9 +314,9 @@ public partial class DatabaseModeViewModel : ObservableObject
     {
         try
         {
-            var (_, out_) = await _runner.RunAsync("netstat", "-ano -p tcp", CancellationToken.None);
+            var (_, output) = await _runner.RunAsync("netstat", "-ano -p tcp", CancellationToken.None);
             // The trailing space keeps ":5261" from matching ":52610". Only LISTEN lines count.
-            var busy = out_.Split('\n').Any(l => l.Contains($":{Port} ", StringComparison.Ordinal) &&
+            var busy = output.Split('\n').Any(l => l.Contains($":{Port} ", StringComparison.Ordinal) &&
                                                  l.Contains("LISTEN", StringComparison.OrdinalIgnoreCase));
             // A listening port only counts as busy when the service does not report exactly the
             // text "En marcha". That lets a reinstall over the running service go ahead.

@@ -11,7 +11,6 @@ using CyriLin.Desktop.Views;
 using CyriLin.Desktop.Services;
 using Dravonix.Licencias.Cliente;
 using static CyriLin.Core.Localization.L;
-using C = CyriLin.Data.Reports.InconsistencyReports;
 
 namespace CyriLin.Desktop.ViewModels
 {
@@ -30,17 +29,17 @@ namespace CyriLin.Desktop.ViewModels
         /// <summary>
         /// Invariant culture keeps the date as dd/MM/yyyy whatever the UI culture is.
         /// </summary>
-        public string DateText => C.DayAbbrev(Item.Date) + " " + Item.Date.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+        public string DateText => InconsistencyReports.DayAbbrev(Item.Date) + " " + Item.Date.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
         public string Code => Item.Code;
         public string TypeName => Item.Name;
-        public string MovementText => C.Movement(Item);
+        public string MovementText => InconsistencyReports.Movement(Item);
         /// <summary>
         /// A null time shows as an empty cell.
         /// </summary>
         public string AtText => Item.At?.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture) ?? "";
-        public string Total => C.H(Item.Minutes);
-        public string Pending => C.H(Item.UnauthorizedMinutes);
-        public string AuthorizedText => C.H(Item.AuthorizedMinutes);
+        public string Total => InconsistencyReports.H(Item.Minutes);
+        public string Pending => InconsistencyReports.H(Item.UnauthorizedMinutes);
+        public string AuthorizedText => InconsistencyReports.H(Item.AuthorizedMinutes);
         /// <summary>
         /// The cell stays blank whenever ReasonName is null, even if ReasonCode has a value.
         /// </summary>

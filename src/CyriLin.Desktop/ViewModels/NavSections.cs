@@ -29,14 +29,14 @@ public static class NavSections
     {
         foreach (var item in items)
         {
-            // With the menu closed, col is always false, so every row is shown and every header is
+            // With the menu closed, folded is always false, so every row is shown and every header is
             // expanded.
-            bool col = menuOpen && collapsed.Contains(item.Section);
+            bool folded = menuOpen && collapsed.Contains(item.Section);
             item.IsMenuOpen = menuOpen;
             // A header is highlighted only while it is folded and the selected page belongs to its
             // section.
-            if (item.IsHeader) { item.IsExpanded = !col; item.IsActiveCollapsed = col && selected?.Section == item.Section; }
-            else item.RowScale = col ? 0 : 1;
+            if (item.IsHeader) { item.IsExpanded = !folded; item.IsActiveCollapsed = folded && selected?.Section == item.Section; }
+            else item.RowScale = folded ? 0 : 1;
         }
     }
 
