@@ -38,7 +38,7 @@ public partial class DatabaseModeViewModel : ObservableObject
     /// <summary>
     /// This same port feeds the QR URL, the firewall rule, the port check and the local health URL.
     /// </summary>
-    public int Port { get; } = 5261;
+    public int Port { get; } = DeploymentScripts.DefaultPort;
 
     /// <summary>Estado del servicio y del firewall.</summary>
     [ObservableProperty] private string _serviceStateText = "";

@@ -135,7 +135,7 @@ public partial class MainWindowViewModel : ObservableObject
             authorizations.Department = authorizations.Departments.FirstOrDefault(d => d.Id == department)
                 ?? AttendanceReportsViewModel.AllDepartments;
             SelectedPage = Pages.First(p => p.Key == "horarios");
-            Schedules.SelectedTab = 6;
+            Schedules.SelectedTab = SchedulesViewModel.AuthorizationsTab;
             // Not awaited; the search runs after the screen switch.
             _ = authorizations.SearchAsync();
         };
