@@ -157,12 +157,11 @@ public partial class TodayViewModel : ObservableObject
             var charts = await TodayCharts.RunAsync(ctx, DateTime.Now);
             Arrivals = charts.Arrivals;
             ShiftStartLabel = charts.ShiftStartLabel;
-            var (onTime, late, absent, excused, notYet) = (charts.OnTime, charts.Late, charts.Absent, charts.Excused, charts.NotYet);
-            OnTime = onTime;
-            LateToday = late;
-            AbsentToday = absent;
-            ExcusedToday = excused;
-            NotYetToday = notYet;
+            OnTime = charts.OnTime;
+            LateToday = charts.Late;
+            AbsentToday = charts.Absent;
+            ExcusedToday = charts.Excused;
+            NotYetToday = charts.NotYet;
             // Slice order must match RingColors, which colors by index.
             AttendanceRing =
             [
