@@ -15,7 +15,7 @@ namespace CyriLin.Desktop.Views;
 
 public partial class MainWindow : Window
 {
-    private async void Ontemplatechanged(object? sender, TappedEventArgs e)
+    private async void OnTemplateDoubleTapped(object? sender, TappedEventArgs e)
     {
         if (DataContext is not MainWindowViewModel vm) return;
         if ((e.Source as Avalonia.Visual)?.FindAncestorOfType<DataGridRow>()?.DataContext is not TemplateRow r) return;
@@ -94,7 +94,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void Onpunchtap(object? sender, TappedEventArgs e)
+    private async void OnPunchDoubleTapped(object? sender, TappedEventArgs e)
     {
         if (_vm == null) return;
         // Only mobile punches have evidence to show, so other rows are ignored.
