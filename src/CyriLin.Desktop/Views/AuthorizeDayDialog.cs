@@ -56,7 +56,7 @@ public sealed class AuthorizeDayDialog : Window
         foreach (var i in pending)
         {
             // Every pending inconsistency starts ticked, so the default is to cover all of them.
-            var check = new CheckBox { IsChecked = true, Content = $"{i.Code}  {i.Name}  {InconsistencyReportsText(i)}" };
+            var check = new CheckBox { IsChecked = true, Content = $"{i.Code}  {i.Name}  {DurationText(i)}" };
             _checks.Add((check, i.Type));
             panel.Children.Add(check);
         }
@@ -139,6 +139,6 @@ public sealed class AuthorizeDayDialog : Window
     /// <summary>
     /// Inconsistencies with no positive minutes show no duration.
     /// </summary>
-    private static string InconsistencyReportsText(Inconsistency i) =>
+    private static string DurationText(Inconsistency i) =>
         i.Minutes > 0 ? InconsistencyReports.HH(i.Minutes) : "";
 }

@@ -78,11 +78,11 @@ public partial class MainWindow : Window
     private async void OnEditEmployee(object? sender, RoutedEventArgs e)
     {
         if (_vm == null) return;
-        var n = _vm.Employees.SelectedRows;
+        var rows = _vm.Employees.SelectedRows;
         // Editing needs exactly one selected row. Zero or several selected rows give the error
         // below.
-        var row = n != null && n.Count == 1
-            ? n[0]
+        var row = rows != null && rows.Count == 1
+            ? rows[0]
             : null;
         if (row == null)
         {
