@@ -49,7 +49,7 @@ public sealed class BarChart : ChartBase
         if (pts.Count == 0) { return; }
         var W = Bounds.Width; var H = Bounds.Height;
         // The floor of 1 avoids dividing by zero when every value is zero or negative.
-        double max = System.Math.Max(1, pts.Max(p => (double)p.Value));
+        double max = System.Math.Max(1, pts.Max(p => p.Value));
         double slot = W / pts.Count;
         // Each bar is 60% of its slot, at least 4 px, and centred in the slot. For example, W=300
         // with 10 points gives a slot of 30, a bar of 18 and an offset of 6.

@@ -113,14 +113,13 @@ public partial class MainWindow : Window
     private async void OnExportAudit(object? sender, RoutedEventArgs e)
     {
         if (_vm == null) return;
-        var dest = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = L.T("Exportar bitácora"),
             SuggestedFileName = $"bitacora_{DateTime.Now:yyyyMMdd_HHmm}.xlsx",
             DefaultExtension = "xlsx",
             FileTypeChoices = new FilePickerFileType[] { new("Excel") { Patterns = ["*.xlsx"] } }
         });
-        var file = dest;
         // A cancelled picker writes nothing.
         if (file is null) return;
         await _vm.Status.RunAsync(async () =>
