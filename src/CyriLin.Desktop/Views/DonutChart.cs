@@ -3,7 +3,7 @@ using Avalonia.Media;
 
 namespace CyriLin.Desktop.Views;
 
-/// <summary>Gráfico de dona con texto central — presencia aprobada / alertas / pendiente (U2 §4.2).</summary>
+/// <summary>Gráfico de dona con texto central — presencia aprobada / alertas / pendiente.</summary>
 public sealed class DonutChart : ChartBase
 {
     /// <summary>Colores de los segmentos en el orden de los puntos (Approved → Alerts → Pending).</summary>

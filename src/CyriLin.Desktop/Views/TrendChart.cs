@@ -3,7 +3,7 @@ using Avalonia.Media;
 
 namespace CyriLin.Desktop.Views;
 
-/// <summary>Gráfico de tendencia — área con línea y marcadores (U2 §4.2).</summary>
+/// <summary>Gráfico de tendencia — área con línea y marcadores.</summary>
 public sealed class TrendChart : ChartBase
 {
     public override void Render(DrawingContext ctx)
