@@ -23,10 +23,10 @@ public sealed class PushDevice : IBiometricDevice
       | BiometricCapabilities.SetTime | BiometricCapabilities.DeviceInfo
       | BiometricCapabilities.Fingerprint | BiometricCapabilities.RemoteEnroll;
 
-    private readonly IDbContextFactory<CyriLinDbContext> cf;
+    private readonly IDbContextFactory<CyriLinDbContext> _db;
 
     public PushDevice(IDbContextFactory<CyriLinDbContext> dbFactory)
-    { cf = dbFactory; }
+    { _db = dbFactory; }
 
     public string DriverId => "zkteco-push";
     public string Vendor => "ZKTeco";
@@ -35,11 +35,11 @@ public sealed class PushDevice : IBiometricDevice
 
     public bool IsConnected { get; private set; }
     public Device? Device { get; private set; }
-    internal IDbContextFactory<CyriLinDbContext> Db => cf;
+    internal IDbContextFactory<CyriLinDbContext> Db => _db;
 
     public async Task ConnectAsync(DeviceConnectionOptions options, CancellationToken ct = default)
     {
-        await using CyriLinDbContext db = await cf.CreateDbContextAsync(ct);
+        await using CyriLinDbContext db = await _db.CreateDbContextAsync(ct);
         // A positive DeviceId selects by id. Zero or a negative id falls back to a lookup by
         // serial number.
         Device? device = options.DeviceId > 0
@@ -78,7 +78,7 @@ public sealed class PushDevice : IBiometricDevice
     /// </summary>
     public async Task<DeviceInfo> GetDeviceInfoAsync(CancellationToken ct = default)
     {
-        await using CyriLinDbContext db = await cf.CreateDbContextAsync(ct);
+        await using CyriLinDbContext db = await _db.CreateDbContextAsync(ct);
         int users = await db.DeviceUsers.CountAsync(x => x.DeviceId == Dev.Id, ct);
         int logs = await db.AttendanceLogs.CountAsync(x => x.DeviceId == Dev.Id, ct);
         // A clock with no stored model reports "PUSH".
@@ -88,7 +88,7 @@ public sealed class PushDevice : IBiometricDevice
 
     public async Task<IReadOnlyList<BiometricUser>> GetUsersAsync(CancellationToken ct = default)
     {
-        await using CyriLinDbContext db = await cf.CreateDbContextAsync(ct);
+        await using CyriLinDbContext db = await _db.CreateDbContextAsync(ct);
         return await db.DeviceUsers.AsNoTracking()
             .Where(x => x.DeviceId == Dev.Id)
             .Select(x => new BiometricUser(x.UserId, x.Employee.Name, 0,
@@ -110,7 +110,7 @@ public sealed class PushDevice : IBiometricDevice
     /// </summary>
     public async Task SetTimeAsync(DateTime localTime, CancellationToken ct = default)
     {
-        await using CyriLinDbContext db = await cf.CreateDbContextAsync(ct);
+        await using CyriLinDbContext db = await _db.CreateDbContextAsync(ct);
         await PushCommandQueue.EnqueueAsync(db, Dev.Id, PushProtocol.SetTime(localTime),
             L.T("Ajustar hora"), ct);
     }
@@ -121,7 +121,7 @@ public sealed class PushDevice : IBiometricDevice
     {
         // Each call opens its own short-lived context. No tracked entities are shared between
         // operations.
-        await using CyriLinDbContext db = await cf.CreateDbContextAsync(ct);
+        await using CyriLinDbContext db = await _db.CreateDbContextAsync(ct);
         await PushCommandQueue.EnqueueAsync(db, Dev.Id, command, description, ct);
     }
 }
