@@ -24,13 +24,13 @@ public sealed class PushEnrollment : IBiometricEnrollment
         _device = device;
         Caps = PushCapabilities.Parse(device.Device?.PushOptions);
         // The palm format takes the version the clock reports for bio type 8.
-        int bioDataFallback = Caps.VersionOf(8);
+        int palmVersion = Caps.VersionOf(8);
         EnrollmentCapabilities c = new("zkteco",
             new Dictionary<BiometricType, string>
             {
                 [BiometricType.Fingerprint] = "zkteco/finger",
                 [BiometricType.Face] = "zkteco/biophoto",
-                [BiometricType.Palm] = PushFormats.BioData(8, bioDataFallback),
+                [BiometricType.Palm] = PushFormats.BioData(8, palmVersion),
             },
             new HashSet<BiometricType> { BiometricType.Fingerprint, BiometricType.Face, BiometricType.Palm },
             new HashSet<BiometricType> { BiometricType.Fingerprint, BiometricType.Face, BiometricType.Palm },
@@ -68,9 +68,9 @@ public sealed class PushEnrollment : IBiometricEnrollment
         {
             return null;
         }
-        if (PushFormats.TryParseBioData(t.Format, out int type, out int fmt))
+        if (PushFormats.TryParseBioData(t.Format, out int type, out int major))
         {
-            return Caps.Rejects(t.Type, type, fmt);
+            return Caps.Rejects(t.Type, type, major);
         }
         // Any format not listed above is refused, so upload never builds a command for it.
         return L.T("formato distinto (enrolar en este reloj)");
@@ -125,7 +125,7 @@ public sealed class PushEnrollment : IBiometricEnrollment
                 "zkteco/finger" => PushProtocol.UpdateFinger(t.UserId, t.Index, data),
                 "zkteco/biophoto" => PushProtocol.UpdateBioPhoto(t.UserId, data),
                 "zkteco/userpic" => PushProtocol.UpdateUserPic(t.UserId, data),
-                _ when PushFormats.TryParseBioData(t.Format, out int type, out int fmt) => PushProtocol.UpdateBioData(t.UserId, type, t.Index, data, fmt, 0),
+                _ when PushFormats.TryParseBioData(t.Format, out int type, out int major) => PushProtocol.UpdateBioData(t.UserId, type, t.Index, data, major, 0),
                 _ => null,
             };
             if (command != null)
