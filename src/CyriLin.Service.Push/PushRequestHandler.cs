@@ -343,11 +343,11 @@ public sealed class PushRequestHandler(IDbContextFactory<CyriLinDbContext> dbFac
                     ? (BiometricType.Fingerprint, "zkteco/finger")
                     : (PushFormats.TypeOf(t.Type), PushFormats.BioData(t.Type, t.MajorVersion))
             };
-            var existing = await ((DbContext)db).Set<StoredTemplate>().FirstOrDefaultAsync(
+            var existing = await db.Set<StoredTemplate>().FirstOrDefaultAsync(
                 x => x.UserId == t.Pin && x.Type == type
                   && x.Index == t.Index && x.Format == format, ct);
             if (existing is null)
-                ((DbContext)db).Set<StoredTemplate>().Add(new StoredTemplate
+                db.Set<StoredTemplate>().Add(new StoredTemplate
                 {
                     UserId = t.Pin, Type = type, Index = t.Index, Format = format,
                     Data = data, IsDuress = t.Duress, SourceDeviceId = d.Id, UpdatedUtc = now

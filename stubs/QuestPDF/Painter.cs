@@ -98,7 +98,7 @@ namespace QuestPDF.Elements
                         float w = font.MeasureText(token);
                         if (End() + w <= width + Element.Eps) { line.Runs.Add(new(token, font, color, End(), w)); break; }
                         if (line.Runs.Any(r => !string.IsNullOrWhiteSpace(r.Text))) { Close(font, true); continue; }
-                        int n = Math.Max(1, (int)font.BreakText(token, Math.Max(0, width - End())));
+                        int n = Math.Max(1, font.BreakText(token, Math.Max(0, width - End())));
                         line.Runs.Add(new(token[..n], font, color, End(), font.MeasureText(token[..n])));
                         token = token[n..];
                         if (token.Length > 0) Close(font, true);
