@@ -100,11 +100,10 @@ public sealed class PushEnrollment : IBiometricEnrollment
         await using CyriLinDbContext db = await _device.Db.CreateDbContextAsync(ct);
         int deviceId = _device.Device.Id;
         // Only templates captured on this same clock are returned; read-only, nothing is tracked.
-        List<BiometricTemplate> rows = await db.Set<StoredTemplate>().AsNoTracking()
+        return await db.Set<StoredTemplate>().AsNoTracking()
             .Where(t => t.SourceDeviceId == deviceId && t.Type == type)
             .Select(t => new BiometricTemplate(t.UserId, t.Type, t.Index, t.Format, t.Data, t.IsDuress))
             .ToListAsync(ct);
-        return rows;
     }
 
     /// <inheritdoc />
