@@ -141,7 +141,7 @@ var app = builder.Build();
 app.Logger.LogInformation("Base de datos: {Database}", db.Describe());
 // Warns when the key is under 32 characters, or when neither Jwt:Key nor the key file is supplied.
 bool keyUsingDefault =
-    jwt.Key.Length < 32 ||
+    jwt.Key.Length < JwtSettings.MinKeyLength ||
     (string.IsNullOrEmpty(builder.Configuration["Jwt:Key"]) && !File.Exists(jwt.KeyFile));
 if (keyUsingDefault)
     app.Logger.LogWarning("Jwt:Key no está configurada: se usa una clave temporal de desarrollo.");

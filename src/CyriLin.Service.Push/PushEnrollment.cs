@@ -24,13 +24,13 @@ public sealed class PushEnrollment : IBiometricEnrollment
         _device = device;
         Caps = PushCapabilities.Parse(device.Device?.PushOptions);
         // The palm format takes the version the clock reports for bio type 8.
-        int palmVersion = Caps.VersionOf(8);
+        int palmVersion = Caps.VersionOf(PushCapabilities.TypePalm);
         EnrollmentCapabilities c = new("zkteco",
             new Dictionary<BiometricType, string>
             {
                 [BiometricType.Fingerprint] = "zkteco/finger",
                 [BiometricType.Face] = "zkteco/biophoto",
-                [BiometricType.Palm] = PushFormats.BioData(8, palmVersion),
+                [BiometricType.Palm] = PushFormats.BioData(PushCapabilities.TypePalm, palmVersion),
             },
             new HashSet<BiometricType> { BiometricType.Fingerprint, BiometricType.Face, BiometricType.Palm },
             new HashSet<BiometricType> { BiometricType.Fingerprint, BiometricType.Face, BiometricType.Palm },
@@ -52,7 +52,7 @@ public sealed class PushEnrollment : IBiometricEnrollment
     {
         if (t.Format == "zkteco/finger")
         {
-            return Caps.Rejects(BiometricType.Fingerprint, 1, 10);
+            return Caps.Rejects(BiometricType.Fingerprint, PushCapabilities.TypeFinger, 10);
         }
         if (t.Format == "zkteco/biophoto")
         {
@@ -141,10 +141,10 @@ public sealed class PushEnrollment : IBiometricEnrollment
         {
             BiometricType.Fingerprint => [$"DATA DELETE FINGERTMP PIN={userId}"
                 + (index == null ? "" : $"\tFID={index}")],
-            BiometricType.Palm => [PushProtocol.DeleteBioData(userId, 8)],
+            BiometricType.Palm => [PushProtocol.DeleteBioData(userId, PushCapabilities.TypePalm)],
             _ => // rostro: ambos formatos y la foto
-                [PushProtocol.DeleteBioData(userId, 9),
-                 PushProtocol.DeleteBioData(userId, 2),
+                [PushProtocol.DeleteBioData(userId, PushCapabilities.TypeFaceVisible),
+                 PushProtocol.DeleteBioData(userId, PushCapabilities.TypeFaceNir),
                  PushProtocol.DeleteBioPhoto(userId)],
         };
         foreach (string c in commands)
@@ -180,14 +180,14 @@ public sealed class PushEnrollment : IBiometricEnrollment
                 }
                 // With unknown capabilities both flags are false, so type 9 is requested; type 2
                 // is used only when the clock reports the NIR face and not the visible one.
-                command = PushProtocol.EnrollBio(userId, Caps.FaceNir && !Caps.FaceVisible ? 2 : 9, 0);
+                command = PushProtocol.EnrollBio(userId, Caps.FaceNir && !Caps.FaceVisible ? PushCapabilities.TypeFaceNir : PushCapabilities.TypeFaceVisible, 0);
                 break;
             case BiometricType.Palm:
                 if (Caps.IsKnown && !Caps.Palm)
                 {
                     return Failure(L.T("Este reloj no tiene lector de palma."));
                 }
-                command = PushProtocol.EnrollBio(userId, 8, 0);
+                command = PushProtocol.EnrollBio(userId, PushCapabilities.TypePalm, 0);
                 break;
             default:
                 return Failure(L.T("Tipo de biometría no soportado."));

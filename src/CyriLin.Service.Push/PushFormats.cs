@@ -37,9 +37,9 @@ public static class PushFormats
     /// <summary>Tipo Push → tipo nuestro: <c>1</c> huella, <c>2</c>/<c>9</c> rostro, <c>8</c> palma; el resto, plantilla.</summary>
     public static BiometricType TypeOf(int bioType) => bioType switch
     {
-        1 => BiometricType.Fingerprint,
-        2 or 9 => BiometricType.Face,
-        8 => BiometricType.Palm,
+        PushCapabilities.TypeFinger => BiometricType.Fingerprint,
+        PushCapabilities.TypeFaceNir or PushCapabilities.TypeFaceVisible => BiometricType.Face,
+        PushCapabilities.TypePalm => BiometricType.Palm,
         _ => BiometricType.Template
     };
 }

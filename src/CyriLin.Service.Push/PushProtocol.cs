@@ -174,11 +174,11 @@ public static class PushProtocol
                         Empty(f.GetValueOrDefault("Grp")), f.TryGetValue("Verify", out var v) && int.TryParse(v, out var ver) && ver >= 0 ? ver : null));
                     break;
                 case "FP":
-                    templates.Add(new PushTemplate(pin, "FP", Df("FID"), 1,
+                    templates.Add(new PushTemplate(pin, "FP", Df("FID"), PushCapabilities.TypeFinger,
                         Df("Valid", 1) != 0, false, f.GetValueOrDefault("TMP") ?? "", 0, 0));
                     break;
                 case "FACE":
-                    templates.Add(new PushTemplate(pin, "FACE", Df("FID"), 2,
+                    templates.Add(new PushTemplate(pin, "FACE", Df("FID"), PushCapabilities.TypeFaceNir,
                         Df("Valid", 1) != 0, false, f.GetValueOrDefault("TMP") ?? "", 0, 0));
                     break;
                 case "BIODATA":

@@ -336,10 +336,10 @@ public sealed class PushRequestHandler(IDbContextFactory<CyriLinDbContext> dbFac
             (BiometricType type, string format) = t.Kind switch
             {
                 "FP" => (BiometricType.Fingerprint, "zkteco/finger"),
-                "FACE" => (BiometricType.Face, PushFormats.BioData(2, 0)),
+                "FACE" => (BiometricType.Face, PushFormats.BioData(PushCapabilities.TypeFaceNir, 0)),
                 "BIOPHOTO" => (BiometricType.Face, "zkteco/biophoto"),
                 "USERPIC" => (BiometricType.Face, "zkteco/userpic"),
-                _ => t.Type == 1 && t.MajorVersion <= 10
+                _ => t.Type == PushCapabilities.TypeFinger && t.MajorVersion <= 10
                     ? (BiometricType.Fingerprint, "zkteco/finger")
                     : (PushFormats.TypeOf(t.Type), PushFormats.BioData(t.Type, t.MajorVersion))
             };
