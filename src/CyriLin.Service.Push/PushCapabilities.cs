@@ -15,15 +15,15 @@ public sealed class PushCapabilities
     public const int TypePalm       = 8;
     public const int TypeFaceVisible = 9;
 
-    private readonly Dictionary<string, string> _o;
-    private PushCapabilities(Dictionary<string, string> options) => _o = options;
+    private readonly Dictionary<string, string> _options;
+    private PushCapabilities(Dictionary<string, string> options) => _options = options;
 
     /// <summary>
     /// Capability-looking keys only: names ending in FunOn, Fun or Version or starting with
     /// MultiBio. The identity keys listed are excluded because they say nothing about biometrics,
     /// so a clock that sent only those stays unknown.
     /// </summary>
-    public bool IsKnown => _o.Keys.Any(k => k is not ("PushVersion" or "FWVersion" or "DeviceName" or "pushver")
+    public bool IsKnown => _options.Keys.Any(k => k is not ("PushVersion" or "FWVersion" or "DeviceName" or "pushver")
                                              && (k.EndsWith("FunOn", StringComparison.OrdinalIgnoreCase)
                                                  || k.EndsWith("Version", StringComparison.OrdinalIgnoreCase)
                                                  || k.StartsWith("MultiBio", StringComparison.OrdinalIgnoreCase)
@@ -86,7 +86,7 @@ public sealed class PushCapabilities
     /// <summary>
     /// An empty value counts as absent.
     /// </summary>
-    private string? Get(string key) => _o.TryGetValue(key, out var v) && v.Length > 0 ? v : null;
+    private string? Get(string key) => _options.TryGetValue(key, out var v) && v.Length > 0 ? v : null;
     /// <summary>
     /// Any non-empty value other than "0" counts as on, e.g. "1" or "2".
     /// </summary>
