@@ -217,7 +217,7 @@ public sealed class ZkTcpDevice : IBiometricDevice, IAsyncDisposable, IZkCommand
         }
         finally
         {
-            await EnableAsync(CancellationToken.None);
+            await EnableAsync();
         }
     }
 
@@ -233,7 +233,7 @@ public sealed class ZkTcpDevice : IBiometricDevice, IAsyncDisposable, IZkCommand
         }
         finally
         {
-            await EnableAsync(CancellationToken.None);
+            await EnableAsync();
         }
     }
 
@@ -266,7 +266,7 @@ public sealed class ZkTcpDevice : IBiometricDevice, IAsyncDisposable, IZkCommand
     {
         await DisableAsync(ct);
         try { return await ReadRawUsersCoreAsync(ct); }
-        finally { await EnableAsync(CancellationToken.None); }
+        finally { await EnableAsync(); }
     }
 
     private async Task<List<ZkProtocol.RawUser>> ReadRawUsersCoreAsync(CancellationToken ct)
@@ -317,7 +317,11 @@ public sealed class ZkTcpDevice : IBiometricDevice, IAsyncDisposable, IZkCommand
     internal static PunchState MapState(int code) => code is >= 0 and <= 5 ? (PunchState)code : PunchState.Unknown;
 
     private Task DisableAsync(CancellationToken ct) => SendCommandAsync(1003, [], ct);
-    private Task EnableAsync(CancellationToken ct) => SendCommandAsync(1002, [], ct);
+    /// <summary>
+    /// Runs in the finally blocks after a disable, so it takes no token: a cancelled caller still
+    /// gets the clock unfrozen for its users.
+    /// </summary>
+    private Task EnableAsync() => SendCommandAsync(1002, [], CancellationToken.None);
 
     // --- Low level transport --------------------------------------------------------
 
