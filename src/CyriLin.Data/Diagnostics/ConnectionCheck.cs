@@ -54,7 +54,7 @@ public static class ConnectionStrings
     /// </summary>
     public static string BuildSqlServer(
         string server, string database, string user, string password,
-        bool trustServerCertificate = true, int timeoutSeconds = 15) =>
+        bool trustServerCertificate = false, int timeoutSeconds = 15) =>
         new SqlConnectionStringBuilder
         {
             DataSource = server.Trim(),
